@@ -1,0 +1,27 @@
+using Cfdi.Core.Abstractions;
+using Cfdi.Core.Modelo;
+using Cfdi.Core.Resultados;
+
+namespace Cfdi.Core.Rules.ComercioExterior;
+
+/// <summary>
+/// CFDI40-CCE-165 — Por mercancía: o bien declaran los tres
+/// (<c>CantidadAduana</c> + <c>UnidadAduana</c> + <c>ValorUnitarioAduana</c>) o ninguno.
+///
+/// El binding deja los tres como nullable independientes (en lugar de envolverlos en un
+/// objeto opcional), lo que es más simple de consumir desde la UI pero permite exactamente
+/// los estados inválidos parciales que la regla queria excluir. Aquí los clasificamos.
+/// </summary>
+public sealed class ReglaAduanaTodoONada : IReglaSat
+{
+    /// <summary>
+    /// Per-mercancía counterpart of CFDI40-CCE-166. It only shares the applicability check with the
+    /// other CCE rules.
+    /// </summary>
+    public string Codigo => "CFDI40-CCE-165";
+    public string Descripcion => "Si una mercancía declara alguno de {CantidadAduana, UnidadAduana, ValorUnitarioAduana}, debe declarar los tres.";
+    public CategoriaRegla Categoria => CategoriaRegla.ComercioExterior;
+    public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+
+    public bool AplicaA(ContextoCfdi ctx) => AplicaCce.Tiene(ctx);
+}
