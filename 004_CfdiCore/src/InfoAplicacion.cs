@@ -15,6 +15,9 @@ public static class InfoAplicacion
 	/** <summary>Identificador fijo de la aplicación (literal en minúsculas).</summary> */
 	public const string Nombre = "cfdi";
 
+	/** <summary>Nombre con el que la aplicación firma lo que escribe (ledger, bitácoras).</summary> */
+	public static string Aplicacion => Nombre;
+
 	/** <summary>Máximo de caracteres admitido para la versión.</summary> */
 	private const int MaxLongitud = 40;
 

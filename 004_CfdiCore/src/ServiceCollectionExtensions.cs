@@ -187,9 +187,9 @@ public static class ServiceCollectionExtensions
 		services.AddSingleton<ProveedorSecretosEnvironment>();
 		services.AddSingleton<ProveedorSecretosConfiguracion>();
 		// Argument order sets precedence: environment first, host configuration second.
-		services.AddSingleton<IProveedorSecretos>(sp => new ProveedorSecretosCompuesto(
+		services.AddSingleton<IProveedorSecretos>(sp => new ProveedorSecretosCompuesto(new IProveedorSecretos[] {
 			sp.GetRequiredService<ProveedorSecretosEnvironment>(),
-			sp.GetRequiredService<ProveedorSecretosConfiguracion>()));
+			sp.GetRequiredService<ProveedorSecretosConfiguracion>() }));
 
 		return services;
 	}

@@ -77,13 +77,13 @@ public static class ExtractorTimbreFiscal
                   + $"&fe={fe}";
 
         return new TimbreFiscalInfo(
-            UUID: uuid,
+            Uuid: uuid,
             FechaTimbrado: fechaParsed,
-            NoCertificadoSAT: noCertSat,
-            SelloSAT: selloSat,
-            SelloCFDI: selloCdfi,
+            NoCertificadoSat: noCertSat,
+            SelloSat: selloSat,
+            SelloCfd: selloCdfi,
             SelloEmisor: selloEmisor,
-            QRCadena: qr);
+            QrUrl: qr);
     }
 
     private static string Requerido(XmlElement el, string atributo)

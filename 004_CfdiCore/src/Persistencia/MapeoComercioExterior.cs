@@ -71,7 +71,7 @@ public static class MapeoComercioExterior
                 FraccionArancelaria: LeerStringNullable(primera, "fraccion_arancelaria"),
                 CantidadAduana: cantidadAduana,
                 UnidadAduana: LeerStringNullable(primera, "unidad_aduana"),
-                ValorUnitario: valorUnitario,
+                ValorUnitarioAduana: valorUnitario,
                 ValorDolares: valorDolares,
                 DescripcionesEspecificas: descripciones));
         }
@@ -88,23 +88,23 @@ public static class MapeoComercioExterior
                 Calle: LeerString(cabecero, "calle_emisor"),
                 NumeroExterior: LeerStringNullable(cabecero, "numero_emisor"),
                 NumeroInterior: null,
-                Calle1: null, Calle2: null, Calle3: null,
-                Colonia: LeerStringNullable(cabecero, "municipio_emisor"),
+                Colonia: null, Localidad: null, Referencia: null,
+                Municipio: LeerStringNullable(cabecero, "municipio_emisor"),
                 Estado: LeerString(cabecero, "estado_emisor"),
                 Pais: LeerString(cabecero, "pais_emisor"),
                 CodigoPostal: LeerString(cabecero, "cp_emisor")));
 
         // Domicilio del receptor: calle, número, estado, país y código postal.
         var receptor = new ReceptorCceDto(
-            IdentificacionTribFiscal: LeerString(cabecero, "rfc_receptor") == "XEXX010101000"
+            NumRegIdTrib: LeerString(cabecero, "rfc_receptor") == "XEXX010101000"
                 ? LeerStringNullable(cabecero, "tax_id_receptor")
                 : null,
             Domicilio: new DomicilioCceDto(
                 Calle: LeerString(cabecero, "calle_cliente"),
                 NumeroExterior: LeerStringNullable(cabecero, "numero_cliente"),
                 NumeroInterior: null,
-                Calle1: null, Calle2: null, Calle3: null,
-                Colonia: null,
+                Colonia: null, Localidad: null, Referencia: null,
+                Municipio: null,
                 Estado: LeerString(cabecero, "estado_cliente"),
                 Pais: LeerString(cabecero, "pais_cliente"),
                 CodigoPostal: LeerString(cabecero, "cp_cliente")));
@@ -112,14 +112,14 @@ public static class MapeoComercioExterior
         // TipoCambioUsd is formatted with FormatosSat.TipoCambio and then parsed back, so the
         // number carries that format's precision.
         return new ComercioExteriorDto(
-            TipoOperacion: constantes.ClaveDePedimento ?? "A1",
+            ClaveDePedimento: constantes.ClaveDePedimento ?? "A1",
             CertificadoOrigen: constantes.CertificadoOrigen,
             NumCertificadoOrigen: constantes.CertificadoOrigen == 1 ? constantes.NumCertificadoOrigen : null,
             NumeroExportadorConfiable: constantes.NumeroExportadorConfiable,
             Incoterm: constantes.Incoterm,
-            Subdivision: null,
-            TipoCambioUsd: decimal.Parse(FormatosSat.TipoCambio(tipoCambio), CultureInfo.InvariantCulture),
-            TotalUsd: totalValorDolares,
+            Observaciones: null,
+            TipoCambioUSD: decimal.Parse(FormatosSat.TipoCambio(tipoCambio), CultureInfo.InvariantCulture),
+            TotalUSD: totalValorDolares,
             Emisor: emisor,
             Receptor: receptor,
             Mercancias: mercancias,

@@ -49,8 +49,8 @@ public static class MapeoDocumento
         var receptor = new ReceptorDto(
             Rfc: rfcReceptor,
             Nombre: esGlobal ? "PUBLICO EN GENERAL" : TextoSat.NormalizarTextoLibre(LeerString(cabecero, "nombre_receptor")),
-            DomicilioFiscal: esGlobal ? lugarExpedicion : LeerString(cabecero, "domicilio_fiscal_receptor"),
-            RegimenFiscal: esGlobal ? "616" : LeerString(cabecero, "regimen_fiscal_receptor"),
+            DomicilioFiscalReceptor: esGlobal ? lugarExpedicion : LeerString(cabecero, "domicilio_fiscal_receptor"),
+            RegimenFiscalReceptor: esGlobal ? "616" : LeerString(cabecero, "regimen_fiscal_receptor"),
             ResidenciaFiscal: string.Empty,
             NumRegIdTrib: string.Empty);
 
@@ -86,8 +86,8 @@ public static class MapeoDocumento
         var impuestosComprobante = new ImpuestosComprobanteDto(
             TotalImpuestosTrasladados: RedondearMonto(impTrasladados.Sum(i => i.Importe)),
             TotalImpuestosRetenidos: RedondearMonto(impRetenidos.Sum(i => i.Importe)),
-            Traslados: impTrasladados,
-            Retenciones: impRetenidos);
+            Trasladados: impTrasladados,
+            Retenidos: impRetenidos);
 
         var subtotal = RedondearMonto(LeerDecimal(cabecero, "subtotal"));
 
@@ -117,30 +117,30 @@ public static class MapeoDocumento
         }
 
         return new DocumentoDto(
-            Documento: LeerInt(cabecero, "documento"),
+            Folio: LeerInt(cabecero, "documento"),
             Serie: LeerStringNullable(cabecero, "serie"),
-            Folio: LeerString(cabecero, "folio"),
+            FolioExterno: LeerString(cabecero, "folio"),
             Fecha: LeerDateTime(cabecero, "fecha_documento"),
-            TipoComprobante: LeerString(cabecero, "tipo_comprobante"),
-            FormaPagoClave: LeerString(cabecero, "forma_SAT"),
-            MetodoPagoClave: LeerString(cabecero, "metodo_SAT"),
+            TipoDeComprobante: LeerString(cabecero, "tipo_comprobante"),
+            FormaPago: LeerString(cabecero, "forma_SAT"),
+            MetodoPago: LeerString(cabecero, "metodo_SAT"),
             Moneda: LeerString(cabecero, "moneda"),
             TipoCambio: LeerDecimalNullable(cabecero, "tipo_cambio"),
             SubTotal: subtotal,
             Total: total,
             LugarExpedicion: LeerString(cabecero, "lugar_expedicion"),
-            ExportacionClave: LeerString(cabecero, "exportacion"),
+            Exportacion: LeerString(cabecero, "exportacion"),
             Emisor: emisor,
             Receptor: receptor,
             Conceptos: conceptos,
             Impuestos: impuestosComprobante,
-            CfdiRelacionadoUuids: uuidsRelacionados,
+            CfdiRelacionados: uuidsRelacionados,
             TipoRelacion: tipoRelacion,
-            UsoCfdi: DerivarUsoCfdi(rfcReceptor, esGlobal ? "616" : LeerString(cabecero, "regimen_fiscal_receptor")),
-            Fiscal: LeerStringNullable(cabecero, "fiscal"),
+            UsoCFDI: DerivarUsoCfdi(rfcReceptor, esGlobal ? "616" : LeerString(cabecero, "regimen_fiscal_receptor")),
+            UuidTimbrado: LeerStringNullable(cabecero, "fiscal"),
             FechaTimbrado: LeerDateTimeNullable(cabecero, "fecha_timbrado"),
-            Estado: LeerStringNullable(cabecero, "estado"),
-            CondicionesPago: LeerStringNullable(cabecero, "condiciones_pago"));
+            EstadoFiscal: LeerStringNullable(cabecero, "estado"),
+            CondicionesDePago: LeerStringNullable(cabecero, "condiciones_pago"));
     }
 
     private static string DerivarUsoCfdi(string rfcReceptor, string regimenReceptor)
@@ -171,9 +171,9 @@ public static class MapeoDocumento
         ImpuestosTrasladados: Array.Empty<ImpuestoDto>(),
         ImpuestosRetenidos: Array.Empty<ImpuestoDto>(),
         NumeroIdentificacion: null,
-        UnidadDescripcion: TextoSat.NormalizarOpcional(LeerStringNullable(row, "unidad")),
-        InformacionAduanera: null,
-        ACuentaTerceros: null);
+        Unidad: TextoSat.NormalizarOpcional(LeerStringNullable(row, "unidad")),
+        CuentaPredial: null,
+        AcuentaTerceros: null);
 
     private static ImpuestoDto DesdeRowImpuesto(DataRow row) => new(
         Clave: LeerString(row, "clave"),

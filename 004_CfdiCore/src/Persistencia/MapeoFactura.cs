@@ -132,10 +132,10 @@ public static class MapeoFactura
                 ObjetoImp: objImp,
                 ImpuestosTrasladados: traslados,
                 ImpuestosRetenidos: retenidos,
-                NoIdentificacion: LeerStringNullable(d, "no_identificacion"),
+                NumeroIdentificacion: LeerStringNullable(d, "no_identificacion"),
                 Unidad: TextoSat.NormalizarOpcional(LeerStringNullable(d, "unidad")),
-                ClaveCatastral: claveCatastral,
-                ACuentaTerceros: null));
+                CuentaPredial: claveCatastral,
+                AcuentaTerceros: null));
         }
 
         // --- CfdiRelacionados + TipoRelacion ---
@@ -202,9 +202,9 @@ public static class MapeoFactura
         var receptor = new ReceptorDto(
             Rfc: rfcReceptor,
             Nombre: infRecNombre,
-            DomicilioFiscalCp: infRecCP,
-            RegimenFiscal: infRecRegimen,
-            Pais: infRecPais,
+            DomicilioFiscalReceptor: infRecCP,
+            RegimenFiscalReceptor: infRecRegimen,
+            ResidenciaFiscal: infRecPais,
             NumRegIdTrib: infRecNumReg);
 
         // Global information is built only for the general public. It uses frequency 01 and the

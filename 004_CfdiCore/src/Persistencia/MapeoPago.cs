@@ -19,9 +19,9 @@ public static class MapeoPago
         ArgumentNullException.ThrowIfNull(documentosRelacionados, nameof(documentosRelacionados));
 
         var emisor = new EmisorDto(
-            rfc: LeerString(cabecero, "RFC_emisor"),
-            nombre: TextoSat.NormalizarTextoLibre(LeerString(cabecero, "nombre_emisor")),
-            regimenFiscal: LeerString(cabecero, "regimen_fiscal_emisor"));
+            Rfc: LeerString(cabecero, "RFC_emisor"),
+            Nombre: TextoSat.NormalizarTextoLibre(LeerString(cabecero, "nombre_emisor")),
+            RegimenFiscal: LeerString(cabecero, "regimen_fiscal_emisor"));
 
         var lugarExpedicion = LeerString(cabecero, "lugar_expedicion");
         var rfcReceptor = LeerString(cabecero, "RFC_receptor");
@@ -54,12 +54,12 @@ public static class MapeoPago
         }
 
         var receptor = new ReceptorDto(
-            rfc: rfcReceptor,
-            nombre: TextoSat.NormalizarTextoLibre(LeerString(cabecero, "nombre_receptor")),
-            domicilioFiscalCp: domicilioReceptor,
-            regimenFiscal: LeerString(cabecero, "regimen_fiscal_receptor"),
-            residenciaFiscal: residenciaFiscalRec,
-            numRegIdTrib: numRegIdTribRec);
+            Rfc: rfcReceptor,
+            Nombre: TextoSat.NormalizarTextoLibre(LeerString(cabecero, "nombre_receptor")),
+            DomicilioFiscalReceptor: domicilioReceptor,
+            RegimenFiscalReceptor: LeerString(cabecero, "regimen_fiscal_receptor"),
+            ResidenciaFiscal: residenciaFiscalRec,
+            NumRegIdTrib: numRegIdTribRec);
 
         var documentos = documentosRelacionados
             .Select(DesdeRowDocumentoRelacionado)
@@ -76,15 +76,15 @@ public static class MapeoPago
             FormaDePagoP: LeerString(cabecero, "forma_pago"),
             MonedaP: LeerString(cabecero, "monedaP"),
             TipoCambioP: LeerDecimalNullable(cabecero, "tipo_cambio") ?? 1m,
-            MontoPago: montoTotal,
-            NumeroOperacion: LeerStringNullable(cabecero, "numero_operacion"),
-            RfcBancoOrdenante: LeerStringNullable(cabecero, "RFC_banco_ordenante"),
+            Monto: montoTotal,
+            NumOperacion: LeerStringNullable(cabecero, "numero_operacion"),
+            RfcEmisorCtaOrd: LeerStringNullable(cabecero, "RFC_banco_ordenante"),
             NombreBancoOrdenante: TextoSat.NormalizarOpcional(LeerStringNullable(cabecero, "nombre_banco")),
             CtaOrdenante: LeerStringNullable(cabecero, "cuenta_ordenante"),
-            RfcBancoBeneficiario: LeerStringNullable(cabecero, "RFC_banco_beneficiario"),
+            RfcEmisorCtaBen: LeerStringNullable(cabecero, "RFC_banco_beneficiario"),
             CtaBeneficiario: LeerStringNullable(cabecero, "cuenta_beneficiario"),
             TipoCadenaPago: LeerStringNullable(cabecero, "tipo_cadena_pago"),
-            CertPago: LeerStringNullable(cabecero, "certificado_pago"),
+            CertificadoPago: LeerStringNullable(cabecero, "certificado_pago"),
             CadenaPago: LeerStringNullable(cabecero, "cadena_pago"),
             SelloPago: LeerStringNullable(cabecero, "sello_pago"),
             DocumentosRelacionados: documentos,
@@ -93,18 +93,18 @@ public static class MapeoPago
         var totales = CalcularTotales(montoTotal, pago);
 
         return new PagoDto(
-            Documento: LeerInt(cabecero, "documento"),
+            Folio: LeerInt(cabecero, "documento"),
             Serie: LeerStringNullable(cabecero, "serie"),
-            Folio: LeerString(cabecero, "folio"),
-            FechaDocumento: LeerDateTime(cabecero, "fecha_documento"),
+            FolioExterno: LeerString(cabecero, "folio"),
+            Fecha: LeerDateTime(cabecero, "fecha_documento"),
             LugarExpedicion: lugarExpedicion,
             Emisor: emisor,
             Receptor: receptor,
             Totales: totales,
             Pagos: [pago],
-            Fiscal: LeerStringNullable(cabecero, "fiscal"),
+            UuidTimbrado: LeerStringNullable(cabecero, "fiscal"),
             FechaTimbrado: LeerDateTimeNullable(cabecero, "fecha_timbrado"),
-            Estado: LeerStringNullable(cabecero, "estado"));
+            EstadoFiscal: LeerStringNullable(cabecero, "estado"));
     }
 
     internal static TotalesPagosDto CalcularTotales(decimal montoTotal, PagoIndividualDto pago)
@@ -207,20 +207,20 @@ public static class MapeoPago
             : null;
 
         return new DocumentoRelacionadoDto(
-            uuid: LeerStringNullable(row, "uuid") ?? string.Empty,
-            monedaDR: LeerString(row, "monedaDR"),
-            equivalenciaDR: equivalenciaDR,
-            numeroParcialidad: LeerInt(row, "num_parcialidad"),
-            impSaldoAnt: impSaldoAnt,
-            impPagado: impPagado,
-            saldoInsoluto: saldoInsoluto,
-            objetoImpDR: objetoImpDrReal,
-            trasladosDR: impuestosDr,
-            retencionesDR: impuestosRetDr,
-            serieDR: LeerStringNullable(row, "serie_dr"),
-            folioDR: LeerStringNullable(row, "folio_dr"),
-            trasladosOrigen: trasladosOrigen,
-            importePagadoOriginal: objetoImpDrReal == "02"
+            IdDocumento: LeerStringNullable(row, "uuid") ?? string.Empty,
+            MonedaDR: LeerString(row, "monedaDR"),
+            EquivalenciaDR: equivalenciaDR,
+            NumParcialidad: LeerInt(row, "num_parcialidad"),
+            ImpSaldoAnt: impSaldoAnt,
+            ImpPagado: impPagado,
+            ImpSaldoInsoluto: saldoInsoluto,
+            ObjetoImpDR: objetoImpDrReal,
+            TrasladosDR: impuestosDr,
+            RetencionesDR: impuestosRetDr,
+            Serie: LeerStringNullable(row, "serie_dr"),
+            Folio: LeerStringNullable(row, "folio_dr"),
+            TrasladosOrigen: trasladosOrigen,
+            TotalOrigen: objetoImpDrReal == "02"
                 ? drMontoOrigen
                 : null,
             retencionesOrigen,

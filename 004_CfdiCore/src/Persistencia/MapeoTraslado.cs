@@ -37,10 +37,10 @@ public static class MapeoTraslado
         var receptor = new ReceptorDto(
             Rfc: LeerString(primera, "RFC_receptor"),
             Nombre: TextoSat.NormalizarTextoLibre(LeerString(primera, "nombre_cliente")),
-            CodigoPostal: LeerString(primera, "codigo_receptor"),
-            RegimenFiscal: LeerString(primera, "regimen_receptor"),
-            PaisResidencia: "",
-            ResidenciaFiscal: "");
+            DomicilioFiscalReceptor: LeerString(primera, "codigo_receptor"),
+            RegimenFiscalReceptor: LeerString(primera, "regimen_receptor"),
+            ResidenciaFiscal: "",
+            NumRegIdTrib: "");
 
         // El procedure devuelve el resultset plano Traslado+Detalle: una fila por concepto con
         // todas las columnas del traslado repetidas. Cada fila pasa a ser un concepto.
@@ -49,19 +49,19 @@ public static class MapeoTraslado
         // Amounts are rounded to 2 decimals with AwayFromZero, so 10.125 becomes 10.13 where
         // banker's rounding would give 10.12.
         return new TrasladoDto(
-            IdTraslado: LeerInt(primera, "traslado"),
+            Folio: LeerInt(primera, "traslado"),
             Serie: LeerStringNullable(primera, "serie"),
-            Folio: LeerString(primera, "folio"),
+            FolioExterno: LeerString(primera, "folio"),
             Fecha: LeerDateTime(primera, "fecha_factura"),
             Moneda: LeerString(primera, "moneda"),
-            Subtotal: RedondearMonto(LeerDecimal(primera, "subtotal")),
+            SubTotal: RedondearMonto(LeerDecimal(primera, "subtotal")),
             Total: RedondearMonto(LeerDecimal(primera, "total")),
             LugarExpedicion: LeerString(primera, "lugar_expedicion"),
             Exportacion: LeerString(primera, "exportacion"),
             Emisor: emisor,
             Receptor: receptor,
             Conceptos: conceptos,
-            FormaPago: "S01",
+            UsoCFDI: "S01",
             CartaPorte: null,
             LeerStringNullable(primera, "fiscal"),
             LeerDateTimeNullable(primera, "fecha_timbrado"),
@@ -71,7 +71,7 @@ public static class MapeoTraslado
     private static ConceptoDto DesdeRowDetalle(DataRow row)
     {
         return new ConceptoDto(
-            ClaveProducto: LeerString(row, "clave_producto"),
+            ClaveProdServ: LeerString(row, "clave_producto"),
             ClaveUnidad: LeerString(row, "unidad_SAT"),
             Cantidad: RedondearCantidad(LeerDecimal(row, "cantidad")),
             Descripcion: TextoSat.NormalizarTextoLibre(LeerString(row, "nombre_articulo")),
@@ -79,8 +79,8 @@ public static class MapeoTraslado
             Importe: RedondearMonto(LeerDecimal(row, "importe")),
             Descuento: 0m,
             ObjetoImp: LeerString(row, "objeto_impuesto"),
-            Traslados: Array.Empty<ImpuestoDto>(),
-            Retenciones: Array.Empty<ImpuestoDto>(),
+            ImpuestosTrasladados: Array.Empty<ImpuestoDto>(),
+            ImpuestosRetenidos: Array.Empty<ImpuestoDto>(),
             null,
             null,
             null,

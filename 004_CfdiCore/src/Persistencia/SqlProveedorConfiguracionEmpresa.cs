@@ -149,20 +149,20 @@ public sealed class SqlProveedorConfiguracionEmpresa : IProveedorConfiguracionEm
 
         var credenciales = new CredencialesPac(
             Usuario: LeerStringOrEmpty(row, "usuario_cfdi"),
-            Password: LeerStringOrEmpty(row, "contrasena_cfdi"));
+            Contrasena: LeerStringOrEmpty(row, "contrasena_cfdi"));
 
         var reglas = new ReglasNegocioEmpresa(
-            ValidarEmailReceptor: false,
-            NivelesPorValidacion: new Dictionary<string, Modelo.NivelSeveridad>());
+            AgregarIvaCero: false,
+            OverrideSeveridad: new Dictionary<string, Modelo.NivelSeveridad>());
 
         return new ConfiguracionEmpresa(
             Rfc: rfc,
             Certificado: certificado,
-            CredencialesPac: credenciales,
-            DirectorioCfd: LeerString(row, "directorio_CFD"),
-            InsertarAutomaticamente: false,
+            Pac: credenciales,
+            DirectorioSalida: LeerString(row, "directorio_CFD"),
+            GuardarPreTimbre: false,
             EnProduccion: LeerBool(row, "en_produccion"),
-            ReglasNegocio: reglas);
+            Reglas: reglas);
     }
 
     private static string LeerString(DataRow row, string columna)

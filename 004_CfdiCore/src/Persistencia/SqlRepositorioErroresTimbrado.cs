@@ -200,9 +200,9 @@ public sealed class SqlRepositorioErroresTimbrado : IRepositorioErroresTimbrado
         return new ErrorTimbradoResumenDto(
             Error: System.Convert.ToInt32(fila["error"]),
             Folio: System.Convert.ToInt32(fila["folio"]),
-            Familia: reconocida,
-            RelacionMapeada: limpia,
-            TipoProceso: tipoProceso.Trim(),
+            Tipo: reconocida,
+            EsCancelacion: limpia,
+            TipoProcesoTexto: tipoProceso.Trim(),
             NombreComercial: LeerTextoNulo(fila, "nombre_comercial"),
             Serie: LeerTextoNulo(fila, "serie"),
             Receptor: LeerTextoNulo(fila, "receptor"),
@@ -212,7 +212,7 @@ public sealed class SqlRepositorioErroresTimbrado : IRepositorioErroresTimbrado
             Moneda: LeerTextoNulo(fila, "moneda") ?? string.Empty,
             FechaRegistro: System.Convert.ToDateTime(fila["fecha_registro"]),
             Clasificacion: LeerTextoNulo(fila, "clasificacion") ?? string.Empty,
-            Errores: LeerTexto(fila, "errores"));
+            Mensaje: LeerTexto(fila, "errores"));
     }
 
     /// <summary>
@@ -253,14 +253,14 @@ public sealed class SqlRepositorioErroresTimbrado : IRepositorioErroresTimbrado
     {
         // With no family chosen, the four families are queried, one SELECT each, over the same
         // connection.
-        TipoComprobante[] familias = filtros.Familia is { } elegida
-            ? new[] { elegida }
+        TipoComprobante[] familias = filtros.Tipos is { Count: > 0 } elegidas
+            ? elegidas.ToArray()
             : TodasLasFamilias;
 
         // Sin espacios por delante ni por detrás; un texto vacío no filtra.
-        string? texto = string.IsNullOrWhiteSpace(filtros.Texto)
+        string? texto = string.IsNullOrWhiteSpace(filtros.TextoClasificacion)
             ? null
-            : filtros.Texto.Trim();
+            : filtros.TextoClasificacion.Trim();
 
         var resultado = new List<ErrorTimbradoResumenDto>();
 
@@ -275,10 +275,10 @@ public sealed class SqlRepositorioErroresTimbrado : IRepositorioErroresTimbrado
             // The filter flags come from the same fields that EjecutarSelect checks, so the SQL
             // text and its parameters stay in step.
             string sql = ConstruirSql(familia, conFiltroTexto: texto is not null,
-                conFechaDesde: filtros.Desde is not null, conFechaHasta: filtros.Hasta is not null, conFolio: filtros.Folio is not null);
+                conFechaDesde: filtros.FechaDesde is not null, conFechaHasta: filtros.FechaHasta is not null, conFolio: filtros.Folio is not null);
 
             DataTable tabla = await EjecutarSelect(conexion, sql, filtros.Comercial, plano, conX,
-                filtros.Desde, filtros.Hasta, texto, filtros.Folio, ct).ConfigureAwait(false);
+                filtros.FechaDesde?.ToDateTime(TimeOnly.MinValue), filtros.FechaHasta?.AddDays(1).ToDateTime(TimeOnly.MinValue), texto, filtros.Folio, ct).ConfigureAwait(false);
 
             foreach (DataRow fila in tabla.Rows)
             {

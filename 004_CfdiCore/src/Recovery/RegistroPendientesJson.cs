@@ -54,7 +54,7 @@ public sealed class RegistroPendientesJson : IRegistroPendientesRecovery {
     // case.
     var rutaTmp = ruta + ".tmp";
 
-    await using (FileStream fs = new(rutaTmp, FileMode.Create, FileAccess.Write, FileShare.None)) {
+    using (FileStream fs = new(rutaTmp, FileMode.Create, FileAccess.Write, FileShare.None)) {
       await JsonSerializer.SerializeAsync(fs, pendiente, JsonOpts, ct).ConfigureAwait(false);
       await fs.FlushAsync(ct).ConfigureAwait(false);
       // Forces the bytes to disk before the rename, so a crash cannot leave a final-named file
@@ -66,7 +66,7 @@ public sealed class RegistroPendientesJson : IRegistroPendientesRecovery {
     return ruta;
   }
 
-  public async IAsyncEnumerable<(string RutaPendiente, PendienteRecuperacionDto Pendiente)> ListarPendientesAsync(
+  public async IAsyncEnumerable<(string Ruta, PendienteRecuperacionDto Pendiente)> ListarPendientesAsync(
       [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default) {
     var raiz = Path.Combine(_opciones.DirectorioBase, CarpetaPendientes);
     if (!Directory.Exists(raiz)) {
@@ -79,7 +79,7 @@ public sealed class RegistroPendientesJson : IRegistroPendientesRecovery {
       ct.ThrowIfCancellationRequested();
       PendienteRecuperacionDto? pendiente = null;
       try {
-        await using (FileStream fs = File.OpenRead(ruta)) {
+        using (FileStream fs = File.OpenRead(ruta)) {
           pendiente = await JsonSerializer.DeserializeAsync<PendienteRecuperacionDto>(fs, JsonOpts, ct).ConfigureAwait(false);
         }
       } catch (Exception ex) {

@@ -116,9 +116,9 @@ namespace Cfdi.Core.Recovery
             // sweep it is counted as a failure.
             var xml = await _pac.ObtenerCfdiPorUuidAsync(uuid, rfcEmisor, cfg.Pac, ct).ConfigureAwait(false);
             var r = await _guardado.GuardarAsync(tipo, folio, uuid, xml, ct).ConfigureAwait(false);
-            // Both states mean the fiscal row now exists: RecuperadoPorIdempotencia covers a row
+            // Both states mean the fiscal row now exists: YaEstaba covers a row
             // that was already written, so a rerun is not counted as a failure.
-            if (r.Estado is EstadoGuardado.Recuperado or EstadoGuardado.RecuperadoPorIdempotencia)
+            if (r.Estado is EstadoGuardado.Guardado or EstadoGuardado.YaEstaba)
             {
                 _log.LogInformation("[backfill] {Tipo} folio {Folio} recuperado del PAC y persistido ({Estado})", tipo, folio, r.Estado);
                 return true;

@@ -41,7 +41,7 @@ namespace Cfdi.Core.Recovery
                     $"No hay ConfiguracionEmpresa para el RFC {rfcEmisor} en esta instalación.", 0, false);
 
             // El ambiente (pruebas o producción) lo decide el resolutor según la empresa y el override.
-            var opt = forzarSandbox ? AmbientePacSolicitado.ForzarSandbox : AmbientePacSolicitado.UsarConfiguracion;
+            var opt = forzarSandbox ? AmbientePacSolicitado.ForzarSandbox : AmbientePacSolicitado.Auto;
             // The environment is resolved before the file is read, so even the SinPreTimbre result
             // reports which environment would have been queried.
             bool esPruebas = _resolutorAmbiente.EsAmbientePruebas(cfg.EnProduccion, opt);

@@ -371,8 +371,8 @@ public sealed class ServicioReconciliacionLedger : IServicioReconciliacionLedger
                 new ErrorTimbradoDto(
                     Folio: folio,
                     TipoProceso: TipoProcesoErrores.Texto(tipo),
-                    Accion: "Conflicto Doble Timbrado",
-                    MensajeError: $"Folio {folio.ToString("N0", CultureInfo.InvariantCulture)}: " +
+                    Clasificacion: "Conflicto Doble Timbrado",
+                    Mensaje: $"Folio {folio.ToString("N0", CultureInfo.InvariantCulture)}: " +
                         $"el ledger ya registra un UUID distinto del encontrado en {origen} " +
                         $"({uuidEncontrado}); posible CFDI duplicado ante el SAT. No se tocó nada. " +
                         "El otro UUID está en la fila del ledger " +

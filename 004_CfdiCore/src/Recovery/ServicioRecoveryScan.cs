@@ -5,9 +5,6 @@ using Microsoft.Extensions.Logging;
 
 namespace Cfdi.Core.Recovery;
 
-/// <summary>Resultado del barrido de recovery; informa al llamador cuánto encontró y recuperó.</summary>
-public sealed record ResumenScan(int Procesados, int YaPersistidos, int Recuperados, int Fallidos);
-
 /// <summary>
 /// Recupera timbrados perdidos en BD: lee la cola <see cref="IRegistroPendientesRecovery"/>,
 /// comprueba qué entradas no llegaron a BD (validando reintento por folio, T3.4) y vuelve a

@@ -55,12 +55,12 @@ public sealed class ConsultaEstadoSatSoap : IConsultaEstadoSat
         request.Headers.TryAddWithoutValidation("SOAPAction", SoapAction);
 
         using HttpResponseMessage response = await _http.SendAsync(request, ct).ConfigureAwait(false);
-        // Non-2xx responses throw with the status code attached, so callers can tell HTTP failures
+        // Non-2xx responses throw with the status code in the message, so callers can tell HTTP failures
         // apart from parse failures.
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException(
                 $"Consulta CFDI SAT respondió HTTP {(int)response.StatusCode} " +
-                $"({response.ReasonPhrase}) para UUID {uuid}.", null, response.StatusCode);
+                $"({response.ReasonPhrase}) para UUID {uuid}.");
 
         // The body is read fully into memory before parsing.
         string body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);

@@ -98,7 +98,9 @@ public sealed class CanceladorEdicom : ICancelador
         {
             return new ResultadoCancelacion(
                 Aceptada: false,
+                CodigoEstatus: string.Empty,
                 AcuseXml: null,
+                NoSeLlamoAlPac: true,
                 Mensaje: $"Usuario de cancelación inválido: '{usuario}'. Debe ser el id numérico del usuario del sistema (Clave_Siete) para registrar el responsable de la cancelación.");
         }
 
@@ -121,7 +123,9 @@ public sealed class CanceladorEdicom : ICancelador
         {
             return new ResultadoCancelacion(
                 Aceptada: false,
+                CodigoEstatus: string.Empty,
                 AcuseXml: null,
+                NoSeLlamoAlPac: true,
                 Mensaje: $"Folio {folio} de tipo {tipo} no existe en la BD.");
         }
 
@@ -132,7 +136,9 @@ public sealed class CanceladorEdicom : ICancelador
         {
             return new ResultadoCancelacion(
                 Aceptada: false,
+                CodigoEstatus: string.Empty,
                 AcuseXml: null,
+                NoSeLlamoAlPac: true,
                 Mensaje: $"Folio {folio} de tipo {tipo} no tiene UUID timbrado en BD; ¿ya fue timbrado?");
         }
 
@@ -162,7 +168,9 @@ public sealed class CanceladorEdicom : ICancelador
                     await RegistrarErrorAsync(tipo, folio, errLectura, CancellationToken.None, descripcion: DescripcionNoEnviada);
                     return new ResultadoCancelacion(
                         Aceptada: false,
+                        CodigoEstatus: string.Empty,
                         AcuseXml: null,
+                        NoSeLlamoAlPac: true,
                         Mensaje: errLectura);
                 }
             }
@@ -173,7 +181,9 @@ public sealed class CanceladorEdicom : ICancelador
                 await RegistrarErrorAsync(tipo, folio, decision.Error, CancellationToken.None, descripcion: DescripcionNoEnviada);
                 return new ResultadoCancelacion(
                     Aceptada: false,
+                    CodigoEstatus: string.Empty,
                     AcuseXml: null,
+                    NoSeLlamoAlPac: true,
                     Mensaje: decision.Error);
             }
             // The captured values replace whatever motivo and folioSustituto the caller passed,
@@ -188,7 +198,9 @@ public sealed class CanceladorEdicom : ICancelador
         {
             return new ResultadoCancelacion(
                 Aceptada: false,
+                CodigoEstatus: string.Empty,
                 AcuseXml: null,
+                NoSeLlamoAlPac: true,
                 Mensaje: $"No hay ConfiguracionEmpresa para RFC {rfc}.");
         }
 
@@ -198,7 +210,9 @@ public sealed class CanceladorEdicom : ICancelador
         {
             return new ResultadoCancelacion(
                 Aceptada: false,
+                CodigoEstatus: string.Empty,
                 AcuseXml: null,
+                NoSeLlamoAlPac: true,
                 Mensaje: $"El RFC {rfc} no tiene CSD cargado en BD (CerBytes/KeyBytes nulos). Migrar a fuente BD.");
         }
 
@@ -212,14 +226,14 @@ public sealed class CanceladorEdicom : ICancelador
         // Sandbox/producción según el ambiente del PAC (ConfiguracionEmpresa.EnProduccion).
         var esPruebas = !cfg.EnProduccion;
         var sol = new SolicitudCancelacion(
-            Rfc: rfc,
+            RfcEmisor: rfc,
             Uuid: uuid,
             Motivo: motivo,
-            Sustituto: folioSustituto,
+            FolioSustitucion: folioSustituto,
             RfcReceptor: datos.RfcReceptor,
             Total: datos.Total,
             Certificado: cert,
-            EsPruebas: esPruebas);
+            EsAmbientePruebas: esPruebas);
 
         // Fuera de sandbox se marca CancelSolicitado en el ledger ANTES del POST al PAC;
         // en sandbox se omite.
@@ -336,9 +350,9 @@ public sealed class CanceladorEdicom : ICancelador
             // The values after the message mark a non-transient error as definitive and a
             // transient one as retryable. Motivo and sustituto are returned as sent.
             return new ResultadoCancelacion(
-                Aceptada: false,
-                AcuseXml: null,
-                Mensaje: $"Error al cancelar en el PAC: {ex.Message}",
+                false,
+                ex.CodigoErrorPac ?? string.Empty,
+                $"Error al cancelar en el PAC: {ex.Message}",
                 null,
                 false,
                 !ex.EsTransiente,
@@ -444,8 +458,8 @@ public sealed class CanceladorEdicom : ICancelador
                 // ('XFactura', 'XPago', 'XTraslado', 'XDocumento').
                 await _registroError.RegistrarAsync(new Modelo.ErrorTimbradoDto(
                     Folio: folio,
-                    Estatus: "X" + CodigoTipoProceso(tipo),
-                    Descripcion: descripcion,
+                    TipoProceso: "X" + CodigoTipoProceso(tipo),
+                    Clasificacion: descripcion,
                     Mensaje: mensaje),
                     ct).ConfigureAwait(false);
             }

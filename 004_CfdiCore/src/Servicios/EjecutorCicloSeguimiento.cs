@@ -102,7 +102,7 @@ public sealed class EjecutorCicloSeguimiento : IEjecutorCicloSeguimiento
 
         // Barrera anti-abuso: la bitácora es la fuente de verdad de la última consulta al SAT. Una consulta
         // "en el futuro" más allá de la tolerancia indica un reloj desfasado y se toma como vieja.
-        if (clase == ClaseCicloSeguimiento.Regular && !forzar && _opciones.MinutosEntreCiclos > 0)
+        if (clase == ClaseCicloSeguimiento.Ciclo && !forzar && _opciones.MinutosEntreCiclos > 0)
         {
             // Unlike the read at the lock exit, a failure here propagates to the caller.
             var pendientes = await _bitacora.ListarPendientesAsync(ct).ConfigureAwait(false);
@@ -156,7 +156,7 @@ public sealed class EjecutorCicloSeguimiento : IEjecutorCicloSeguimiento
                 "La base no tiene emisores en producción con CFDI (Nombres_Comerciales.usa_cfdi=1, en_produccion=1).");
         }
 
-        if (clase == ClaseCicloSeguimiento.Regular)
+        if (clase == ClaseCicloSeguimiento.Ciclo)
         {
             // A regular run sends all emitters in one call.
             var resumen = await _servicio.EjecutarCicloAsync(emisores, desde, hasta, tiposEfectivos, ct).ConfigureAwait(false);
@@ -179,8 +179,8 @@ public sealed class EjecutorCicloSeguimiento : IEjecutorCicloSeguimiento
                 total.Adoptados + parcial.Adoptados,
                 total.Fallidos + parcial.Fallidos,
                 parcial.Pendientes,
-                juntoOcurrencias: true,
-                consultados: total.Consultados + parcial.Consultados);
+                Habilitado: true,
+                Consultados: total.Consultados + parcial.Consultados);
         }
 
         return new ResultadoEjecucionCiclo(DesenlaceEjecucionCiclo.Ejecutado, total, string.Empty);

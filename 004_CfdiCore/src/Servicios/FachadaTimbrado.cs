@@ -43,7 +43,7 @@ public sealed class FachadaTimbrado : IFachadaTimbrado
             MensajeError: resultado.MensajeError,
             XmlTimbradoBase64: resultado.XmlTimbrado is null ? null : Convert.ToBase64String(resultado.XmlTimbrado),
             CodigoErrorPac: resultado.CodigoErrorPac,
-            Errores: resultado.Validacion?.Fallas.Select(e => $"{e.CodigoRegla}: {e.Mensaje}").ToList(),
+            ErroresValidacion: resultado.Validacion?.Fallas.Select(e => $"{e.CodigoRegla}: {e.Mensaje}").ToList(),
             Folio: folio,
             Tipo: tipo);
     }
@@ -69,8 +69,8 @@ public sealed class FachadaTimbrado : IFachadaTimbrado
             r.AcuseXml is null ? null : Convert.ToBase64String(r.AcuseXml),
             folio,
             tipo,
-            MotivoSolicitado: r.MotivoEnviado ?? motivo,
-            UuidSustitutoSolicitado: r.MotivoEnviado is null ? uuidSustituto : r.SustitutoEnviado,
+            Motivo: r.MotivoEnviado ?? motivo,
+            UuidSustituto: r.MotivoEnviado is null ? uuidSustituto : r.SustitutoEnviado,
             RechazoDefinitivo: r.RechazoDefinitivo,
             FalloTransiente: r.FalloTransiente,
             NoSeLlamoAlPac: r.NoSeLlamoAlPac);

@@ -84,14 +84,14 @@ public sealed class GuardadoTimbrado : IGuardadoTimbrado
             // Primero el XML en disco y luego la BD; si el UUID ya estaba, no se reescribe nada.
             bool yaEstaba = await PersistenciaTimbrado.GuardarIdempotenteAsync(
                 existeUuid: () => ExisteUuidAsync(tipo, uuid, ct),
-                obtenerUuidActual: () => ObtenerUuidActualAsync(tipo, folio, ct),
-                uuidNuevo: uuid,
+                uuidActualDelFolio: () => ObtenerUuidActualAsync(tipo, folio, ct),
+                uuidEntrante: uuid,
                 cadena: _cadena,
                 politica: _politica,
-                xml: xmlTimbrado,
+                xmlTimbrado: xmlTimbrado,
                 folio: folio,
-                origen: $"Guardado/{tipo}/{folio}",
-                persistir: async (datos, folioCad, cadenaCad, ctEscritor) =>
+                contexto: $"Guardado/{tipo}/{folio}",
+                guardarEnRepo: async (datos, folioCad, cadenaCad, ctEscritor) =>
                 {
                     // The header is parsed inside persistir, so malformed XML throws there and
                     // ends up as FalloPersistencia.

@@ -35,7 +35,7 @@ public static class MapeoTipoProceso
 			"Pago" => TipoComprobante.Pago,
 			"Documento" => TipoComprobante.Documento,
 			"Traslado" => TipoComprobante.Traslado,
-			"Nota de Crédito" => TipoComprobante.NotaCredito,
+			"Nota de Crédito" => TipoComprobante.Documento,
 			_ => null,
 		};
 		return (tipo, esAnulacion);

@@ -130,7 +130,7 @@ public sealed class ResolicitanteCancelacion : IResolicitanteCancelacion
         // The query is recorded before deciding, so it counts toward the grace cycles even when
         // the resubmission is refused afterwards.
         await EscribirBestEffortAsync(() => _bitacora.ActualizarConsultaAsync(
-                tipo, folio, estadoNuevo, satEnVivo, null, enBitacora: true, ct),
+                tipo, folio, estadoNuevo, satEnVivo, null, consultoAlSat: true, ct),
             "asentar la consulta al SAT", tipo, folio, ct).ConfigureAwait(false);
 
         // The rule gets the state as it was before this query, not estadoNuevo, so the transition
@@ -181,9 +181,9 @@ public sealed class ResolicitanteCancelacion : IResolicitanteCancelacion
             string mensajeSinLlamar = $"No se envió al PAC: {resultadoPac.Mensaje}";
             await RegistrarEventoAsync(tipo, folio, fila.Estado, fila.Estado, usuario, satEnVivo,
                 mensajeSinLlamar, ct).ConfigureAwait(false);
-            // Only this result sets noSeLlamoAlPac, so callers can tell "not sent" apart from
+            // Only this result sets NoEnviada, so callers can tell "not sent" apart from
             // "sent and refused".
-            return new ResultadoResolicitud(false, mensajeSinLlamar, fila.Estado, true, noSeLlamoAlPac: true);
+            return new ResultadoResolicitud(false, mensajeSinLlamar, fila.Estado, true, NoEnviada: true);
         }
 
         if (resultadoPac.RechazoDefinitivo)

@@ -43,7 +43,7 @@ public sealed class ServicioAbandonoCancelacion : IServicioAbandonoCancelacion
         if (!ReglaAbandonoCancelacion.PuedeAbandonar(
                 fila.Estado, fila.IntentosConfirmacionFallidos, _umbral))
             return new ResultadoAbandono(false, false,
-                $"No se puede abandonar en estado {fila.Estado.ATexto()} " +
+                $"No se puede abandonar en estado {MapeoEstadoSeguimiento.ATexto(fila.Estado)} " +
                 $"(confirmaciones fallidas {fila.IntentosConfirmacionFallidos.ToString("N0", CultureInfo.InvariantCulture)}, " +
                 $"se exigen {_umbral.ToString("N0", CultureInfo.InvariantCulture)} si está Confirmable).",
                 fila.Estado);
@@ -58,9 +58,9 @@ public sealed class ServicioAbandonoCancelacion : IServicioAbandonoCancelacion
         // The event is logged only after the abandonment write succeeded, with the phase read
         // before it as the previous state.
         await _bitacora.RegistrarEventoAsync(tipo, folio, "ABANDONO",
-            estadoAnt: fila.Estado,
-            estadoNuevo: EstadoSeguimientoCancelacion.Abandonada,
-            codigo: null, usuario: usuario, detalle: nota, ct: ct).ConfigureAwait(false);
+            anterior: fila.Estado,
+            nuevo: EstadoSeguimientoCancelacion.Abandonada,
+            satEstado: null, usuario: usuario, detalle: nota, ct: ct).ConfigureAwait(false);
 
         return new ResultadoAbandono(true, false,
             "Abandonada.", EstadoSeguimientoCancelacion.Abandonada);

@@ -173,7 +173,7 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                 // grace treated as exhausted. A retro discrepancy is therefore classified without
                 // waiting any grace cycles.
                 var estadoNuevo = MaquinaEstadoCancelacion.Transicionar(
-                    EstadoSeguimientoCancelacion.Solicitada, sat, cfdiCanceladoReportado: true, graciaAgotada: true);
+                    EstadoSeguimientoCancelacion.Solicitada, sat, espejoAsentado: true, graciaAgotada: true);
 
                 var nueva = new SeguimientoCancelacion(
                     Tipo: candidato.Tipo,
@@ -184,12 +184,14 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                     Total: candidato.Total,
                     Estado: estadoNuevo,
                     Origen: OrigenSeguimiento.Retro,
-                    UltimoEstadoSat: MapeoEstadoSat.ATexto(sat.Estado),
-                    EstatusCancelacionSat: sat.EstatusCancelacion,
-                    EsCancelableSat: sat.EsCancelable,
-                    CodigoEstatusSat: sat.CodigoEstatus,
-                    UltimaConsultaEn: DateTime.UtcNow,
-                    Consultas: 1);
+                    Motivo: null, FolioSustituto: null, UsuarioSolicito: null, SolicitadaUtc: null, PlazoLimiteUtc: null,
+                    SatEstado: MapeoEstadoSat.ATexto(sat.Estado),
+                    SatEstatusCancelacion: sat.EstatusCancelacion,
+                    SatEsCancelable: sat.EsCancelable,
+                    SatCodigoEstatus: sat.CodigoEstatus,
+                    UltimaConsultaUtc: DateTime.UtcNow,
+                    Consultas: 1,
+                    ConsultasFallidas: 0, ConfirmadaUtc: null, UsuarioConfirmo: null, AcusePersistido: false, Nota: null);
 
                 ResultadoAltaSeguimiento res = await _bitacora
                     .RegistrarSolicitudAsync(nueva, true, ct).ConfigureAwait(false);
@@ -204,10 +206,10 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                     : string.Empty;
 
                 await _bitacora.RegistrarEventoAsync(
-                    candidato.Tipo, candidato.Folio, tipoEvento: "SOLICITUD",
-                    estadoAnterior: res.EstadoAnterior, estadoNuevo: estadoNuevo,
-                    estadoSat: MapeoEstadoSat.ATexto(sat.Estado),
-                    notas: "Barrido retro: el ERP lo da por cancelado pero el SAT reporta " +
+                    candidato.Tipo, candidato.Folio, evento: "SOLICITUD",
+                    anterior: res.EstadoAnterior, nuevo: estadoNuevo,
+                    satEstado: MapeoEstadoSat.ATexto(sat.Estado),
+                    usuario: null, detalle: "Barrido retro: el ERP lo da por cancelado pero el SAT reporta " +
                            MapeoEstadoSat.ATexto(sat.Estado) +
                            (string.IsNullOrWhiteSpace(sat.EstatusCancelacion) ? "." : $" ({sat.EstatusCancelacion}).") +
                            sufijoRet,
@@ -264,7 +266,11 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                     RfcReceptor: candidato.RfcReceptor,
                     Total: candidato.Total,
                     Estado: EstadoSeguimientoCancelacion.Solicitada,
-                    Origen: OrigenSeguimiento.Adoptada);
+                    Origen: OrigenSeguimiento.Adoptada,
+                    Motivo: null, FolioSustituto: null, UsuarioSolicito: null, SolicitadaUtc: null, PlazoLimiteUtc: null,
+                    SatEstado: null, SatEstatusCancelacion: null, SatEsCancelable: null, SatCodigoEstatus: null,
+                    UltimaConsultaUtc: null, Consultas: 0, ConsultasFallidas: 0, ConfirmadaUtc: null,
+                    UsuarioConfirmo: null, AcusePersistido: false, Nota: null);
 
                 ResultadoAltaSeguimiento res = await _bitacora
                     .RegistrarSolicitudAsync(nueva, false, ct).ConfigureAwait(false);
@@ -273,10 +279,10 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                     continue;
 
                 await _bitacora.RegistrarEventoAsync(
-                    candidato.Tipo, candidato.Folio, tipoEvento: "SOLICITUD",
-                    estadoAnterior: res.EstadoAnterior, estadoNuevo: EstadoSeguimientoCancelacion.Solicitada,
-                    estadoSat: null,
-                    notas: "Adoptada por discrepancia ERP vs bitácora.",
+                    candidato.Tipo, candidato.Folio, evento: "SOLICITUD",
+                    anterior: res.EstadoAnterior, nuevo: EstadoSeguimientoCancelacion.Solicitada,
+                    satEstado: null,
+                    usuario: null, detalle: "Adoptada por discrepancia ERP vs bitácora.",
                     ct: ct).ConfigureAwait(false);
 
                 adoptados++;
@@ -319,8 +325,8 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                     await _bitacora.ActualizarConsultaAsync(
                         fila.Tipo, fila.Folio,
                         EstadoSeguimientoCancelacion.NoEncontrada,
-                        estadoSat: null, mensajeError: null,
-                        incrementarConsulta: false, ct).ConfigureAwait(false);
+                        sat: null, errorConsulta: null,
+                        consultoAlSat: false, ct).ConfigureAwait(false);
                     continue;
                 }
 
@@ -342,13 +348,13 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                     // On failure the row keeps its current state and its query count does not
                     // increase. Failed queries therefore never consume grace cycles.
                     await _bitacora.ActualizarConsultaAsync(
-                        fila.Tipo, fila.Folio, fila.Estado, estadoSat: null, mensajeError: exSat.Message,
-                        incrementarConsulta: false, ct).ConfigureAwait(false);
+                        fila.Tipo, fila.Folio, fila.Estado, sat: null, errorConsulta: exSat.Message,
+                        consultoAlSat: false, ct).ConfigureAwait(false);
 
                     await _bitacora.RegistrarEventoAsync(
-                        fila.Tipo, fila.Folio, tipoEvento: "ERROR",
-                        estadoAnterior: fila.Estado, estadoNuevo: fila.Estado,
-                        estadoSat: null, notas: exSat.Message, ct: ct).ConfigureAwait(false);
+                        fila.Tipo, fila.Folio, evento: "ERROR",
+                        anterior: fila.Estado, nuevo: fila.Estado,
+                        satEstado: null, usuario: null, detalle: exSat.Message, ct: ct).ConfigureAwait(false);
                     continue;
                 }
 
@@ -370,8 +376,8 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                 // insertar histórico.
                 bool actualizada = await _bitacora.ActualizarConsultaAsync(
                     fila.Tipo, fila.Folio,
-                    estadoNuevo, estadoSat: sat, mensajeError: null,
-                    incrementarConsulta: true, ct).ConfigureAwait(false);
+                    estadoNuevo, sat: sat, errorConsulta: null,
+                    consultoAlSat: true, ct).ConfigureAwait(false);
 
                 if (!actualizada)
                     continue;
@@ -387,19 +393,19 @@ public sealed class ServicioSeguimientoCancelacion : IServicioSeguimientoCancela
                     if (estadoNuevo == EstadoSeguimientoCancelacion.Confirmada)
                     {
                         await _bitacora.RegistrarEventoAsync(
-                            fila.Tipo, fila.Folio, tipoEvento: "CONFIRMACION",
-                            estadoAnterior: fila.Estado, estadoNuevo: estadoNuevo,
-                            estadoSat: MapeoEstadoSat.ATexto(sat.Estado),
-                            notas: "Cierre automático del ciclo: el SAT confirmó Cancelado y el espejo del ERP ya está asentado.",
+                            fila.Tipo, fila.Folio, evento: "CONFIRMACION",
+                            anterior: fila.Estado, nuevo: estadoNuevo,
+                            satEstado: MapeoEstadoSat.ATexto(sat.Estado),
+                            usuario: null, detalle: "Cierre automático del ciclo: el SAT confirmó Cancelado y el espejo del ERP ya está asentado.",
                             ct: ct).ConfigureAwait(false);
                     }
                     else
                     {
                         await _bitacora.RegistrarEventoAsync(
-                            fila.Tipo, fila.Folio, tipoEvento: "TRANSICION",
-                            estadoAnterior: fila.Estado, estadoNuevo: estadoNuevo,
-                            estadoSat: MapeoEstadoSat.ATexto(sat.Estado),
-                            notas: sat.EstatusCancelacion, ct: ct).ConfigureAwait(false);
+                            fila.Tipo, fila.Folio, evento: "TRANSICION",
+                            anterior: fila.Estado, nuevo: estadoNuevo,
+                            satEstado: MapeoEstadoSat.ATexto(sat.Estado),
+                            usuario: null, detalle: sat.EstatusCancelacion, ct: ct).ConfigureAwait(false);
                     }
                 }
             }

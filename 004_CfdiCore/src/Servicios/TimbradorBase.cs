@@ -75,7 +75,7 @@ public abstract partial class TimbradorBase<TDto> : ITimbrador where TDto : clas
     protected abstract TipoComprobante Tipo { get; }
 
     protected abstract Task<TDto> ObtenerDtoAsync(int folio, CancellationToken ct);
-    protected abstract (string Serie, int FolioNumerico, DateTime Fecha) ExtraerEncabezado(TDto dto);
+    protected abstract (string Emisor, int Folio, DateTime Fecha) ExtraerEncabezado(TDto dto);
     protected abstract Task<ContextoCfdi> CrearContextoAsync(TDto dto, CancellationToken ct);
     protected abstract XmlDocument ConstruirXml(TDto dto);
     protected abstract Task GuardarTimbradoEnRepoAsync(

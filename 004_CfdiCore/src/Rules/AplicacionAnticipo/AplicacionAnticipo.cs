@@ -27,7 +27,7 @@ internal static class AplicacionAnticipo
     /// Indica si el contexto corresponde a una factura que aplica anticipo(s).
     /// </summary>
     public static bool Es(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         ctx.Factura.Conceptos.Any(ConceptoAplica);
 

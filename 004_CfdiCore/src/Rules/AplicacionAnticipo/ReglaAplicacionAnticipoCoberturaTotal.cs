@@ -88,7 +88,7 @@ public sealed class ReglaAplicacionAnticipoCoberturaTotal : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             "Renglón(es) de anticipo con cobertura total inconsistentes: " + string.Join(" | ", problemas),
-            elementoXML: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto",
-            contexto: new Dictionary<string, object?> { ["fallas"] = problemas });
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto",
+            datos: new Dictionary<string, object?> { ["fallas"] = problemas });
     }
 }

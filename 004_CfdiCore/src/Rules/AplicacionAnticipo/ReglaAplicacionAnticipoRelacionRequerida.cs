@@ -63,7 +63,7 @@ public sealed class ReglaAplicacionAnticipoRelacionRequerida : IReglaSat
             SeveridadPorDefecto,
             "La factura aplica un anticipo (renglón con leyenda de remanente) pero no relaciona el CFDI " +
             "de anticipo con TipoRelacion '07'. El Apéndice 6 Método B exige la relación.",
-            elementoXML: "/cfdi:Comprobante/cfdi:CfdiRelacionados",
-            contexto: new Dictionary<string, object?> { ["tipoRelacionEsperado"] = "07" });
+            xpath: "/cfdi:Comprobante/cfdi:CfdiRelacionados",
+            datos: new Dictionary<string, object?> { ["tipoRelacionEsperado"] = "07" });
     }
 }

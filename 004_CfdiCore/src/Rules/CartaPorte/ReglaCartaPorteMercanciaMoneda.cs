@@ -55,7 +55,7 @@ public sealed class ReglaCartaPorteMercanciaMoneda : IReglaSat
                     SeveridadPorDefecto,
                     mensaje:
                         $"Mercancía #{i + 1}: Moneda='{moneda}' no existe en catálogo c_Moneda.",
-                    ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Mercancia/@Moneda",
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Mercancia/@Moneda",
                     datos: new Dictionary<string, object?>
                     {
                         ["indiceMercancia"] = i,

@@ -38,7 +38,7 @@ public sealed class ReglaCartaPorteMercanciaPesoEnKg : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     mensaje: $"Mercancía #{i + 1}: PesoEnKg={peso} debe ser mayor que cero.",
-                    ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Mercancia/@PesoEnKg",
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Mercancia/@PesoEnKg",
                     datos: new Dictionary<string, object?>
                     {
                         ["indiceMercancia"] = i,

@@ -37,7 +37,7 @@ public sealed class ReglaCartaPorteMercanciaValor : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     mensaje: $"Mercancía #{i + 1}: ValorMercancia={valor} debe ser mayor que cero.",
-                    ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Mercancia/@ValorMercancia",
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Mercancia/@ValorMercancia",
                     datos: new Dictionary<string, object?>
                     {
                         ["indiceMercancia"] = i,

@@ -36,7 +36,7 @@ public sealed class ReglaCartaPorteMercanciasNoVacia : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: "La sección Mercancias del complemento Carta Porte no tiene mercancías.",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias",
             datos: new Dictionary<string, object?>
             {
                 ["numMercancias"] = mercancias.Mercancias.Count,

@@ -55,7 +55,7 @@ public sealed class ReglaCartaPorteNombreFigura : IReglaSat
                         SeveridadPorDefecto,
                         mensaje: $"Figura #{i + 1}: tiene RFCFigura='{fig.RFCFigura}' pero NombreFigura " +
                                  $"es inválido (vacío o > {MaxLen} caracteres).",
-                        ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:FiguraTransporte/cartaporte31:TiposFigura/@NombreFigura",
+                        xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:FiguraTransporte/cartaporte31:TiposFigura/@NombreFigura",
                         datos: new Dictionary<string, object?>
                         {
                             ["indiceFigura"]  = i,

@@ -45,7 +45,7 @@ public sealed class ReglaCartaPorteNumPermisoSct : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"NumPermisoSCT='{auto.NumPermisoSCT}' es obligatorio y debe tener entre 1 y 50 caracteres.",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/@NumPermisoSCT",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/@NumPermisoSCT",
             datos: new Dictionary<string, object?>
             {
                 ["numPermisoSct"] = auto.NumPermisoSCT ?? "(null)",

@@ -41,7 +41,7 @@ public sealed class ReglaCartaPorteNumTotalMercancias : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"NumTotalMercancias={declarado} no coincide con el conteo real ({conteoReal}).",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/@NumTotalMercancias",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/@NumTotalMercancias",
             datos: new Dictionary<string, object?>
             {
                 ["numTotalMercancias"] = declarado,

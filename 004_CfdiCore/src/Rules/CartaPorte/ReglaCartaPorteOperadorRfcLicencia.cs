@@ -53,7 +53,7 @@ public sealed class ReglaCartaPorteOperadorRfcLicencia : IReglaSat
                     SeveridadPorDefecto,
                     mensaje: $"Figura #{i + 1} (operador): RFCFigura='{fig.RFCFigura}' debe tener formato " +
                              $"válido y NumLicencia='{fig.NumLicencia}' no puede estar vacío.",
-                    ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:FiguraTransporte/cartaporte31:TiposFigura",
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:FiguraTransporte/cartaporte31:TiposFigura",
                     datos: new Dictionary<string, object?>
                     {
                         ["indiceFigura"] = i,

@@ -38,7 +38,7 @@ public sealed class ReglaCartaPortePermSct : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: "PermSCT del autotransporte es obligatorio (Carta Porte 3.1).",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/@PermSCT",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/@PermSCT",
             datos: new Dictionary<string, object?>
             {
                 ["permSct"] = auto.PermSCT ?? "(null)",

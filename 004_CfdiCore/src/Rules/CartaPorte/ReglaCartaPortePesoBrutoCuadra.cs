@@ -44,7 +44,7 @@ public sealed class ReglaCartaPortePesoBrutoCuadra : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"PesoBrutoTotal={mercancias.PesoBrutoTotal} no cuadra con la suma de PesoEnKg ({sumaPesos}).",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/@PesoBrutoTotal",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/@PesoBrutoTotal",
             datos: new Dictionary<string, object?>
             {
                 ["pesoBrutoTotal"] = mercancias.PesoBrutoTotal,

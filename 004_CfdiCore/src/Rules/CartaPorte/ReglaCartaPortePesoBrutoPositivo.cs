@@ -37,7 +37,7 @@ public sealed class ReglaCartaPortePesoBrutoPositivo : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"PesoBrutoTotal={mercancias.PesoBrutoTotal} debe ser mayor que cero.",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/@PesoBrutoTotal",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/@PesoBrutoTotal",
             datos: new Dictionary<string, object?>
             {
                 ["pesoBrutoTotal"] = mercancias.PesoBrutoTotal,

@@ -38,7 +38,7 @@ public sealed class ReglaCartaPortePesoBrutoVehicular : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"PesoBrutoVehicular={idv.PesoBrutoVehicular} debe ser mayor que cero.",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:IdentificacionVehicular/@PesoBrutoVehicular",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:IdentificacionVehicular/@PesoBrutoVehicular",
             datos: new Dictionary<string, object?>
             {
                 ["pesoBrutoVehicular"] = idv.PesoBrutoVehicular,

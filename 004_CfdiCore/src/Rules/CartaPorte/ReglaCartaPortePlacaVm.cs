@@ -46,7 +46,7 @@ public sealed partial class ReglaCartaPortePlacaVm : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"PlacaVM='{placa}' debe ser 5–7 caracteres sin espacios ni guiones.",
-            ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:IdentificacionVehicular/@PlacaVM",
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:IdentificacionVehicular/@PlacaVM",
             datos: new Dictionary<string, object?>
             {
                 ["placaVm"] = placa,

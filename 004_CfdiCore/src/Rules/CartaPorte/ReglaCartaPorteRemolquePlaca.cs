@@ -52,7 +52,7 @@ public sealed class ReglaCartaPorteRemolquePlaca : IReglaSat
                     SeveridadPorDefecto,
                     mensaje:
                         $"Remolque #{i + 1}: Placa=\"{placa}\" inválida (sin '|', longitud 3–30).",
-                    ruta: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Remolques/cartaporte31:Remolque/@Placa",
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Remolques/cartaporte31:Remolque/@Placa",
                     datos: new Dictionary<string, object?>
                     {
                         ["indiceRemolque"] = i,

@@ -58,8 +58,8 @@ public sealed class ReglaCartaPorteRemolqueSubTipo : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"Remolque #{i + 1}: SubTipoRem no se registró.",
-                    elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Remolques/cartaporte31:Remolque/@SubTipoRem",
-                    contexto: new Dictionary<string, object?> { ["indiceRemolque"] = i });
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Remolques/cartaporte31:Remolque/@SubTipoRem",
+                    datos: new Dictionary<string, object?> { ["indiceRemolque"] = i });
             }
         }
 

@@ -56,8 +56,8 @@ public sealed class ReglaCartaPorteRemolquesCantidad : IReglaSat
                 Codigo,
                 SeveridadPorDefecto,
                 $"Remolques registra {n} elementos; deben ser 1 o 2.",
-                elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Remolques/cartaporte31:Remolque",
-                contexto: new Dictionary<string, object?> { ["cantidadRemolques"] = n });
+                xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Remolques/cartaporte31:Remolque",
+                datos: new Dictionary<string, object?> { ["cantidadRemolques"] = n });
         }
 
         return ResultadoRegla.Ok(Codigo);

@@ -52,8 +52,8 @@ public sealed class ReglaCartaPorteRfcUbicacionFormato : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"Ubicacion #{i + 1}: RFCRemitenteDestinatario='{rfc}' no tiene formato RFC válido.",
-                    elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Ubicaciones/cartaporte31:Ubicacion/@RFCRemitenteDestinatario",
-                    contexto: new Dictionary<string, object?>
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Ubicaciones/cartaporte31:Ubicacion/@RFCRemitenteDestinatario",
+                    datos: new Dictionary<string, object?>
                     {
                         ["indiceUbicacion"] = i,
                         ["rfc"] = rfc ?? "(null)",

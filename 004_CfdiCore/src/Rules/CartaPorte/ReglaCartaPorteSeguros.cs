@@ -64,8 +64,8 @@ public sealed class ReglaCartaPorteSeguros : IReglaSat
             SeveridadPorDefecto,
             $"Seguros inválidos: AseguraRespCivil='{seg.AseguraRespCivil}' (3–50) " +
             $"y PolizaRespCivil='{seg.PolizaRespCivil}' (3–30).",
-            elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Seguros",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Mercancias/cartaporte31:Autotransporte/cartaporte31:Seguros",
+            datos: new Dictionary<string, object?>
             {
                 ["aseguraRespCivil"] = seg.AseguraRespCivil ?? "(null)",
                 ["polizaRespCivil"]  = seg.PolizaRespCivil  ?? "(null)",

@@ -57,8 +57,8 @@ public sealed class ReglaCartaPorteTipoFiguraValido : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"Figura #{i + 1}: TipoFigura='{tipo}' debe ser '01', '02', '03' o '04'.",
-                    elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:FiguraTransporte/cartaporte31:TiposFigura/@TipoFigura",
-                    contexto: new Dictionary<string, object?>
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:FiguraTransporte/cartaporte31:TiposFigura/@TipoFigura",
+                    datos: new Dictionary<string, object?>
                     {
                         ["indiceFigura"] = i,
                         ["tipoFigura"] = tipo ?? "(null)",

@@ -48,8 +48,8 @@ public sealed class ReglaCartaPorteTipoUbicacionValido : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"Ubicacion #{i + 1}: TipoUbicacion='{tipo}' debe ser 'Origen' o 'Destino'.",
-                    elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Ubicaciones/cartaporte31:Ubicacion/@TipoUbicacion",
-                    contexto: new Dictionary<string, object?>
+                    xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Ubicaciones/cartaporte31:Ubicacion/@TipoUbicacion",
+                    datos: new Dictionary<string, object?>
                     {
                         ["indiceUbicacion"] = i,
                         ["tipoUbicacion"] = tipo,

@@ -57,8 +57,8 @@ public sealed class ReglaCartaPorteTotalDistRecCuadra : IReglaSat
             SeveridadPorDefecto,
             $"TotalDistRec={cp.TotalDistRec} no cuadra con la suma de DistanciaRecorrida " +
             $"de los Destinos ({sumaDestinos}).",
-            elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/@TotalDistRec",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/@TotalDistRec",
+            datos: new Dictionary<string, object?>
             {
                 ["totalDistRec"] = cp.TotalDistRec,
                 ["sumaDestinos"] = sumaDestinos,

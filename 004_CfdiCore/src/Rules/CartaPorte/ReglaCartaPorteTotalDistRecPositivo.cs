@@ -47,8 +47,8 @@ public sealed class ReglaCartaPorteTotalDistRecPositivo : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             $"TotalDistRec={cp.TotalDistRec} debe ser mayor que cero (Carta Porte 3.1).",
-            elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/@TotalDistRec",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/@TotalDistRec",
+            datos: new Dictionary<string, object?>
             {
                 ["totalDistRec"] = cp.TotalDistRec,
             });

@@ -57,7 +57,7 @@ public sealed class ReglaCartaPorteTranspInternac : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             $"TranspInternac='{valor}' debe ser exactamente 'Sí' o 'No' (Carta Porte 3.1).",
-            elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/@TranspInternac",
-            contexto: new Dictionary<string, object?> { ["transpInternac"] = cp.TranspInternac });
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/@TranspInternac",
+            datos: new Dictionary<string, object?> { ["transpInternac"] = cp.TranspInternac });
     }
 }

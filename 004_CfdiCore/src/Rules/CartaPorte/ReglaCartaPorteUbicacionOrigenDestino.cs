@@ -52,8 +52,8 @@ public sealed class ReglaCartaPorteUbicacionOrigenDestino : IReglaSat
             SeveridadPorDefecto,
             $"Carta Porte requiere al menos un Origen y un Destino " +
             $"(tieneOrigen={tieneOrigen}, tieneDestino={tieneDestino}).",
-            elementoXML: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Ubicaciones",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Complemento/cartaporte31:CartaPorte/cartaporte31:Ubicaciones",
+            datos: new Dictionary<string, object?>
             {
                 ["tieneOrigen"]  = tieneOrigen,
                 ["tieneDestino"] = tieneDestino,

@@ -14,5 +14,5 @@ internal static class AplicaCce
     /// not applicable.
     /// </summary>
     public static bool Tiene(ContextoCfdi ctx)
-        => ctx.Tipo == TipoComprobante.Ingreso && ctx.Factura?.ComercioExterior is not null;
+        => ctx.Tipo == TipoComprobante.Factura && ctx.Factura?.ComercioExterior is not null;
 }

@@ -24,4 +24,26 @@ public sealed class ReglaAduanaTodoONada : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) => AplicaCce.Tiene(ctx);
+
+    public ResultadoRegla Validar(ContextoCfdi ctx)
+    {
+        var mercancias = ctx.Factura!.ComercioExterior!.Mercancias;
+        var fallas = new List<string>();
+        for (var i = 0; i < mercancias.Count; i++)
+        {
+            var m = mercancias[i];
+            // A whitespace-only UnidadAduana counts as absent, as in CFDI40-CCE-166.
+            var declarados = (m.CantidadAduana is not null ? 1 : 0)
+                + (!string.IsNullOrWhiteSpace(m.UnidadAduana) ? 1 : 0)
+                + (m.ValorUnitarioAduana is not null ? 1 : 0);
+            if (declarados is 1 or 2)
+            {
+                fallas.Add($"Mercancia[{i}] NoIdentificacion={m.NoIdentificacion} declara {declarados} de 3 datos de aduana.");
+            }
+        }
+
+        return fallas.Count == 0
+            ? ResultadoRegla.Ok(Codigo)
+            : ResultadoRegla.Falla(Codigo, SeveridadPorDefecto, string.Join("; ", fallas));
+    }
 }

@@ -20,7 +20,7 @@ public sealed class ReglaExportacion02RequiereCce : IReglaSat
     /// Only income receipts are considered; the null-conditional on Factura keeps AplicaA from
     /// throwing, and Validar relies on it having returned true.
     /// </summary>
-    public bool AplicaA(ContextoCfdi ctx) => ctx.Tipo == TipoComprobante.Ingreso && ctx.Factura?.Exportacion == "02";
+    public bool AplicaA(ContextoCfdi ctx) => ctx.Tipo == TipoComprobante.Factura && ctx.Factura?.Exportacion == "02";
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

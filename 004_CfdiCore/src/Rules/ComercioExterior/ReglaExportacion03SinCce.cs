@@ -20,7 +20,7 @@ public sealed class ReglaExportacion03SinCce : IReglaSat
     /// Mirror of CFDI40-CCE-104: income receipts with Exportacion "03" only, and a null Factura
     /// simply makes the rule not apply.
     /// </summary>
-    public bool AplicaA(ContextoCfdi ctx) => ctx.Tipo == TipoComprobante.Ingreso && ctx.Factura?.Exportacion == "03";
+    public bool AplicaA(ContextoCfdi ctx) => ctx.Tipo == TipoComprobante.Factura && ctx.Factura?.Exportacion == "03";
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

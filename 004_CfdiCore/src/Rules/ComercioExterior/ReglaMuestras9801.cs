@@ -57,7 +57,7 @@ public sealed class ReglaMuestras9801 : IReglaSat
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                     $"La muestra '{mLote.Key}' (fracción {FraccionMuestras}) declara ValorDolares ({valorDolares}) " +
                     $"mayor que el Descuento del concepto ({descuento}).",
-                    extra: new Dictionary<string, object?>
+                    datos: new Dictionary<string, object?>
                     {
                         ["noIdentificacion"] = mLote.Key,
                         ["valorDolares"] = valorDolares,

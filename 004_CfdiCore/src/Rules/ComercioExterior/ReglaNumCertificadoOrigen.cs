@@ -32,7 +32,7 @@ public sealed class ReglaNumCertificadoOrigen : IReglaSat
             if (!tieneNum)
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                     "CertificadoOrigen=1 exige el atributo NumCertificadoOrigen y está ausente.",
-                    extra: new Dictionary<string, object?> { ["certificadoOrigen"] = cce.CertificadoOrigen });
+                    datos: new Dictionary<string, object?> { ["certificadoOrigen"] = cce.CertificadoOrigen });
             // With the number present, its content is not checked here.
             return ResultadoRegla.Ok(Codigo);
         }
@@ -42,7 +42,7 @@ public sealed class ReglaNumCertificadoOrigen : IReglaSat
             if (tieneNum)
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                     $"CertificadoOrigen=0 no admite NumCertificadoOrigen, pero se indicó '{cce.NumCertificadoOrigen}'.",
-                    extra: new Dictionary<string, object?> { ["certificadoOrigen"] = cce.CertificadoOrigen });
+                    datos: new Dictionary<string, object?> { ["certificadoOrigen"] = cce.CertificadoOrigen });
             return ResultadoRegla.Ok(Codigo);
         }
 

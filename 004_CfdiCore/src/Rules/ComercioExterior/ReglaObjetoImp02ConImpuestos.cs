@@ -32,7 +32,7 @@ public sealed class ReglaObjetoImp02ConImpuestos : IReglaSat
             if (c.ObjetoImp == "02" && (c.ImpuestosTrasladados.Count + c.ImpuestosRetenidos.Count) == 0)
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                     $"El concepto {i + 1} tiene ObjetoImp '02' pero no trae ningún impuesto.",
-                    extra: new Dictionary<string, object?> { ["concepto"] = i + 1 });
+                    datos: new Dictionary<string, object?> { ["concepto"] = i + 1 });
         }
         return ResultadoRegla.Ok(Codigo);
     }

@@ -33,7 +33,7 @@ public sealed class ReglaReceptorCpExtranjero : IReglaSat
         if (string.IsNullOrWhiteSpace(dom.CodigoPostal))
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 $"El domicilio del receptor es extranjero (País '{dom.Pais}') y debe declarar código postal.",
-                extra: new Dictionary<string, object?> { ["pais"] = dom.Pais });
+                datos: new Dictionary<string, object?> { ["pais"] = dom.Pais });
         return ResultadoRegla.Ok(Codigo);
     }
 }

@@ -47,7 +47,7 @@ public sealed class ReglaReceptorEstadoCatalogo : IReglaSat
         if (pais != dom.Pais)
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 $"El Estado '{dom.Estado}' del receptor está catalogado para el País '{pais}', pero el domicilio declara País '{dom.Pais}'.",
-                extra: new Dictionary<string, object?> { ["estado"] = dom.Estado, ["pais"] = dom.Pais });
+                datos: new Dictionary<string, object?> { ["estado"] = dom.Estado, ["pais"] = dom.Pais });
         return ResultadoRegla.Ok(Codigo);
     }
 }

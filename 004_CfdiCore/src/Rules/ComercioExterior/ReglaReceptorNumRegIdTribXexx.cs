@@ -35,7 +35,7 @@ public sealed class ReglaReceptorNumRegIdTribXexx : IReglaSat
             if (string.IsNullOrWhiteSpace(numReg))
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                     "El receptor genérico extranjero XEXX010101000 debe declarar NumRegIdTrib.",
-                    extra: new Dictionary<string, object?> { ["rfc"] = rfcReceptor });
+                    datos: new Dictionary<string, object?> { ["rfc"] = rfcReceptor });
             return ResultadoRegla.Ok(Codigo);
         }
 
@@ -44,7 +44,7 @@ public sealed class ReglaReceptorNumRegIdTribXexx : IReglaSat
         if (!string.IsNullOrWhiteSpace(numReg))
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 $"El receptor con RFC '{rfcReceptor}' (no genérico) no debe declarar NumRegIdTrib.",
-                extra: new Dictionary<string, object?> { ["rfc"] = rfcReceptor, ["numRegIdTrib"] = numReg });
+                datos: new Dictionary<string, object?> { ["rfc"] = rfcReceptor, ["numRegIdTrib"] = numReg });
         return ResultadoRegla.Ok(Codigo);
     }
 }

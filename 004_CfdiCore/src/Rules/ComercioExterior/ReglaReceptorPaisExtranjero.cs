@@ -31,7 +31,7 @@ public sealed class ReglaReceptorPaisExtranjero : IReglaSat
         if (pais == "MEX")
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 "El receptor declara NumRegIdTrib pero su domicilio tiene País 'MEX'; debe ser extranjero.",
-                extra: new Dictionary<string, object?> { ["pais"] = pais });
+                datos: new Dictionary<string, object?> { ["pais"] = pais });
         return ResultadoRegla.Ok(Codigo);
     }
 }

@@ -29,6 +29,6 @@ public sealed class ReglaReceptorRfcCce : IReglaSat
         if (FormatosRfc.EsValido(rfc)) return ResultadoRegla.Ok(Codigo);
         return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
             $"El RFC del receptor '{rfc}' no tiene formato válido para una Factura con complemento CCE.",
-            extra: new Dictionary<string, object?> { ["rfc"] = rfc });
+            datos: new Dictionary<string, object?> { ["rfc"] = rfc });
     }
 }

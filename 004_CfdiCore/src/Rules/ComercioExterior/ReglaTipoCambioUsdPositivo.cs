@@ -30,6 +30,6 @@ public sealed class ReglaTipoCambioUsdPositivo : IReglaSat
         if (tc > 0 && decimales <= 6) return ResultadoRegla.Ok(Codigo);
         return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
             $"TipoCambioUSD ({tc}) debe ser mayor que cero y con a lo más 6 decimales (tiene {decimales}).",
-            extra: new Dictionary<string, object?> { ["tipoCambioUsd"] = tc, ["decimales"] = decimales });
+            datos: new Dictionary<string, object?> { ["tipoCambioUsd"] = tc, ["decimales"] = decimales });
     }
 }

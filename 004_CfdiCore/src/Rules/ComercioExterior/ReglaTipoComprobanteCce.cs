@@ -36,6 +36,6 @@ public sealed class ReglaTipoComprobanteCce : IReglaSat
 
         return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
             $"TipoDeComprobante '{tipo}' no es válido con complemento CCE; debe ser I, E o T.",
-            extra: new Dictionary<string, object?> { ["tipoDeComprobante"] = tipo });
+            datos: new Dictionary<string, object?> { ["tipoDeComprobante"] = tipo });
     }
 }

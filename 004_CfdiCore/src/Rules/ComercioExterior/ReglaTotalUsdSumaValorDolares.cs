@@ -38,6 +38,6 @@ public sealed class ReglaTotalUsdSumaValorDolares : IReglaSat
 
         return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
             $"TotalUSD ({cce.TotalUSD}) no coincide con la suma de ValorDolares ({suma}).",
-            extra: new Dictionary<string, object?> { ["totalUsd"] = cce.TotalUSD, ["suma"] = suma });
+            datos: new Dictionary<string, object?> { ["totalUsd"] = cce.TotalUSD, ["suma"] = suma });
     }
 }

@@ -47,7 +47,7 @@ public sealed class ReglaUnidadAduanaEnCatalogo : IReglaSat
             if (!_catUA.Existe(m.UnidadAduana))
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                     $"La UnidadAduana '{m.UnidadAduana}' de la mercancía '{m.NoIdentificacion}' no existe en c_UnidadAduana.",
-                    extra: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["unidadAduana"] = m.UnidadAduana });
+                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["unidadAduana"] = m.UnidadAduana });
 
             // The UMT comparison is exact and ordinal and only runs when a fracción is present. A
             // fracción that the catalog does not resolve to the same string fails here. The first
@@ -55,7 +55,7 @@ public sealed class ReglaUnidadAduanaEnCatalogo : IReglaSat
             if (!string.IsNullOrWhiteSpace(m.FraccionArancelaria) && _catFr.Umt(m.FraccionArancelaria!) != m.UnidadAduana)
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                     $"La UnidadAduana '{m.UnidadAduana}' de la mercancía '{m.NoIdentificacion}' no coincide con la UMT de la fracción '{m.FraccionArancelaria}' ('{_catFr.Umt(m.FraccionArancelaria!)}').",
-                    extra: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["unidadAduana"] = m.UnidadAduana, ["fraccionArancelaria"] = m.FraccionArancelaria });
+                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["unidadAduana"] = m.UnidadAduana, ["fraccionArancelaria"] = m.FraccionArancelaria });
         }
         return ResultadoRegla.Ok(Codigo);
     }

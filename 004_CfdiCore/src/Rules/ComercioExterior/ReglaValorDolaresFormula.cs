@@ -72,7 +72,7 @@ public sealed class ReglaValorDolaresFormula : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"El ValorDolares ({suma}) de la mercancía '{grupo.Key}' no coincide con el valor esperado ({esperado}) según la conversión Importe × TipoCambio / TipoCambioUSD.",
-                    contextoExtra: new Dictionary<string, object?> { ["noIdentificacion"] = grupo.Key, ["valorDolares"] = suma, ["esperado"] = esperado });
+                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = grupo.Key, ["valorDolares"] = suma, ["esperado"] = esperado });
             }
         }
 

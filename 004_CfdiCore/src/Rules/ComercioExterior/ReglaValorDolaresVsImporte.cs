@@ -60,7 +60,7 @@ public sealed class ReglaValorDolaresVsImporte : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"La suma de ValorDolares ({sumaDolares}) de la mercancía '{grupo.Key}' no coincide con el Importe del concepto ({importe}).",
-                    contextoExtra: new Dictionary<string, object?> { ["noIdentificacion"] = grupo.Key, ["valorDolares"] = sumaDolares, ["importe"] = importe });
+                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = grupo.Key, ["valorDolares"] = sumaDolares, ["importe"] = importe });
             }
         }
 

@@ -45,7 +45,7 @@ public sealed class ReglaValorUnitarioAduanaPositivo : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"La mercancía '{m.NoIdentificacion}' con UnidadAduana '{m.UnidadAduana}' debe declarar ValorUnitarioAduana mayor que cero.",
-                    contextoExtra: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["unidadAduana"] = m.UnidadAduana });
+                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["unidadAduana"] = m.UnidadAduana });
             }
         }
 

@@ -38,6 +38,7 @@ public sealed class ReglaAntiguedadMaxima : IReglaSat
     public string Descripcion => "El comprobante no debe tener más de 72 horas de antigüedad respecto al ahora (límite SAT pre-PAC).";
     public CategoriaRegla Categoria => CategoriaRegla.Comun;
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+    public bool AplicaA(ContextoCfdi ctx) => true;
 
     /// <summary>
     /// This rule defines no AplicaA here. If the context type has no date, ExtraerFecha returns
@@ -59,8 +60,8 @@ public sealed class ReglaAntiguedadMaxima : IReglaSat
                 SeveridadPorDefecto,
                 mensaje: $"Comprobante con {horas:F1}h de antigüedad excede el límite SAT de 72h. "
                        + $"PAC EdiCom rechazará con cod=401.",
-                campo: null,
-                extras: new Dictionary<string, object?>
+                xpath: null,
+                datos: new Dictionary<string, object?>
                 {
                     ["horasAntiguedad"] = Math.Round(horas, 2),
                     ["limiteSatHoras"] = 72d,

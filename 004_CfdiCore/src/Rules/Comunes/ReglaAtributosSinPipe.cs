@@ -50,8 +50,8 @@ public sealed class ReglaAtributosSinPipe : IReglaSat
             SeveridadPorDefecto,
             "Se encontraron atributos con el carácter '|' (pipe) que rompe la cadena original. " +
             $"Total: {fallas.Count}. Detalle: {string.Join(" | ", fallas)}",
-            campo: null,
-            extras: new Dictionary<string, object?>
+            xpath: null,
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = fallas,

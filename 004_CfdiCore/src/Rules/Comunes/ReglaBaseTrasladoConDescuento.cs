@@ -98,8 +98,8 @@ public sealed class ReglaBaseTrasladoConDescuento : IReglaSat
             SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} traslado(s) con base incompatible con el descuento: " +
                      string.Join(" | ", fallas),
-            campo: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Traslados/cfdi:Traslado/@Base",
-            extras: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Traslados/cfdi:Traslado/@Base",
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = fallasDetalle,

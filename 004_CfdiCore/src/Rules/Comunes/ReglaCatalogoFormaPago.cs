@@ -23,6 +23,7 @@ public sealed class ReglaCatalogoFormaPago : IReglaSat
     public string Descripcion => "La clave FormaPago debe existir en el catálogo c_FormaPago vigente.";
     public CategoriaRegla Categoria => CategoriaRegla.Comun;
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+    public bool AplicaA(ContextoCfdi ctx) => true;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

@@ -22,6 +22,7 @@ public sealed class ReglaCatalogoMoneda : IReglaSat
     public string Descripcion => "La clave Moneda del comprobante debe existir en el catálogo c_Moneda vigente.";
     public CategoriaRegla Categoria => CategoriaRegla.Comun;
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+    public bool AplicaA(ContextoCfdi ctx) => true;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

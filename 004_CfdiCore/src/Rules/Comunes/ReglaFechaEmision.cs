@@ -51,6 +51,7 @@ public sealed class ReglaFechaEmision : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+    public bool AplicaA(ContextoCfdi ctx) => true;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)

@@ -36,6 +36,7 @@ public sealed class ReglaRegimenFiscalEmisor : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+    public bool AplicaA(ContextoCfdi ctx) => true;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)

@@ -41,6 +41,7 @@ public sealed class ReglaRegimenFiscalReceptor : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+    public bool AplicaA(ContextoCfdi ctx) => true;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)

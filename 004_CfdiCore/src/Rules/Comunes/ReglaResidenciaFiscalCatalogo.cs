@@ -69,7 +69,7 @@ public sealed class ReglaResidenciaFiscalCatalogo : IReglaSat
         return _catalogo.Existe(info.Residencia)
             ? ResultadoRegla.Ok(Codigo)
             : ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: $"La ResidenciaFiscal '{info.Residencia}' no existe en el catálogo c_Pais del SAT.",
                 xpath: null,

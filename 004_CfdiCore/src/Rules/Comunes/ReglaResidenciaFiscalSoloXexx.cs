@@ -70,7 +70,7 @@ public sealed class ReglaResidenciaFiscalSoloXexx : IReglaSat
             // The only failing combination is residence present and RFC other than the generic
             // one. The generic RFC without a residence passes here.
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: $"Solo el RFC genérico extranjero '{RfcGenericoExtranjero}' puede declarar " +
                          $"ResidenciaFiscal. Receptor con RFC '{rfcReceptor}' la trae con valor '{residencia}'.",

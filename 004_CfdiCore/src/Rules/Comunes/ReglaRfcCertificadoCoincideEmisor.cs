@@ -70,7 +70,7 @@ public sealed class ReglaRfcCertificadoCoincideEmisor : IReglaSat
         if (rfcCert is null)
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: "No se pudo extraer un RFC mexicano del Subject del certificado.",
                 xpath: "/cfdi:Comprobante/@Certificado",
@@ -87,7 +87,7 @@ public sealed class ReglaRfcCertificadoCoincideEmisor : IReglaSat
         if (!string.Equals(rfcCert, rfcEmisor, StringComparison.OrdinalIgnoreCase))
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: $"El RFC del certificado ('{rfcCert}') no coincide con el del Emisor ('{rfcEmisor}').",
                 xpath: "/cfdi:Comprobante/@Certificado",

@@ -48,7 +48,7 @@ public sealed class ReglaRfcEmisor : IReglaSat
         // The message and data handle a null RFC by writing "<null>", because the dictionary value
         // cannot be null.
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"El RFC del emisor '{rfc}' no cumple con la estructura oficial " +
                      "(12 o 13 caracteres, letras + fecha + homoclave).",

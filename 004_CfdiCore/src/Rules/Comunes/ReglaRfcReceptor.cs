@@ -50,7 +50,7 @@ public sealed class ReglaRfcReceptor : IReglaSat
 
         // Failure data replaces a null RFC with "<null>" so the dictionary never holds null.
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"El RFC del receptor '{rfc}' no cumple con la estructura oficial " +
                      "(12 o 13 caracteres, o RFC genérico).",

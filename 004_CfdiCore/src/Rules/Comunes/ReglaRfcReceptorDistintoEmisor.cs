@@ -28,6 +28,7 @@ public sealed class ReglaRfcReceptorDistintoEmisor : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+    public bool AplicaA(ContextoCfdi ctx) => true;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)
@@ -43,7 +44,7 @@ public sealed class ReglaRfcReceptorDistintoEmisor : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"El RFC del receptor ('{receptor}') es idéntico al RFC del emisor — debe ser distinto.",
             xpath: null,

@@ -84,7 +84,7 @@ public sealed class ReglaSelloValido : IReglaSat
         catch (FormatException ex)
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: "El atributo Certificado no es base64 válido — no se puede verificar el sello.",
                 xpath: "/cfdi:Comprobante/@Certificado",
@@ -99,7 +99,7 @@ public sealed class ReglaSelloValido : IReglaSat
         catch (FormatException ex)
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: "El atributo Sello no es base64 válido — no se puede verificar.",
                 xpath: "/cfdi:Comprobante/@Sello",
@@ -116,7 +116,7 @@ public sealed class ReglaSelloValido : IReglaSat
         catch (CryptographicException ex)
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: "El Certificado no se pudo parsear como X.509 — no se puede verificar el sello.",
                 xpath: "/cfdi:Comprobante/@Certificado",
@@ -131,7 +131,7 @@ public sealed class ReglaSelloValido : IReglaSat
             if (rsa is null)
             {
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: "El Certificado no expone una clave RSA pública — solo se soportan CSDs RSA.",
                     xpath: "/cfdi:Comprobante/@Certificado",
@@ -148,7 +148,7 @@ public sealed class ReglaSelloValido : IReglaSat
             catch (Exception ex)
             {
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: $"No se pudo regenerar la cadena original sobre el XML actual: {ex.Message}",
                     xpath: null,
@@ -177,7 +177,7 @@ public sealed class ReglaSelloValido : IReglaSat
                 // A cryptographic exception is reported separately from a plain false result. The
                 // cadena and sello lengths go into Datos for diagnosis.
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: $"El sello del comprobante no verifica con la clave pública del certificado " +
                              $"(excepción criptográfica: {ex.Message}).",
@@ -198,7 +198,7 @@ public sealed class ReglaSelloValido : IReglaSat
             // Here the data are well-formed but the signature does not match. The certificate
             // serial number is included to identify which certificate was used.
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: "El sello del comprobante no verifica con la clave pública del certificado " +
                          "(equivalente al rechazo CFDI40102 del SAT). Posibles causas: NoCertificado se setea " +

@@ -57,7 +57,7 @@ public sealed class ReglaTipoCambio : IReglaSat
         // holds null.
         var tcStr = info.TipoCambio?.ToString() ?? "<null>";
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Para Moneda '{info.Moneda}', {motivo}.",
             xpath: null,

@@ -41,7 +41,7 @@ public sealed class ReglaTipoCambioAusenteSiMxn : IReglaSat
             return ResultadoRegla.Ok(Codigo);
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Para Moneda 'MXN', TipoCambio debe estar ausente; se encontró '{info.TipoCambio}'.",
             xpath: null,

@@ -54,7 +54,7 @@ public sealed class ReglaCfdiRelacionadosDevolucionMercancia : IReglaSat
             if (!origenIngreso.TryGetValue(uuidRel.Uuid, out var origen))
             {
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: $"UUID origen '{uuidRel.Uuid}' no se encontro como factura tipo I ni como Traslado en BD. " +
                              "TipoRelacion=03 (Devolucion) exige origen tipo I o T.",
@@ -69,7 +69,7 @@ public sealed class ReglaCfdiRelacionadosDevolucionMercancia : IReglaSat
             if (!string.Equals(origen.TipoDeComprobante, "I", StringComparison.Ordinal))
             {
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: $"UUID origen '{uuidRel.Uuid}' es tipo '{origen.TipoDeComprobante}'. " +
                              "TipoRelacion=03 exige origen tipo I o T.",

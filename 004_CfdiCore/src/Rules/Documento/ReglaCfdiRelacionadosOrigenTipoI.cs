@@ -43,7 +43,7 @@ public sealed class ReglaCfdiRelacionadosOrigenTipoI : IReglaSat
             if (!origen.TryGetValue(uuidRel.Uuid, out var f))
             {
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: $"UUID origen '{uuidRel.Uuid}' no se encontro en la BD de Facturas. " +
                              "TipoRelacion=01 exige factura origen tipo I existente.",
@@ -58,7 +58,7 @@ public sealed class ReglaCfdiRelacionadosOrigenTipoI : IReglaSat
             if (!string.Equals(f.TipoDeComprobante, "I", StringComparison.Ordinal))
             {
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: $"UUID origen '{uuidRel.Uuid}' es tipo '{f.TipoDeComprobante}'; " +
                              "TipoRelacion=01 exige tipo I (Ingreso).",

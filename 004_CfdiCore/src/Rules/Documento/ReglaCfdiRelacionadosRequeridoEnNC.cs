@@ -37,7 +37,7 @@ public sealed class ReglaCfdiRelacionadosRequeridoEnNC : IReglaSat
             return ResultadoRegla.Ok(Codigo);
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: "Nota de Crédito sin CfdiRelacionados y sin FormaPago=23 (Novación). " +
                      "Apéndice 5 obliga vincular el UUID de la factura origen.",

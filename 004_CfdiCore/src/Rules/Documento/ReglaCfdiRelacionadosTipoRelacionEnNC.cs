@@ -43,7 +43,7 @@ public sealed class ReglaCfdiRelacionadosTipoRelacionEnNC : IReglaSat
         if (!ClavesValidasNC.Contains(clave))
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: $"TipoRelacion '{clave}' no aplica a Nota de Crédito. " +
                          $"Solo se permiten {string.Join(", ", ClavesValidasNC)} en NC.",

@@ -37,7 +37,7 @@ public sealed class ReglaRfcReceptorCoincideOrigen : IReglaSat
             if (!string.Equals(origen.Receptor.Rfc, rfcNC, StringComparison.OrdinalIgnoreCase))
             {
                 return ResultadoRegla.Falla(
-                    codigo: Codigo,
+                    codigoRegla: Codigo,
                     severidad: SeveridadPorDefecto,
                     mensaje: $"RFC receptor NC '{rfcNC}' no coincide con RFC receptor de factura origen " +
                              $"'{origen.Receptor.Rfc}' (UUID {origen.UuidTimbrado ?? "(sin UUID)"}). " +

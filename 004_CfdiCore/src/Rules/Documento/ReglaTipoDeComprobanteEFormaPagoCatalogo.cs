@@ -39,7 +39,7 @@ public sealed class ReglaTipoDeComprobanteEFormaPagoCatalogo : IReglaSat
         if (string.IsNullOrWhiteSpace(nc.FormaPago) || !_catalogo.Existe(nc.FormaPago))
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: $"FormaPago '{nc.FormaPago ?? "(null)"}' no existe en catálogo c_FormaPago.",
                 datos: new Dictionary<string, object?>

@@ -30,7 +30,7 @@ public sealed class ReglaTipoDeComprobanteEFormaPagoNo99 : IReglaSat
         if (string.Equals(nc.FormaPago, "99", StringComparison.Ordinal))
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: "Nota de Crédito (E) no admite FormaPago=99. " +
                          "Usar la forma efectiva del reembolso o '15' Condonación si no fue pagada.",

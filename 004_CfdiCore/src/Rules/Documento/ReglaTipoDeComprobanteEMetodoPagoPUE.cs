@@ -30,7 +30,7 @@ public sealed class ReglaTipoDeComprobanteEMetodoPagoPUE : IReglaSat
         if (!string.Equals(nc.MetodoPago, "PUE", StringComparison.Ordinal))
         {
             return ResultadoRegla.Falla(
-                codigo: Codigo,
+                codigoRegla: Codigo,
                 severidad: SeveridadPorDefecto,
                 mensaje: $"Nota de Crédito (E) exige MetodoPago=PUE; se encontró '{nc.MetodoPago}'. " +
                          "Apéndice 5 Anexo 20 prohíbe PPD en NCs.",

@@ -30,8 +30,8 @@ public sealed class ReglaTipoDeComprobanteESinCondicionesDePago : IReglaSat
         {
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 $"NC trae CondicionesDePago='{doc.CondicionesDePago}'; debe omitirse en E.",
-                campo: null,
-                extras: new Dictionary<string, object?> { ["condicionesDePago"] = doc.CondicionesDePago });
+                xpath: null,
+                datos: new Dictionary<string, object?> { ["condicionesDePago"] = doc.CondicionesDePago });
         }
         return ResultadoRegla.Ok(Codigo);
     }

@@ -67,8 +67,8 @@ public sealed class ReglaTotalNCExcedeOrigenMultimoneda : IReglaSat
                 SeveridadPorDefecto,
                 $"IMP-002: factura origen {uuid} en {origen.Moneda} sin TipoCambio válido " +
                 "en BD; NC≤origen no verificable.",
-                campo: null,
-                extras: new Dictionary<string, object?>
+                xpath: null,
+                datos: new Dictionary<string, object?>
                 {
                     ["uuid"] = uuid,
                     ["monedaOrigen"] = origen.Moneda,
@@ -98,8 +98,8 @@ public sealed class ReglaTotalNCExcedeOrigenMultimoneda : IReglaSat
                 $"Total NC {totalNcMxn:0.##} MXN ({doc.Total:0.##} {doc.Moneda}) excede " +
                 $"Total factura origen {totalOrigenMxn:0.##} MXN ({origen.Total:0.##} {origen.Moneda}) " +
                 $"(UUID {uuid}, tol {tolerancia:0.####}). Apéndice 5 obliga NC ≤ origen.",
-                campo: null,
-                extras: new Dictionary<string, object?>
+                xpath: null,
+                datos: new Dictionary<string, object?>
                 {
                     ["totalNcMxn"] = totalNcMxn,
                     ["totalOrigenMxn"] = totalOrigenMxn,

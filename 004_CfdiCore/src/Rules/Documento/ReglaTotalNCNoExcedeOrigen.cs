@@ -48,8 +48,8 @@ public sealed class ReglaTotalNCNoExcedeOrigen : IReglaSat
                 SeveridadPorDefecto,
                 $"Total NC {doc.Total:0.##} excede Total factura origen {origen.Total:0.##} " +
                 $"(UUID {uuid}). Apéndice 5 obliga NC ≤ origen.",
-                campo: null,
-                extras: new Dictionary<string, object?>
+                xpath: null,
+                datos: new Dictionary<string, object?>
                 {
                     ["totalNC"] = doc.Total,
                     ["totalOrigen"] = origen.Total,

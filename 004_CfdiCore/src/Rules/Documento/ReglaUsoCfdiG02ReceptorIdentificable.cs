@@ -32,8 +32,8 @@ public sealed class ReglaUsoCfdiG02ReceptorIdentificable : IReglaSat
         {
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 $"UsoCFDI '{doc.UsoCFDI}' incorrecto en NC a receptor identificable; debe ser G02.",
-                campo: null,
-                extras: new Dictionary<string, object?>
+                xpath: null,
+                datos: new Dictionary<string, object?>
                 {
                     ["usoCFDI"] = doc.UsoCFDI,
                     ["rfcReceptor"] = doc.Receptor.Rfc,

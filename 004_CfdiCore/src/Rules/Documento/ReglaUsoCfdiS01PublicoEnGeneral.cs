@@ -31,8 +31,8 @@ public sealed class ReglaUsoCfdiS01PublicoEnGeneral : IReglaSat
         {
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 $"NC al público general exige UsoCFDI=S01; se encontró '{doc.UsoCFDI}'.",
-                campo: null,
-                extras: new Dictionary<string, object?>
+                xpath: null,
+                datos: new Dictionary<string, object?>
                 {
                     ["usoCFDI"] = doc.UsoCFDI,
                     ["rfcReceptor"] = doc.Receptor.Rfc,
@@ -44,8 +44,8 @@ public sealed class ReglaUsoCfdiS01PublicoEnGeneral : IReglaSat
         {
             return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 $"NC al público general exige RegimenFiscal del receptor=616; se encontró '{doc.Receptor.RegimenFiscalReceptor}'.",
-                campo: null,
-                extras: new Dictionary<string, object?>
+                xpath: null,
+                datos: new Dictionary<string, object?>
                 {
                     ["regimenReceptor"] = doc.Receptor.RegimenFiscalReceptor,
                     ["rfcReceptor"] = doc.Receptor.Rfc,

@@ -45,7 +45,7 @@ public sealed class ReglaACuentaTercerosDomicilioExtranjero : IReglaSat
                     $"RfcACuentaTerceros es genérico extranjero pero " +
                     $"DomicilioFiscalACuentaTerceros='{a.DomicilioFiscal}' ≠ " +
                     $"LugarExpedicion='{f.LugarExpedicion}'.",
-                    xpathSat: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@DomicilioFiscalACuentaTerceros",
+                    xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@DomicilioFiscalACuentaTerceros",
                     datos: new Dictionary<string, object?>
                     {
                         ["domicilioFiscalACuentaTerceros"] = a.DomicilioFiscal ?? string.Empty,

@@ -55,7 +55,7 @@ public sealed class ReglaACuentaTercerosFormato : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     detalle,
-                    xpathSat: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros",
+                    xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros",
                     datos: new Dictionary<string, object?>
                     {
                         ["rfcACuentaTerceros"] = a.Rfc ?? string.Empty,

@@ -53,7 +53,7 @@ public sealed class ReglaACuentaTercerosRegimenCatalogo : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     detalle,
-                    xpathSat: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@RegimenFiscalACuentaTerceros",
+                    xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@RegimenFiscalACuentaTerceros",
                     datos: new Dictionary<string, object?>
                     {
                         ["regimenFiscalACuentaTerceros"] = regimen,

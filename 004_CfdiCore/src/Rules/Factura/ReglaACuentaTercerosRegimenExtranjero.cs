@@ -44,7 +44,7 @@ public sealed class ReglaACuentaTercerosRegimenExtranjero : IReglaSat
                     Codigo, SeveridadPorDefecto,
                     "RfcACuentaTerceros es genérico extranjero pero " +
                     $"RegimenFiscalACuentaTerceros='{a.RegimenFiscal}' ≠ '616'.",
-                    xpathSat: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@RegimenFiscalACuentaTerceros",
+                    xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@RegimenFiscalACuentaTerceros",
                     datos: new Dictionary<string, object?>
                     {
                         ["regimenFiscalACuentaTerceros"] = a.RegimenFiscal ?? string.Empty

@@ -44,7 +44,7 @@ public sealed class ReglaACuentaTercerosRfcDistinto : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     $"RfcACuentaTerceros='{rfcTercero}' coincide con el RFC del emisor o del receptor; debe ser un tercero distinto.",
-                    xpathSat: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@RfcACuentaTerceros",
+                    xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:ACuentaTerceros/@RfcACuentaTerceros",
                     datos: new Dictionary<string, object?>
                     {
                         ["rfcACuentaTerceros"] = rfcTercero,

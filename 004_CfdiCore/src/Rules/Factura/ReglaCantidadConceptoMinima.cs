@@ -62,7 +62,7 @@ public sealed class ReglaCantidadConceptoMinima : IReglaSat
             SeveridadPorDefecto,
             $"Hay {fallas.Count} concepto(s) con Cantidad por debajo del mínimo: {string.Join(" | ", fallas)}",
             xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/@Cantidad",
-            detalle: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = detalle,

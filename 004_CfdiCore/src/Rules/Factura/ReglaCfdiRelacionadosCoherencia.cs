@@ -46,7 +46,7 @@ public sealed class ReglaCfdiRelacionadosCoherencia : IReglaSat
             SeveridadPorDefecto,
             mensaje,
             xpath: "/cfdi:Comprobante/cfdi:CfdiRelacionados/@TipoRelacion",
-            detalle: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["tieneRelacionados"] = tieneRelacionados,
                 ["tieneTipoRelacion"] = tieneTipoRelacion,

@@ -53,7 +53,7 @@ public sealed class ReglaCfdiRelacionadosTipoRelacion : IReglaSat
                 SeveridadPorDefecto,
                 "La factura declara CfdiRelacionados pero no trae TipoRelacion. Es obligatorio cuando hay UUIDs relacionados.",
                 xpath: null,
-                detalle: new Dictionary<string, object?>
+                datos: new Dictionary<string, object?>
                 {
                     ["cantidadRelacionados"] = factura.CfdiRelacionados.Count,
                 });
@@ -67,7 +67,7 @@ public sealed class ReglaCfdiRelacionadosTipoRelacion : IReglaSat
                 SeveridadPorDefecto,
                 $"TipoRelacion '{tipoRelacion}' no es válida. El catálogo c_TipoRelacion solo acepta: {string.Join(", ", ClavesValidas)}",
                 xpath: null,
-                detalle: new Dictionary<string, object?>
+                datos: new Dictionary<string, object?>
                 {
                     ["tipoRelacion"] = tipoRelacion,
                     ["clavesValidas"] = ClavesValidas.ToArray(),

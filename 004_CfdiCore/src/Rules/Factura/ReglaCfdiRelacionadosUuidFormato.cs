@@ -54,7 +54,7 @@ public sealed partial class ReglaCfdiRelacionadosUuidFormato : IReglaSat
             SeveridadPorDefecto,
             $"CfdiRelacionados contiene {fallas.Count} UUID(s) con formato inválido (esperado GUID 8-4-4-4-12). {string.Join(" | ", fallas)}",
             xpath: null,
-            detalle: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = fallas,

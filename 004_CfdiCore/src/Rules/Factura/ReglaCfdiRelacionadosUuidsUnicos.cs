@@ -57,7 +57,7 @@ public sealed class ReglaCfdiRelacionadosUuidsUnicos : IReglaSat
             SeveridadPorDefecto,
             $"CfdiRelacionados contiene {duplicados.Count} UUID(s) duplicado(s): {lineasMensaje}",
             xpath: "/cfdi:Comprobante/cfdi:CfdiRelacionados/cfdi:CfdiRelacionado/@UUID",
-            detalle: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["uuidsDuplicados"] = detalles,
                 ["totalRelacionados"] = relacionados.Count,

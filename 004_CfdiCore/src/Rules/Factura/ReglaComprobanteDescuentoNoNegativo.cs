@@ -38,6 +38,6 @@ public sealed class ReglaComprobanteDescuentoNoNegativo : IReglaSat
             SeveridadPorDefecto,
             $"Comprobante.Descuento={descuento} es negativo. Debe ser >= 0.",
             xpath: "/cfdi:Comprobante/@Descuento",
-            detalle: new Dictionary<string, object?> { ["descuento"] = descuento });
+            datos: new Dictionary<string, object?> { ["descuento"] = descuento });
     }
 }

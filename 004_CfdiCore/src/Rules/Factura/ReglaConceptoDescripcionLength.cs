@@ -70,7 +70,7 @@ public sealed class ReglaConceptoDescripcionLength : IReglaSat
             SeveridadPorDefecto,
             $"Hay {fallas.Count} concepto(s) con Descripcion inválida: {string.Join(" | ", fallas)}",
             xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/@Descripcion",
-            detalle: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = detalle,

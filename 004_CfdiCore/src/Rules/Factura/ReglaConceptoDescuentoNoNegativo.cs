@@ -61,7 +61,7 @@ public sealed class ReglaConceptoDescuentoNoNegativo : IReglaSat
             SeveridadPorDefecto,
             $"Hay {fallas.Count} concepto(s) con Descuento negativo: {string.Join(" | ", fallas)}",
             xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/@Descuento",
-            detalle: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = detalle,

@@ -16,7 +16,7 @@ public sealed partial class ReglaConceptoNumeroIdentificacion : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx)
-        => ctx.Tipo == TipoDocumentoCfdi.Factura
+        => ctx.Tipo == TipoComprobante.Factura
            && ctx.Factura is { } f
            && f.Conceptos.Any(c => !string.IsNullOrEmpty(c.NumeroIdentificacion));
 

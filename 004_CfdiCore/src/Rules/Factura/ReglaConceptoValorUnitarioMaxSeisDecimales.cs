@@ -19,7 +19,7 @@ public sealed class ReglaConceptoValorUnitarioMaxSeisDecimales : IReglaSat
     /// state.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx)
-        => ctx.Tipo == TipoDocumentoCfdi.Factura && ctx.Factura is not null && ctx.Factura.Conceptos.Count > 0;
+        => ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null && ctx.Factura.Conceptos.Count > 0;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

@@ -16,7 +16,7 @@ public sealed class ReglaCondicionesPagoSoloPpd : IReglaSat
     /// Validar.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx)
-        => ctx.Tipo == TipoDocumentoCfdi.Factura
+        => ctx.Tipo == TipoComprobante.Factura
            && ctx.Factura is { CondicionesDePago: not null and var c }
            && !string.IsNullOrWhiteSpace(c);
 

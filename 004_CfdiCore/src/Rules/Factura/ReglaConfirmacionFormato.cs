@@ -22,7 +22,7 @@ public sealed class ReglaConfirmacionFormato : IReglaSat
     /// Blank or whitespace-only Confirmacion is treated as not declared, and the rule is skipped.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx)
-        => ctx.Tipo == TipoDocumentoCfdi.Factura
+        => ctx.Tipo == TipoComprobante.Factura
            && ctx.Factura is { Confirmacion: not null and var c }
            && !string.IsNullOrWhiteSpace(c);
 

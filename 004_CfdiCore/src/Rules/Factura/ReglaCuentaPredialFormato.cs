@@ -30,7 +30,7 @@ public sealed partial class ReglaCuentaPredialFormato : IReglaSat
     /// ignored in Validar too.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx)
-        => ctx.Tipo == TipoDocumentoCfdi.Factura
+        => ctx.Tipo == TipoComprobante.Factura
            && ctx.Factura is { Conceptos: var cs }
            && cs.Any(c => !string.IsNullOrEmpty(c.CuentaPredial));
 

@@ -26,7 +26,7 @@ public sealed class ReglaDescuentoComprobanteDecimalesMoneda : IReglaSat
     /// not checked here.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx)
-        => ctx.Tipo == TipoDocumentoCfdi.Factura
+        => ctx.Tipo == TipoComprobante.Factura
            && ctx.Factura is { } f
            && f.Descuento > 0m
            && !string.IsNullOrWhiteSpace(f.Moneda);

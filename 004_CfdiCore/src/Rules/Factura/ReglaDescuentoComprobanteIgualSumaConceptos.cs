@@ -14,7 +14,7 @@ public sealed class ReglaDescuentoComprobanteIgualSumaConceptos : IReglaSat
 
     public bool AplicaA(ContextoCfdi ctx)
     {
-        if (ctx.Tipo != TipoDocumentoCfdi.Factura || ctx.Factura is not { } f) return false;
+        if (ctx.Tipo != TipoComprobante.Factura || ctx.Factura is not { } f) return false;
         // It also runs when only conceptos carry discounts, catching a missing or zero
         // Comprobante.Descuento.
         return f.Descuento > 0m || f.Conceptos.Any(c => c.Descuento > 0m);

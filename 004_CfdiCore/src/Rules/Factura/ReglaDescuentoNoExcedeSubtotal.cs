@@ -12,7 +12,7 @@ public sealed class ReglaDescuentoNoExcedeSubtotal : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx)
-        => ctx.Tipo == TipoDocumentoCfdi.Factura && ctx.Factura is not null;
+        => ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

@@ -13,7 +13,7 @@ namespace Cfdi.Core.Rules.Factura
 
         public bool AplicaA(ContextoCfdi ctx)
         {
-            if (ctx.Tipo != TipoDocumentoCfdi.Factura || ctx.Factura is null) return false;
+            if (ctx.Tipo != TipoComprobante.Factura || ctx.Factura is null) return false;
             var rfc = ctx.Factura.Receptor.Rfc;
             // The exact ordinal match on the two generic RFCs means lowercase or padded variants
             // skip this rule.

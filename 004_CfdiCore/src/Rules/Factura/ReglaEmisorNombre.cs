@@ -17,7 +17,7 @@ public sealed partial class ReglaEmisorNombre : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso && ctx.Factura is not null;
+        ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

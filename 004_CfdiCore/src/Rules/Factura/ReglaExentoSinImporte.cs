@@ -20,7 +20,7 @@ public sealed class ReglaExentoSinImporte : IReglaSat
     /// matches the filter in Validar.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Conceptos.Any(c =>
             c.ImpuestosTrasladados.Any(t => string.Equals(t.TipoFactor, "Exento", StringComparison.Ordinal)));
@@ -56,6 +56,6 @@ public sealed class ReglaExentoSinImporte : IReglaSat
             : ResultadoRegla.Falla(
                 Codigo, SeveridadPorDefecto,
                 string.Join("; ", fallas),
-                contextoIa: new Dictionary<string, object?> { ["fallas"] = fallas });
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

@@ -23,7 +23,7 @@ public sealed partial class ReglaFolioExternoRegex : IReglaSat
     /// therefore matters only for non-empty input.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && !string.IsNullOrEmpty(ctx.Factura.FolioExterno);
 

@@ -18,7 +18,7 @@ public sealed class ReglaImporteConceptoCuadra : IReglaSat
     /// A factura with no concepts skips the rule, so it never returns Ok over an empty list.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Conceptos.Count > 0;
 

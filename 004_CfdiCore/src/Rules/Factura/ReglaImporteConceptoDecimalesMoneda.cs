@@ -29,7 +29,7 @@ public sealed class ReglaImporteConceptoDecimalesMoneda : IReglaSat
     /// A blank Moneda skips the rule, so the catalog lookup never receives an empty code.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Conceptos.Count > 0
         && !string.IsNullOrWhiteSpace(ctx.Factura.Moneda);

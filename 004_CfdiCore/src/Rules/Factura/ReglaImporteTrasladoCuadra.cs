@@ -22,7 +22,7 @@ public sealed class ReglaImporteTrasladoCuadra : IReglaSat
     /// is not judged by it.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Conceptos.Count > 0
         && ctx.Factura.Conceptos.Any(c => c.ImpuestosTrasladados.Count > 0);

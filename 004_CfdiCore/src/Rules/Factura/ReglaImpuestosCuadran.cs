@@ -20,7 +20,7 @@ public sealed class ReglaImpuestosCuadran : IReglaSat
     /// taxes is never compared here.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Impuestos.TotalImpuestosTrasladados > 0m;
 
@@ -46,7 +46,7 @@ public sealed class ReglaImpuestosCuadran : IReglaSat
             $"Suma de impuestos trasladados por concepto ({sumaConceptos:F2}) " +
             $"difiere del TotalImpuestosTrasladados declarado ({totalDeclarado:F2}) " +
             $"en {diff:F2} (tolerancia ±0.01).",
-            contextoIa: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["sumaConceptos"] = sumaConceptos,
                 ["declarado"] = totalDeclarado,

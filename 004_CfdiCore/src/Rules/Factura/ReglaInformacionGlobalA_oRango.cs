@@ -33,7 +33,7 @@ public sealed class ReglaInformacionGlobalAñoRango : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso && ctx.Factura is not null && ctx.Factura.InformacionGlobal is not null;
+        ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null && ctx.Factura.InformacionGlobal is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

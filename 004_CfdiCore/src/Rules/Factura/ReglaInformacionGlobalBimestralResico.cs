@@ -30,7 +30,7 @@ public sealed class ReglaInformacionGlobalBimestralResico : IReglaSat
     /// and IG-004.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.InformacionGlobal is not null
         && ctx.Factura.InformacionGlobal.Periodicidad == PeriodicidadBimestral;

@@ -45,7 +45,7 @@ public sealed class ReglaInformacionGlobalCoherenciaPeriodicidadMeses : IReglaSa
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.InformacionGlobal is not null;
 

@@ -29,7 +29,7 @@ public sealed class ReglaInformacionGlobalNombrePublicoObligatorio : IReglaSat
     /// and the reverse direction is checked by PUB-001.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.InformacionGlobal is not null;
 

@@ -32,7 +32,7 @@ public sealed class ReglaInformacionGlobalPublicoEnGeneral : IReglaSat
     /// catálogo porque la propia ausencia del nodo es la infracción.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         string.Equals(ctx.Factura.TipoDeComprobante, "I", StringComparison.OrdinalIgnoreCase) &&
         string.Equals(ctx.Factura.Receptor.Rfc, "XAXX010101000", StringComparison.OrdinalIgnoreCase) &&

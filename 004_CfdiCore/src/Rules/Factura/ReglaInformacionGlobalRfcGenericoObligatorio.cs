@@ -29,7 +29,7 @@ public sealed class ReglaInformacionGlobalRfcGenericoObligatorio : IReglaSat
     /// The rule fires on the node alone, whatever TipoDeComprobante is.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.InformacionGlobal is not null;
 

@@ -36,7 +36,7 @@ public sealed partial class ReglaLongitudNombreEmisorReceptor : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura && ctx.Factura is not null;
+        ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

@@ -24,7 +24,7 @@ public sealed class ReglaMetodoPagoPpdFormaPago99 : IReglaSat
     /// PPD is matched ignoring case here; the exact casing of MetodoPago is judged by MET-003.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && string.Equals(ctx.Factura.MetodoPago, "PPD", StringComparison.OrdinalIgnoreCase);
 

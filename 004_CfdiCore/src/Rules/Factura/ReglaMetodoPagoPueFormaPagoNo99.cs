@@ -26,7 +26,7 @@ public sealed class ReglaMetodoPagoPueFormaPagoNo99 : IReglaSat
     /// PUE is matched ignoring case, and its exact literal is left to MET-003.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && string.Equals(ctx.Factura.MetodoPago, "PUE", StringComparison.OrdinalIgnoreCase);
 

@@ -37,7 +37,7 @@ public sealed class ReglaNumRegIdTribAusenteSiNacional : IReglaSat
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx)
     {
-        if (ctx.Tipo != TipoCfdi.Factura || ctx.Factura is null)
+        if (ctx.Tipo != TipoComprobante.Factura || ctx.Factura is null)
         {
             return false;
         }

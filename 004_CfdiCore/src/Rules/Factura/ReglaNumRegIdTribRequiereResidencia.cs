@@ -30,7 +30,7 @@ public sealed class ReglaNumRegIdTribRequiereResidencia : IReglaSat
     /// nada que validar y la regla queda inerte.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoCfdi.Factura
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && !string.IsNullOrWhiteSpace(ctx.Factura.Receptor.NumRegIdTrib);
 

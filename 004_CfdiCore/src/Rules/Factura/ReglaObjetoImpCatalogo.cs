@@ -26,7 +26,7 @@ public sealed class ReglaObjetoImpCatalogo : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Conceptos.Count > 0;
 
@@ -64,11 +64,11 @@ public sealed class ReglaObjetoImpCatalogo : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} concepto(s) con ObjetoImp fuera del catálogo: " + string.Join(" | ", fallas),
-            nodo: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/@ObjetoImp",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/@ObjetoImp",
+            datos: new Dictionary<string, object>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = detalle,

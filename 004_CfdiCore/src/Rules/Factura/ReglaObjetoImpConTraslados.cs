@@ -19,7 +19,7 @@ public sealed class ReglaObjetoImpConTraslados : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Conceptos.Count > 0;
 
@@ -62,12 +62,12 @@ public sealed class ReglaObjetoImpConTraslados : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} concepto(s) con ObjetoImp='02' sin desglose de impuestos: "
                      + string.Join(" | ", fallas),
-            nodo: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos",
+            datos: new Dictionary<string, object>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = detalle

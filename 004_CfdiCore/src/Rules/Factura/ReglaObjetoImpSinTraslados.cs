@@ -29,7 +29,7 @@ public sealed class ReglaObjetoImpSinTraslados : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Conceptos.Count > 0;
 
@@ -72,12 +72,12 @@ public sealed class ReglaObjetoImpSinTraslados : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} concepto(s) con ObjetoImp 01/04 que traen Traslados: "
                      + string.Join(" | ", fallas),
-            nodo: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Traslados",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Traslados",
+            datos: new Dictionary<string, object>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = detalle

@@ -46,7 +46,7 @@ public sealed class ReglaReceptorNombreUppercase : IReglaSat
 
     public bool AplicaA(ContextoCfdi ctx)
     {
-        if (ctx.Tipo != TipoComprobante.Ingreso || ctx.Factura is null)
+        if (ctx.Tipo != TipoComprobante.Factura || ctx.Factura is null)
         {
             return false;
         }
@@ -70,12 +70,12 @@ public sealed class ReglaReceptorNombreUppercase : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: "Receptor.Nombre '" + nombre + "' contiene caracteres no permitidos por SAT " +
                      "(minúsculas, acentos o el pipe |). Debe ir tal cual la Constancia de Situación Fiscal.",
-            nodo: "/cfdi:Comprobante/cfdi:Receptor/@Nombre",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Receptor/@Nombre",
+            datos: new Dictionary<string, object>
             {
                 ["rfcReceptor"] = factura.Receptor.Rfc ?? string.Empty,
                 ["nombre"] = nombre,

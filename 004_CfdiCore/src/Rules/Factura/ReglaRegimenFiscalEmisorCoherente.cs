@@ -35,7 +35,7 @@ public sealed class ReglaRegimenFiscalEmisorCoherente : IReglaSat
 
     public bool AplicaA(ContextoCfdi ctx)
     {
-        if (ctx.Tipo != TipoComprobante.Ingreso || ctx.Factura is null)
+        if (ctx.Tipo != TipoComprobante.Factura || ctx.Factura is null)
         {
             return false;
         }
@@ -75,11 +75,11 @@ public sealed class ReglaRegimenFiscalEmisorCoherente : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"RegimenFiscal={regimen} aplica a '{aplicaA}' pero RFC Emisor={rfc} es '{personaDerivada}' (largo {rfc.Length}).",
-            nodo: "/cfdi:Comprobante/cfdi:Emisor/@RegimenFiscal",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Emisor/@RegimenFiscal",
+            datos: new Dictionary<string, object>
             {
                 ["regimenFiscal"] = regimen,
                 ["aplicaA"] = aplicaA,

@@ -39,7 +39,7 @@ public sealed class ReglaRegimenFiscalReceptorCoherente : IReglaSat
 
     public bool AplicaA(ContextoCfdi ctx)
     {
-        if (ctx.Tipo != TipoComprobante.Ingreso || ctx.Factura is null)
+        if (ctx.Tipo != TipoComprobante.Factura || ctx.Factura is null)
         {
             return false;
         }
@@ -79,11 +79,11 @@ public sealed class ReglaRegimenFiscalReceptorCoherente : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"RegimenFiscalReceptor={regimen} aplica a '{aplicaA}' pero RFC Receptor={rfc} es '{personaDerivada}' (largo {rfc.Length}).",
-            nodo: "/cfdi:Comprobante/cfdi:Receptor/@RegimenFiscalReceptor",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Receptor/@RegimenFiscalReceptor",
+            datos: new Dictionary<string, object>
             {
                 ["regimenFiscalReceptor"] = regimen,
                 ["aplicaA"] = aplicaA,

@@ -19,7 +19,7 @@ public sealed class ReglaRegimenFiscalReceptorGenericos : IReglaSat
 
     public bool AplicaA(ContextoCfdi ctx)
     {
-        if (ctx.Tipo != TipoComprobante.Ingreso || ctx.Factura is null)
+        if (ctx.Tipo != TipoComprobante.Factura || ctx.Factura is null)
         {
             return false;
         }
@@ -42,12 +42,12 @@ public sealed class ReglaRegimenFiscalReceptorGenericos : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"RegimenFiscalReceptor='{regimen}' debe ser '{RegimenEsperado}' cuando el RFC " +
                      $"Receptor es genérico ({factura.Receptor.Rfc}).",
-            nodo: "/cfdi:Comprobante/cfdi:Receptor/@RegimenFiscalReceptor",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Receptor/@RegimenFiscalReceptor",
+            datos: new Dictionary<string, object>
             {
                 ["rfcReceptor"] = factura.Receptor.Rfc,
                 ["regimenFiscalReceptor"] = regimen,

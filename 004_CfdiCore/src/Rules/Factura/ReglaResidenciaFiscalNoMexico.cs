@@ -25,7 +25,7 @@ public sealed class ReglaResidenciaFiscalNoMexico : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && !string.IsNullOrWhiteSpace(ctx.Factura.Receptor.ResidenciaFiscal);
 
@@ -43,12 +43,12 @@ public sealed class ReglaResidenciaFiscalNoMexico : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Receptor.ResidenciaFiscal='{valor}' no es válido: 'MEX' no se permite. " +
                      "Un receptor residente en México no debe declarar ResidenciaFiscal.",
-            nodo: "/cfdi:Comprobante/cfdi:Receptor/@ResidenciaFiscal",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante/cfdi:Receptor/@ResidenciaFiscal",
+            datos: new Dictionary<string, object>
             {
                 ["rfcReceptor"] = receptor.Rfc ?? string.Empty,
                 ["residenciaFiscal"] = valor

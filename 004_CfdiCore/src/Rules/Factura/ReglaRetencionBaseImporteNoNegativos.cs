@@ -40,7 +40,7 @@ public sealed class ReglaRetencionBaseImporteNoNegativos : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && (ctx.Factura.Conceptos.Any(c => c.ImpuestosRetenidos.Count > 0)
             || ctx.Factura.Impuestos.Retenidos.Count > 0);
@@ -93,11 +93,11 @@ public sealed class ReglaRetencionBaseImporteNoNegativos : IReglaSat
         }
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} campo(s) negativo(s) en Retenciones.",
-            nodo: "/cfdi:Comprobante//cfdi:Retencion/@Base|/cfdi:Comprobante//cfdi:Retencion/@Importe",
-            detalle: new Dictionary<string, object>
+            xpath: "/cfdi:Comprobante//cfdi:Retencion/@Base|/cfdi:Comprobante//cfdi:Retencion/@Importe",
+            datos: new Dictionary<string, object>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = fallas

@@ -91,8 +91,8 @@ public sealed class ReglaRetencionImporteCuadraConTasa : IReglaSat
                 $"Hay {fallas.Count} Retencion(es) con Importe que no cuadra Base×Tasa " +
                 $"(ej. Concepto[{fallas[0]["indiceConcepto"]}] {fallas[0]["impuesto"]}: " +
                 $"importe={fallas[0]["importe"]}, esperado={fallas[0]["esperado"]}).",
-            pathXml: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion/@Importe",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion/@Importe",
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = fallas,

@@ -76,8 +76,8 @@ public sealed class ReglaRetencionImpuestoCatalogo : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} Retencion(es) con Impuesto fuera de c_Impuesto.",
-            pathXml: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion/@Impuesto",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion/@Impuesto",
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = fallas,

@@ -73,8 +73,8 @@ public sealed class ReglaRetencionTipoFactorNoExento : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} Retencion(es) con TipoFactor fuera de {{Tasa, Cuota}}.",
-            pathXml: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion/@TipoFactor",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion/@TipoFactor",
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = fallas,

@@ -28,7 +28,7 @@ public sealed class ReglaRetencionesAgregadasUnicas : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobante.Ingreso
+        ctx.Tipo == TipoComprobante.Factura
         && ctx.Factura is not null
         && ctx.Factura.Impuestos.Retenidos.Count > 0;
 
@@ -48,8 +48,8 @@ public sealed class ReglaRetencionesAgregadasUnicas : IReglaSat
                 SeveridadPorDefecto,
                 $"Retención agregada duplicada para el Impuesto={duplicados.Key}: " +
                 $"aparece {duplicados.Count()} veces. Debe consolidarse en un solo registro.",
-                nodo: "/cfdi:Comprobante/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion",
-                detalle: new Dictionary<string, object>
+                xpath: "/cfdi:Comprobante/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion",
+                datos: new Dictionary<string, object>
                 {
                     ["impuestoDuplicado"] = duplicados.Key,
                     ["ocurrencias"] = duplicados.Count()

@@ -63,7 +63,7 @@ public sealed class ReglaRetencionesComprobanteIgualAgregadoConceptos : IReglaSa
                     Codigo,
                     SeveridadPorDefecto,
                     mensaje: $"Retenido del Comprobante (Impuesto={clave}) no tiene contraparte en Conceptos.",
-                    contexto: new Dictionary<string, object?> { ["claveHuerfana"] = clave });
+                    datos: new Dictionary<string, object?> { ["claveHuerfana"] = clave });
             }
 
             // The concept sum was already rounded to two places, away from zero; the header amount
@@ -77,7 +77,7 @@ public sealed class ReglaRetencionesComprobanteIgualAgregadoConceptos : IReglaSa
                     SeveridadPorDefecto,
                     mensaje:
                         $"Retenido (Impuesto={clave}): Comprobante={importeHeader}, Σ Conceptos={sumConceptos}.",
-                    contexto: new Dictionary<string, object?>
+                    datos: new Dictionary<string, object?>
                     {
                         ["clave"] = clave,
                         ["importeComprobante"] = importeHeader,

@@ -40,8 +40,8 @@ public sealed partial class ReglaSerieRegex : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"Serie '{serie}' no respeta la sintaxis SAT t_SerieFolio.",
-            pathXml: "/cfdi:Comprobante/@Serie",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/@Serie",
+            datos: new Dictionary<string, object?>
             {
                 ["serie"] = serie,
                 ["longitud"] = serie.Length,

@@ -46,7 +46,7 @@ public sealed class ReglaSubtotalCuadra : IReglaSat
             SeveridadPorDefecto,
             mensaje: $"SubTotal declarado ({declarado:F2}) difiere de la suma de Importe " +
                      $"de conceptos ({sumaConceptos:F2}) en {diferencia:F2}.",
-            contexto: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["subTotalDeclarado"] = declarado,
                 ["sumaConceptos"] = sumaConceptos,

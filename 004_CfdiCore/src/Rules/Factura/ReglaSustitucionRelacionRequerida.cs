@@ -64,8 +64,8 @@ public sealed class ReglaSustitucionRelacionRequerida : IReglaSat
                 $"La factura sustituye al CFDI {esperado} (refacturación) pero no lo declara con " +
                 $"CfdiRelacionados TipoRelacion '{TipoSustitucion}'. Cancelar y reemitir es sustitución: " +
                 "sin la relación, el SAT ve el comprobante nuevo desligado del que reemplaza.",
-            pathXml: "/cfdi:Comprobante/cfdi:CfdiRelacionados",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante/cfdi:CfdiRelacionados",
+            datos: new Dictionary<string, object?>
             {
                 ["tipoRelacionEsperado"] = TipoSustitucion,
                 ["uuidSustituido"] = esperado,

@@ -55,8 +55,8 @@ public sealed class ReglaTasaOCuotaValidaPorImpuesto : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} combinación(es) inválida(s): " + string.Join(" | ", fallas),
-            pathXml: "/cfdi:Comprobante//cfdi:Impuesto",
-            contexto: new Dictionary<string, object?>
+            xpath: "/cfdi:Comprobante//cfdi:Impuesto",
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
             });

@@ -37,7 +37,7 @@ public sealed class ReglaTipoComprobanteFactura : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             mensaje: $"TipoDeComprobante '{tipo}' no es válido para Factura. Esperado 'I' o 'E'.",
-            pathXml: "/cfdi:Comprobante/@TipoDeComprobante",
-            contexto: new Dictionary<string, object?> { ["tipoDeComprobante"] = tipo });
+            xpath: "/cfdi:Comprobante/@TipoDeComprobante",
+            datos: new Dictionary<string, object?> { ["tipoDeComprobante"] = tipo });
     }
 }

@@ -27,7 +27,7 @@ public sealed class ReglaTipoFactorCatalogo : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso && ctx.Factura is not null;
+        ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
@@ -55,7 +55,7 @@ public sealed class ReglaTipoFactorCatalogo : IReglaSat
             SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} impuesto(s) con TipoFactor fuera de catálogo: {string.Join(" | ", fallas)}",
             xpath: "/cfdi:Comprobante//cfdi:Impuesto/@TipoFactor",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count
             });

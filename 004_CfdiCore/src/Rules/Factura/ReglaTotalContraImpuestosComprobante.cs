@@ -17,7 +17,7 @@ public sealed class ReglaTotalContraImpuestosComprobante : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso && ctx.Factura is not null;
+        ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
@@ -41,7 +41,7 @@ public sealed class ReglaTotalContraImpuestosComprobante : IReglaSat
             mensaje:
                 $"Total ({f.Total}) ≠ SubTotal ({f.SubTotal}) − Descuento ({f.Descuento}) + " +
                 $"TotalImpuestosTrasladados ({totalTrasl}) − TotalImpuestosRetenidos ({totalRet}) = {esperado}.",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["total"] = f.Total,
                 ["subTotal"] = f.SubTotal,

@@ -18,7 +18,7 @@ public sealed class ReglaTotalCuadra : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso && ctx.Factura is not null;
+        ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
@@ -48,7 +48,7 @@ public sealed class ReglaTotalCuadra : IReglaSat
                 $"TrasladIVA({f.Impuestos.TotalImpuestosTrasladados:F2}) − " +
                 $"Retenidos({f.Impuestos.TotalImpuestosRetenidos:F2}) = " +
                 $"{sumaCalculada:F2}. Diferencia {diferencia:F2}.",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["totalDeclarado"] = f.Total,
                 ["totalCalculado"] = sumaCalculada,

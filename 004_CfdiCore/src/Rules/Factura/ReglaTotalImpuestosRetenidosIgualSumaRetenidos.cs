@@ -22,7 +22,7 @@ public sealed class ReglaTotalImpuestosRetenidosIgualSumaRetenidos : IReglaSat
     /// nonzero.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         ctx.Factura.Impuestos.Retenidos.Count > 0;
 
@@ -42,7 +42,7 @@ public sealed class ReglaTotalImpuestosRetenidosIgualSumaRetenidos : IReglaSat
             Codigo, SeveridadPorDefecto,
             $"TotalImpuestosRetenidos ({imp.TotalImpuestosRetenidos}) ≠ " +
             $"Σ Retenidos.Importe ({sumaRet}).",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["totalImpuestosRetenidos"] = imp.TotalImpuestosRetenidos,
                 ["sumaRetenidos"] = sumaRet

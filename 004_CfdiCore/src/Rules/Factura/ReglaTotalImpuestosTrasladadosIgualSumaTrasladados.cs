@@ -22,7 +22,7 @@ public sealed class ReglaTotalImpuestosTrasladadosIgualSumaTrasladados : IReglaS
     /// with an empty list is not caught here.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         ctx.Factura.Impuestos.Trasladados.Count > 0;
 
@@ -41,7 +41,7 @@ public sealed class ReglaTotalImpuestosTrasladadosIgualSumaTrasladados : IReglaS
             Codigo, SeveridadPorDefecto,
             $"TotalImpuestosTrasladados ({imp.TotalImpuestosTrasladados}) ≠ " +
             $"Σ Trasladados.Importe ({sumaTrasl}).",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["totalImpuestosTrasladados"] = imp.TotalImpuestosTrasladados,
                 ["sumaTrasladados"] = sumaTrasl

@@ -27,7 +27,7 @@ public sealed class ReglaTotalesImpuestosDecimalesMoneda : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso && ctx.Factura is not null;
+        ctx.Tipo == TipoComprobante.Factura && ctx.Factura is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
@@ -53,7 +53,7 @@ public sealed class ReglaTotalesImpuestosDecimalesMoneda : IReglaSat
             Codigo, SeveridadPorDefecto,
             $"Moneda={f.Moneda} permite máximo {max.Value} decimales: {string.Join("; ", fallas)}",
             xpath: "/cfdi:Comprobante/cfdi:Impuestos",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["moneda"] = f.Moneda,
                 ["maxDecimales"] = max.Value,

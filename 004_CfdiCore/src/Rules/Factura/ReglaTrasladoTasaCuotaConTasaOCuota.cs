@@ -31,7 +31,7 @@ public sealed class ReglaTrasladoTasaCuotaConTasaOCuota : IReglaSat
     /// at here.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         ctx.Factura.Conceptos.Any(c => c.ImpuestosTrasladados.Count > 0);
 
@@ -76,7 +76,7 @@ public sealed class ReglaTrasladoTasaCuotaConTasaOCuota : IReglaSat
             $"TasaOCuota: {string.Join(" | ", fallas)}",
             xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/" +
                    "cfdi:Traslados/cfdi:Traslado/@TasaOCuota",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,
                 ["fallas"] = detalles

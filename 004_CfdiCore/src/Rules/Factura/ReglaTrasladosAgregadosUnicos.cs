@@ -19,7 +19,7 @@ public sealed class ReglaTrasladosAgregadosUnicos : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         ctx.Factura.Impuestos.Trasladados.Count > 0;
 
@@ -43,7 +43,7 @@ public sealed class ReglaTrasladosAgregadosUnicos : IReglaSat
                 $"TipoFactor={grupo.Key.TipoFactor}, TasaOCuota={grupo.Key.TasaOCuota}): " +
                 $"aparece {grupo.Count()} veces. Debe consolidarse en un solo registro.",
                 xpath: "/cfdi:Comprobante/cfdi:Impuestos/cfdi:Traslados/cfdi:Traslado",
-                detalles: new Dictionary<string, object?>
+                datos: new Dictionary<string, object?>
                 {
                     ["combinacionDuplicada"] = claveStr,
                     ["ocurrencias"] = grupo.Count()

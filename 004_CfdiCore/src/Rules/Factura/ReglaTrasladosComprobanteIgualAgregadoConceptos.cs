@@ -18,7 +18,7 @@ public sealed class ReglaTrasladosComprobanteIgualAgregadoConceptos : IReglaSat
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         ctx.Factura.Impuestos.Trasladados.Count > 0;
 
@@ -47,7 +47,7 @@ public sealed class ReglaTrasladosComprobanteIgualAgregadoConceptos : IReglaSat
                     $"Trasladado del Comprobante (Clave={trasladoComp.Clave}, " +
                     $"TipoFactor={trasladoComp.TipoFactor}, TasaOCuota={trasladoComp.TasaOCuota}) " +
                     "no tiene contraparte en Conceptos.",
-                    detalles: new Dictionary<string, object?>
+                    datos: new Dictionary<string, object?>
                     {
                         ["claveHuerfana"] = $"{trasladoComp.Clave}/{trasladoComp.TipoFactor}/{trasladoComp.TasaOCuota}"
                     });
@@ -62,7 +62,7 @@ public sealed class ReglaTrasladosComprobanteIgualAgregadoConceptos : IReglaSat
                     Codigo, SeveridadPorDefecto,
                     $"Trasladado ({trasladoComp.Clave}/{trasladoComp.TipoFactor}/{trasladoComp.TasaOCuota}): " +
                     $"Comprobante={importeComp}, Σ Conceptos={importeConceptos}.",
-                    detalles: new Dictionary<string, object?>
+                    datos: new Dictionary<string, object?>
                     {
                         ["clave"] = $"{trasladoComp.Clave}/{trasladoComp.TipoFactor}/{trasladoComp.TasaOCuota}",
                         ["importeComprobante"] = importeComp,

@@ -30,7 +30,7 @@ public sealed class ReglaUsoCfdiGenericoS01 : IReglaSat
     /// Receptor RFC matching ignores case, so "xaxx010101000" also triggers the rule.
     /// </summary>
     public bool AplicaA(ContextoCfdi ctx) =>
-        ctx.Tipo == TipoComprobanteCfdi.Ingreso &&
+        ctx.Tipo == TipoComprobante.Factura &&
         ctx.Factura is not null &&
         (string.Equals(ctx.Factura.Receptor.Rfc, GenericoNacional, StringComparison.OrdinalIgnoreCase)
       || string.Equals(ctx.Factura.Receptor.Rfc, GenericoExtranjero, StringComparison.OrdinalIgnoreCase));
@@ -50,7 +50,7 @@ public sealed class ReglaUsoCfdiGenericoS01 : IReglaSat
             $"Receptor con RFC genérico '{f.Receptor.Rfc}' requiere UsoCFDI='{UsoCfdiRequerido}'; " +
             $"se recibió '{f.UsoCFDI}'.",
             xpath: "/cfdi:Comprobante/cfdi:Receptor/@UsoCFDI",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["rfcReceptor"] = f.Receptor.Rfc,
                 ["usoCfdiEsperado"] = UsoCfdiRequerido,

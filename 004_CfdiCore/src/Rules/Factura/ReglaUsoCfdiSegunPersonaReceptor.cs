@@ -74,7 +74,7 @@ public sealed class ReglaUsoCfdiSegunPersonaReceptor : IReglaSat
             return ResultadoRegla.Ok(Codigo);
 
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"UsoCFDI={f.UsoCFDI} requiere persona '{personaAceptada}', pero RFC={rfc} es '{personaReceptor}'.",
             datos: new Dictionary<string, object?>

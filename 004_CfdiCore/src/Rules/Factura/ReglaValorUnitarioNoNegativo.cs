@@ -55,10 +55,10 @@ public sealed class ReglaValorUnitarioNoNegativo : IReglaSat
         // pathXml points to the attribute in general, not to one concepto; the indexes are in
         // datos["fallas"].
         return ResultadoRegla.Falla(
-            codigo: Codigo,
+            codigoRegla: Codigo,
             severidad: SeveridadPorDefecto,
             mensaje: $"Hay {fallas.Count} concepto(s) con ValorUnitario no positivo: {string.Join(" | ", fallas)}",
-            pathXml: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/@ValorUnitario",
+            xpath: "/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/@ValorUnitario",
             datos: new Dictionary<string, object?>
             {
                 ["cantidadFallas"] = fallas.Count,

@@ -39,7 +39,7 @@ internal static class EvaluadorUsoRegimen
             severidad,
             $"UsoCFDI={usoCfdi} no está admitido para RegimenFiscalReceptor={regimenReceptor}. " +
             $"El SAT admite: {string.Join(", ", regimenesPermitidos)}.",
-            xpathSat: "/cfdi:Comprobante/cfdi:Receptor/@UsoCFDI",
+            xpath: "/cfdi:Comprobante/cfdi:Receptor/@UsoCFDI",
             datos: new Dictionary<string, object?>
             {
                 ["usoCfdi"] = usoCfdi ?? string.Empty,

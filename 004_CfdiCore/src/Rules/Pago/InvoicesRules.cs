@@ -48,8 +48,8 @@ public sealed class ReglaImpSaldoInsolutoCuadra : IReglaSat
                     return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                         $"Pago #{i + 1}, DR #{j + 1}: ImpSaldoInsoluto declarado ({dr.ImpSaldoInsoluto:F2}) " +
                         $"difiere de SaldoAnt-Pagado ({esperado:F2}) en {diff:F2}.",
-                        propiedadAfectada: null,
-                        detalles: new Dictionary<string, object?>
+                        xpath: null,
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"] = j + 1,
@@ -131,7 +131,7 @@ public sealed class ReglaImpuestoDrCatalogo : IReglaSat
         if (fallas.Count == 0) return ResultadoRegla.Ok(Codigo);
         return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            detalles: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }
 
@@ -178,7 +178,7 @@ public sealed partial class ReglaImpuestoDrTasaCuotaConImporte : IReglaSat
         if (fallas.Count == 0) return ResultadoRegla.Ok(Codigo);
         return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            detalles: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }
 
@@ -222,7 +222,7 @@ public sealed class ReglaImpuestosPConsolidaDr : IReglaSat
 
         return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            detalles: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 
     private static void ValidarTrasladosConsolidados(PagoIndividualDto p, int indicePago,

@@ -35,8 +35,8 @@ public sealed class ReglaFechaPagoFormato : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     $"Pago #{i + 1}: FechaPago no puede ser DateTime default.",
-                    campo: null,
-                    detalle: new Dictionary<string, object?>
+                    xpath: null,
+                    datos: new Dictionary<string, object?>
                     {
                         ["indicePago"] = i + 1,
                         ["fechaPago"]  = p.FechaPago

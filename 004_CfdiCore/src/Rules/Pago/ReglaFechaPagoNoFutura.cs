@@ -35,8 +35,8 @@ public sealed class ReglaFechaPagoNoFutura : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     $"Pago #{i + 1}: FechaPago '{p.FechaPago:yyyy-MM-ddTHH:mm:ss}' es futura más allá de 24h (límite '{limite:yyyy-MM-ddTHH:mm:ss}').",
-                    campo: null,
-                    detalle: new Dictionary<string, object?>
+                    xpath: null,
+                    datos: new Dictionary<string, object?>
                     {
                         ["indicePago"] = i + 1,
                         ["fechaPago"]  = p.FechaPago.ToString("yyyy-MM-ddTHH:mm:ss"),

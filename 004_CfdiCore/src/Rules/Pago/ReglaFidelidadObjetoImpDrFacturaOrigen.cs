@@ -53,7 +53,7 @@ public sealed class ReglaFidelidadObjetoImpDrFacturaOrigen : IReglaSat
         return ResultadoRegla.Falla(
             Codigo, SeveridadPorDefecto,
             mensaje: string.Join(" | ", fallas),
-            campo: null,
-            detalle: new Dictionary<string, object?> { ["fallas"] = fallas });
+            xpath: null,
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

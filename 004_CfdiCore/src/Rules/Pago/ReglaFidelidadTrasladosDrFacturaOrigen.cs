@@ -43,8 +43,8 @@ public sealed class ReglaFidelidadTrasladosDrFacturaOrigen : IReglaSat
         return ResultadoRegla.Falla(
             Codigo, SeveridadPorDefecto,
             mensaje: string.Join(" | ", fallas),
-            campo: null,
-            detalle: new Dictionary<string, object?> { ["fallas"] = fallas });
+            xpath: null,
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 
     private static void ValidarDr(DocumentoRelacionadoDto dr, int idxP, int idxD, List<string> fallas)

@@ -42,8 +42,8 @@ public sealed class ReglaFormaDePagoPCatalogo : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     mensaje: $"Pago #{i + 1}: FormaDePagoP '99' (Por definir) no está permitido en CFDI tipo Pago.",
-                    campo: null,
-                    detalle: new Dictionary<string, object?>
+                    xpath: null,
+                    datos: new Dictionary<string, object?>
                     {
                         ["indicePago"]      = i + 1,
                         ["formaDePagoP"]    = "99"
@@ -57,8 +57,8 @@ public sealed class ReglaFormaDePagoPCatalogo : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     mensaje: $"Pago #{i + 1}: FormaDePagoP '{p.FormaDePagoP}' no existe en catálogo c_FormaPago.",
-                    campo: null,
-                    detalle: new Dictionary<string, object?>
+                    xpath: null,
+                    datos: new Dictionary<string, object?>
                     {
                         ["indicePago"]      = i + 1,
                         ["formaDePagoP"]    = p.FormaDePagoP ?? "(null)"

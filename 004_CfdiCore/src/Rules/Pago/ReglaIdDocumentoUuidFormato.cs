@@ -46,8 +46,8 @@ public sealed class ReglaIdDocumentoUuidFormato : IReglaSat
                     return ResultadoRegla.Falla(
                         Codigo, SeveridadPorDefecto,
                         $"Pago #{i + 1}, DR #{d + 1}: IdDocumento '{dr.IdDocumento}' no es UUID válido.",
-                        campo: null,
-                        detalle: new Dictionary<string, object?>
+                        xpath: null,
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"]   = d + 1,

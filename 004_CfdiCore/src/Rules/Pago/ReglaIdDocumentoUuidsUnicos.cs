@@ -38,8 +38,8 @@ public sealed class ReglaIdDocumentoUuidsUnicos : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     $"Pago #{i + 1}: IdDocumento '{duplicado.Key}' duplicado en {duplicado.Count()} DocumentosRelacionados.",
-                    campo: null,
-                    detalle: new Dictionary<string, object?>
+                    xpath: null,
+                    datos: new Dictionary<string, object?>
                     {
                         ["indicePago"]          = i + 1,
                         ["idDocumentoDuplicado"] = duplicado.Key,

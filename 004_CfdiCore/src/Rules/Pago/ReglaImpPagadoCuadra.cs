@@ -61,7 +61,7 @@ public sealed class ReglaImpPagadoCuadra : IReglaSat
 
         return fallas.Count > 0
             ? ResultadoRegla.Falla(Codigo, SeveridadPorDefecto, string.Join(" | ", fallas),
-                detalles: new Dictionary<string, object?> { ["fallas"] = fallas })
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas })
             : ResultadoRegla.Ok(Codigo);
     }
 }

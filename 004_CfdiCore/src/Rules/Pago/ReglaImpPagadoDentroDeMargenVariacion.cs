@@ -81,7 +81,7 @@ public sealed class ReglaImpPagadoDentroDeMargenVariacion : IReglaSat
 
         return fallas.Count > 0
             ? ResultadoRegla.Falla(Codigo, SeveridadPorDefecto, string.Join(" | ", fallas),
-                detalles: new Dictionary<string, object?> { ["fallas"] = fallas })
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas })
             : ResultadoRegla.Ok(Codigo);
     }
 }

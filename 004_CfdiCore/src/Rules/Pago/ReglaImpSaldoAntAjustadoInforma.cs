@@ -55,7 +55,7 @@ public sealed class ReglaImpSaldoAntAjustadoInforma : IReglaSat
                         $"Pago #{i + 1}, DR #{j + 1}: saldo ERP {saldoErp:F2} menor que el pago " +
                         $"recibido {dr.ImpPagado:F2}; ImpSaldoAnt ajustado a {dr.ImpSaldoAnt:F2} " +
                         $"(+{delta:F2}), saldo insoluto 0.",
-                        detalles: new Dictionary<string, object?>
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"] = j + 1,

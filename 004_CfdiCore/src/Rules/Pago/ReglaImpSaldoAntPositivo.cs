@@ -37,7 +37,7 @@ public sealed class ReglaImpSaldoAntPositivo : IReglaSat
                 {
                     return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                         $"Pago #{i + 1}, DR #{j + 1}: ImpSaldoAnt debe ser > 0 (recibido {dr.ImpSaldoAnt:F2}).",
-                        detalles: new Dictionary<string, object?>
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"] = j + 1,

@@ -69,7 +69,7 @@ public sealed class ReglaImporteDrCuadra : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            detalles: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 
     private static void ValidarLista(

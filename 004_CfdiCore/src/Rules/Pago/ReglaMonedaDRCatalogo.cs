@@ -43,7 +43,7 @@ public sealed class ReglaMonedaDRCatalogo : IReglaSat
                 {
                     return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                         $"Pago #{i + 1}, DR #{j + 1}: MonedaDR 'XXX' (sin moneda definida) no está permitida.",
-                        detalles: new Dictionary<string, object?>
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"] = j + 1,
@@ -56,7 +56,7 @@ public sealed class ReglaMonedaDRCatalogo : IReglaSat
                 {
                     return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                         $"Pago #{i + 1}, DR #{j + 1}: MonedaDR '{dr.MonedaDR}' no existe en catálogo c_Moneda.",
-                        detalles: new Dictionary<string, object?>
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"] = j + 1,

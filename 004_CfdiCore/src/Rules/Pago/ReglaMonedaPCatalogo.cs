@@ -47,7 +47,7 @@ public sealed class ReglaMonedaPCatalogo : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     $"Pago #{i + 1}: MonedaP 'XXX' (sin moneda definida) no está permitida en CFDI tipo Pago.",
-                    detalles: new Dictionary<string, object?>
+                    datos: new Dictionary<string, object?>
                     {
                         ["indicePago"] = i + 1,
                         ["monedaP"] = "XXX"
@@ -61,7 +61,7 @@ public sealed class ReglaMonedaPCatalogo : IReglaSat
                 return ResultadoRegla.Falla(
                     Codigo, SeveridadPorDefecto,
                     $"Pago #{i + 1}: MonedaP '{individual.MonedaP}' no existe en catálogo c_Moneda.",
-                    detalles: new Dictionary<string, object?>
+                    datos: new Dictionary<string, object?>
                     {
                         ["indicePago"] = i + 1,
                         ["monedaP"] = individual.MonedaP ?? "(null)"

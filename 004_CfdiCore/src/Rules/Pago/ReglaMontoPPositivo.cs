@@ -42,6 +42,6 @@ public sealed class ReglaMontoPPositivo : IReglaSat
             : ResultadoRegla.Falla(
                 Codigo, SeveridadPorDefecto,
                 string.Join(" | ", fallas),
-                detalles: new Dictionary<string, object?> { ["fallas"] = fallas });
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

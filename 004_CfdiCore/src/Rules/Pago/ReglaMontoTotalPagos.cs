@@ -88,7 +88,7 @@ public sealed class ReglaMontoTotalPagos : IReglaSat
         return ResultadoRegla.Falla(
             Codigo, SeveridadPorDefecto,
             $"MontoTotalPagos declarado ({declarado:F2}) difiere de la suma de {pago.Pagos.Count} pago(s) ({sumaMontos:F2}) en {diferencia:F2}.",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["declarado"] = declarado,
                 ["suma"] = sumaMontos,

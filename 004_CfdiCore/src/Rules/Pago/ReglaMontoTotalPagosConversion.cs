@@ -74,7 +74,7 @@ public sealed class ReglaMontoTotalPagosConversion : IReglaSat
             $"SUM-002 MontoTotalPagos declarado ({declarado:F2}) difiere de la suma de " +
             $"{pago.Pagos.Count} pago(s) ({sumaMontos:F2}) en {diferencia:F2} " +
             "(misma-moneda; conversión multimoneda diferida).",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["declarado"] = declarado,
                 ["suma"] = sumaMontos,

@@ -78,7 +78,7 @@ public sealed class ReglaMontoTotalPagosConversionMultimoneda : IReglaSat
             SeveridadPorDefecto,
             $"SUM-003 MontoTotalPagos declarado ({declarado:F2}) difiere de " +
             $"redondeo(Σ Monto×TipoCambioP) ({sumaConvertida:F2}) en {diferencia:F2}.",
-            detalles: new Dictionary<string, object?>
+            datos: new Dictionary<string, object?>
             {
                 ["declarado"] = declarado,
                 ["sumaConvertida"] = sumaConvertida,

@@ -54,6 +54,6 @@ public sealed class ReglaNomBancoOrdExtRequeridoRfcGenerico : IReglaSat
             : ResultadoRegla.Falla(
                 Codigo, SeveridadPorDefecto,
                 string.Join(" | ", fallas),
-                detalles: new Dictionary<string, object?> { ["fallas"] = fallas });
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

@@ -39,7 +39,7 @@ public sealed class ReglaNumParcialidadPositiva : IReglaSat
                     return ResultadoRegla.Falla(
                         Codigo, SeveridadPorDefecto,
                         $"Pago #{i + 1}, DR #{j + 1}: NumParcialidad debe ser ≥ 1 (recibido {dr.NumParcialidad}).",
-                        detalles: new Dictionary<string, object?>
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"] = j + 1,

@@ -49,7 +49,7 @@ public sealed class ReglaObjetoImpDRCatalogo : IReglaSat
                     return ResultadoRegla.Falla(
                         Codigo, SeveridadPorDefecto,
                         $"Pago #{i + 1}, DR #{j + 1}: ObjetoImpDR '{dr.ObjetoImpDR}' no existe en catálogo c_ObjetoImp.",
-                        detalles: new Dictionary<string, object?>
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"] = i + 1,
                             ["indiceDR"] = j + 1,

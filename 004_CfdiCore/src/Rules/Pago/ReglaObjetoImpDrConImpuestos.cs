@@ -60,6 +60,6 @@ public sealed class ReglaObjetoImpDrConImpuestos : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            contexto: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

@@ -35,7 +35,7 @@ public sealed class ReglaReceptorNombrePago : IReglaSat
                 Codigo,
                 SeveridadPorDefecto,
                 mensaje: "Receptor.Nombre es obligatorio en CFDI tipo Pago.",
-                contexto: new Dictionary<string, object?>
+                datos: new Dictionary<string, object?>
                 {
                     ["nombre"] = pago.Receptor.Nombre ?? "(null)"
                 });

@@ -57,6 +57,6 @@ public sealed class ReglaRetencionPUnicaPorImpuesto : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            contexto: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

@@ -55,7 +55,7 @@ public sealed class ReglaRetencionesPSumaCuadra : IReglaSat
                             Codigo,
                             SeveridadPorDefecto,
                             mensaje: $"Pago #{i + 1}, Retención #{j + 1}: BaseP debe ser > 0 (recibido {r.Base:F2}).",
-                            contexto: new Dictionary<string, object?>
+                            datos: new Dictionary<string, object?>
                             {
                                 ["indicePago"] = i + 1,
                                 ["indiceRetencion"] = j + 1,
@@ -69,7 +69,7 @@ public sealed class ReglaRetencionesPSumaCuadra : IReglaSat
                             Codigo,
                             SeveridadPorDefecto,
                             mensaje: $"Pago #{i + 1}, Retención #{j + 1}: ImporteP debe ser ≥ 0 (recibido {r.Importe:F2}).",
-                            contexto: new Dictionary<string, object?>
+                            datos: new Dictionary<string, object?>
                             {
                                 ["indicePago"] = i + 1,
                                 ["indiceRetencion"] = j + 1,

@@ -66,6 +66,6 @@ public sealed class ReglaRfcEmisorCtaBenProhibidoSinFormaPago : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            contexto: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

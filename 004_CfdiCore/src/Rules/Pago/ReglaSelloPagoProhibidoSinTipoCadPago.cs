@@ -52,6 +52,6 @@ public sealed class ReglaSelloPagoProhibidoSinTipoCadPago : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            contexto: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

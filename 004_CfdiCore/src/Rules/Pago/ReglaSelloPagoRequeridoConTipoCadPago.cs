@@ -51,6 +51,6 @@ public sealed class ReglaSelloPagoRequeridoConTipoCadPago : IReglaSat
             Codigo,
             SeveridadPorDefecto,
             string.Join(" | ", fallas),
-            contexto: new Dictionary<string, object?> { ["fallas"] = fallas });
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

@@ -62,7 +62,7 @@ public sealed class ReglaTasaOCuotaDrCatalogo : IReglaSat
                 Codigo,
                 SeveridadPorDefecto,
                 string.Join(" | ", fallas),
-                extras: new Dictionary<string, object?> { ["fallas"] = fallas });
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 
     private void ValidarLista(

@@ -57,7 +57,7 @@ public sealed class ReglaTasaOCuotaPRetencionCatalogo : IReglaSat
                         SeveridadPorDefecto,
                         $"Pago #{i + 1}, Retención #{k + 1}: combinación inválida en c_TasaOCuota " +
                         $"(Impuesto='{imp.Clave}', TipoFactor='{imp.TipoFactor}', TasaOCuota='{tasa}').",
-                        extras: new Dictionary<string, object?>
+                        datos: new Dictionary<string, object?>
                         {
                             ["indicePago"]      = i + 1,
                             ["indiceRetencion"] = k + 1,

@@ -44,6 +44,6 @@ public sealed class ReglaTipoCadPagoProhibidoSinFormaPago03 : IReglaSat
                 Codigo,
                 SeveridadPorDefecto,
                 string.Join(" | ", fallas),
-                extras: new Dictionary<string, object?> { ["fallas"] = fallas });
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

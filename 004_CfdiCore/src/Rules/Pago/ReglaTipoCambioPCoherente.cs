@@ -36,7 +36,7 @@ public sealed class ReglaTipoCambioPCoherente : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"Pago #{i + 1}: TipoCambioP debe ser 1 cuando MonedaP='MXN' (recibido {p.TipoCambioP}).",
-                    extras: new Dictionary<string, object?> { ["indicePago"] = i + 1, ["monedaP"] = p.MonedaP, ["tipoCambioP"] = p.TipoCambioP });
+                    datos: new Dictionary<string, object?> { ["indicePago"] = i + 1, ["monedaP"] = p.MonedaP, ["tipoCambioP"] = p.TipoCambioP });
             }
 
             if (!monedaMx && p.TipoCambioP <= 0m)
@@ -45,7 +45,7 @@ public sealed class ReglaTipoCambioPCoherente : IReglaSat
                     Codigo,
                     SeveridadPorDefecto,
                     $"Pago #{i + 1}: TipoCambioP requerido y > 0 cuando MonedaP='{p.MonedaP}' (recibido {p.TipoCambioP}).",
-                    extras: new Dictionary<string, object?> { ["indicePago"] = i + 1, ["monedaP"] = p.MonedaP, ["tipoCambioP"] = p.TipoCambioP });
+                    datos: new Dictionary<string, object?> { ["indicePago"] = i + 1, ["monedaP"] = p.MonedaP, ["tipoCambioP"] = p.TipoCambioP });
             }
         }
 

@@ -69,6 +69,6 @@ public sealed class ReglaTipoFactorDrCatalogo : IReglaSat
             ? ResultadoRegla.Ok(Codigo)
             : ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
                 string.Join(" | ", fallas),
-                extras: new Dictionary<string, object?> { ["fallas"] = fallas });
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

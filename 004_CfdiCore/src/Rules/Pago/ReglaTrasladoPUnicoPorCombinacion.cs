@@ -56,6 +56,6 @@ public sealed class ReglaTrasladoPUnicoPorCombinacion : IReglaSat
                 Codigo,
                 SeveridadPorDefecto,
                 string.Join(" | ", fallas),
-                extras: new Dictionary<string, object?> { ["fallas"] = fallas });
+                datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

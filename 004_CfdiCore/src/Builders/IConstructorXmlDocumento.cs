@@ -1,0 +1,10 @@
+using System.Xml;
+using Cfdi.Core.Modelo;
+
+namespace Cfdi.Core.Builders;
+
+/// <summary>Construye el XML CFDI 4.0 sin sellar de un <see cref="DocumentoDto"/>.</summary>
+public interface IConstructorXmlDocumento
+{
+    XmlDocument Construir(DocumentoDto dto);
+}
