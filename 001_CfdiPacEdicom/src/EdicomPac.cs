@@ -109,7 +109,7 @@ public sealed class EdicomPac : IPac
                 $"El PAC no respondió dentro del tiempo permitido " +
                 $"(techo total {_opciones.TechoTotalSegundos}s, por intento {_opciones.TimeoutSegundos}s). " +
                 bitacora.Resumen(),
-                esTransiente: true, innerException: timeoutEx);
+                esTransiente: true, inner: timeoutEx);
         }
         catch (HttpRequestException httpEx)
         {
@@ -117,8 +117,8 @@ public sealed class EdicomPac : IPac
             // enviar el request.
             throw new ExcepcionPac(
                 "Falla de red al contactar el PAC: " + DescribirCadena(httpEx) + " " + bitacora.Resumen(),
-                esTransiente: true, innerException: httpEx,
-                enviadoAlPac: bitacora.SeEnvioAlgo);
+                esTransiente: true, inner: httpEx,
+                seEnvioAlgo: bitacora.SeEnvioAlgo);
         }
     }
 
@@ -177,13 +177,13 @@ public sealed class EdicomPac : IPac
         {
             throw new ExcepcionPac(
                 $"El PAC no respondió dentro del timeout ({_opciones.TimeoutSegundos}s).",
-                esTransiente: true, innerException: timeoutEx);
+                esTransiente: true, inner: timeoutEx);
         }
         catch (HttpRequestException httpEx)
         {
             throw new ExcepcionPac(
                 "Falla de red al contactar el PAC: " + DescribirCadena(httpEx),
-                esTransiente: true, innerException: httpEx);
+                esTransiente: true, inner: httpEx);
         }
         finally
         {
@@ -260,13 +260,13 @@ public sealed class EdicomPac : IPac
                 $"El PAC no respondió dentro del tiempo permitido " +
                 $"(techo total {_opciones.TechoTotalSegundos}s, por intento {_opciones.TimeoutSegundos}s). " +
                 bitacora.Resumen(),
-                esTransiente: true, innerException: timeoutEx);
+                esTransiente: true, inner: timeoutEx);
         }
         catch (HttpRequestException httpEx)
         {
             throw new ExcepcionPac(
                 "Falla de red al contactar el PAC: " + DescribirCadena(httpEx) + " " + bitacora.Resumen(),
-                esTransiente: true, innerException: httpEx);
+                esTransiente: true, inner: httpEx);
         }
     }
 
@@ -379,13 +379,13 @@ public sealed class EdicomPac : IPac
         {
             throw new ExcepcionPac(
                 $"El PAC no respondió dentro del timeout ({_opciones.TimeoutSegundos}s).",
-                esTransiente: true, innerException: ex);
+                esTransiente: true, inner: ex);
         }
         catch (HttpRequestException ex)
         {
             throw new ExcepcionPac(
                 "Falla de red al contactar el PAC: " + DescribirCadena(ex),
-                esTransiente: true, innerException: ex);
+                esTransiente: true, inner: ex);
         }
     }
 
@@ -438,7 +438,7 @@ public sealed class EdicomPac : IPac
         {
             throw new ExcepcionPac(
                 "La respuesta del PAC no es XML válido: " + ex.Message,
-                esTransiente: false, innerException: ex);
+                esTransiente: false, inner: ex);
         }
 
         XElement? bodyUuid = doc.Root?.Element(SoapEnv + "Body");
@@ -628,7 +628,7 @@ public sealed class EdicomPac : IPac
         {
             throw new ExcepcionPac(
                 "La respuesta del PAC no es XML válido: " + ex.Message,
-                esTransiente: false, innerException: ex);
+                esTransiente: false, inner: ex);
         }
 
         XElement? body = doc.Root?.Element(SoapEnv + "Body");
@@ -713,10 +713,10 @@ public sealed class EdicomPac : IPac
 
             return new ResultadoCancelacion(
                 Aceptada: true,
-                Estatus: estatus,
-                DetalleCrudo: mensaje,
+                CodigoEstatus: estatus ?? string.Empty,
+                Mensaje: mensaje,
                 AcuseXml: acuseXml,
-                YaCancelado: yaCancelado);
+                PreviamenteCancelado: yaCancelado);
         }
 
         string mensajeRechazo = $"Cancelación NO confirmada (el CFDI sigue {estadoCfdi ?? "en estado desconocido"}). " +
@@ -725,8 +725,8 @@ public sealed class EdicomPac : IPac
 
         return new ResultadoCancelacion(
             Aceptada: false,
-            Estatus: estatus,
-            DetalleCrudo: mensajeRechazo,
+            CodigoEstatus: estatus ?? string.Empty,
+            Mensaje: mensajeRechazo,
             AcuseXml: acuseXml);
     }
 
@@ -937,7 +937,7 @@ public sealed class EdicomPac : IPac
         {
             throw new ExcepcionPac(
                 "La respuesta del PAC no es XML válido: " + ex.Message,
-                esTransiente: false, innerException: ex);
+                esTransiente: false, inner: ex);
         }
 
         XElement? body = doc.Root?.Element(SoapEnv + "Body");
@@ -985,7 +985,7 @@ public sealed class EdicomPac : IPac
         {
             throw new ExcepcionPac(
                 $"El contenido de '{returnLocalName}' no es base64 válido: {ex.Message}",
-                esTransiente: false, innerException: ex);
+                esTransiente: false, inner: ex);
         }
 
         // Si los bytes son un ZIP (firma PK\x03\x04) se extrae el XML del comprobante.

@@ -31,7 +31,12 @@ internal sealed class ContenidoObservado : HttpContent
     protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
         => SerializeToStreamAsync(stream, context, CancellationToken.None);
 
-    protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
+    // .NET Framework's HttpContent has no overload with a token to override.
+    protected
+#if !NETFRAMEWORK
+        override
+#endif
+        Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
     {
         // The mark is set before the first byte is written, so a failure during the write already
         // counts as "something was sent".
