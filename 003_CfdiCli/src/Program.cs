@@ -59,7 +59,7 @@ public static class Program
 
             // Any exception from the locator is swallowed below, so startup never depends on
             // Velopack being present.
-            versionInstalada = Velopack.Locators.VelopackLocator.GetDefault(null)?.CurrentlyInstalledVersion?.ToString() ?? string.Empty;
+            versionInstalada = Velopack.Locators.VelopackLocator.Current?.CurrentlyInstalledVersion?.ToString() ?? string.Empty;
 
             Cfdi.Core.InfoAplicacion.Version = versionInstalada;
 
@@ -145,7 +145,7 @@ public static class Program
 
             // The current PID and installed version are recorded so the updater can tell which
             // runs are in flight before it applies a package.
-            ResultadoVuelo resultado = PuertaActualizacion.PorDefecto().RegistrarVuelo(System.Environment.ProcessId, versionInstalada);
+            ResultadoVuelo resultado = PuertaActualizacion.PorDefecto().RegistrarVuelo(System.Environment.ProcessId, versionInstalada, TimeSpan.FromSeconds(10));
 
             if (!resultado.Permitido)
 

@@ -132,7 +132,7 @@ public sealed class CliRunner
             // together with a type.
             RelacionSolicitada? relacion = relFolio.HasValue
                 ? new RelacionSolicitada(relTipo!.Trim(), relFolio.Value) : null;
-            var ambiente = sandbox ? AmbientePacSolicitado.Sandbox : AmbientePacSolicitado.Auto;
+            var ambiente = sandbox ? AmbientePacSolicitado.ForzarSandbox : AmbientePacSolicitado.Auto;
             ctx.ExitCode = await Ejecutar(new ComandoCli(AccionCli.Timbrar, tipo, f, null, ambiente, relacion)).ConfigureAwait(false);
         });
 
@@ -643,11 +643,11 @@ public sealed class CliRunner
                               + (r.BytesPreTimbre > 0 ? $" · pre-timbre {r.BytesPreTimbre:N0} bytes" : ""));
             switch (r.Estado)
             {
-                case EstadoDiagnosticoGetUuid.Reconocido:
+                case EstadoDiagnosticoGetUuid.UuidEncontrado:
                     Console.WriteLine($"[diagnostico] EL PAC SÍ LO RECONOCE — UUID={r.Uuid}");
                     ctx.ExitCode = 0;
                     break;
-                case EstadoDiagnosticoGetUuid.NoReconocido:
+                case EstadoDiagnosticoGetUuid.PacNoReconoce:
                     Console.WriteLine("[diagnostico] EL PAC NO LO RECONOCE (respuesta limpia, sin UUID). Sobre un folio que usted sabe timbrado, esto significaría que la consulta no sirve como evidencia.");
                     // 44 means the PAC answered cleanly without a UUID. 41 means the question
                     // could not be asked at all, so the two cases must not be merged.
@@ -720,7 +720,7 @@ public sealed class CliRunner
             case AccionCli.Timbrar:
                 // This stderr line is emitted only for the CLI sandbox override. Automatic
                 // environment selection prints nothing here.
-                if (cmd.Ambiente == AmbientePacSolicitado.Sandbox)
+                if (cmd.Ambiente == AmbientePacSolicitado.ForzarSandbox)
                 {
                     // Ancla literal del override sandbox.
                     Console.Error.WriteLine("[pac] ambiente=SANDBOX motivo=override-cli");
@@ -731,7 +731,7 @@ public sealed class CliRunner
                         $"[relacion] TipoRelacion={relacion.TipoRelacion} relacionadoFolio={FormatearConteo(relacion.RelacionadoFolio)}");
                 }
                 var rT = await _fachada.TimbrarAsync(cmd.Tipo, cmd.Folio, cmd.Ambiente, cmd.Relacion);
-                if (rT.Estado == EstadoTimbrado.Timbrado)
+                if (rT.Estado == EstadoTimbrado.Exitoso)
                 {
                     Console.WriteLine($"TIMBRADO OK — UUID={rT.Uuid}");
                 }
@@ -765,7 +765,7 @@ public sealed class CliRunner
                 // Rejected warns that it is unknown whether the request got in.
                 switch (DesenlaceCancelacion.De(rC))
                 {
-                    case TipoDesenlaceCancelacion.Cancelado:
+                    case TipoDesenlaceCancelacion.Cancelada:
                         Console.WriteLine($"CANCELACION OK — estatus={rC.CodigoEstatus} — {rC.Mensaje}");
                         return 0;
                     case TipoDesenlaceCancelacion.EnProceso:
@@ -774,7 +774,7 @@ public sealed class CliRunner
                         // Exit 43 means the request is in progress at the SAT. Repeating it could
                         // double the request, so the message tells the operator not to.
                         return 43;
-                    case TipoDesenlaceCancelacion.Rechazado:
+                    case TipoDesenlaceCancelacion.Rechazada:
                         Console.Error.WriteLine(
                             $"CANCELACION FALLO — {rC.Mensaje} — no consta si la solicitud entró; consultar el estado en el SAT antes de repetir");
                         return 30;
@@ -792,20 +792,20 @@ public sealed class CliRunner
     }
 
     /// <summary>
-    /// Traduce el estado del timbrado a exit code: 0 timbrado, 10 rechazo de
-    /// emisión, 20 rechazado, 30 error, 40 requiere revisión, 42/43/44
-    /// respuesta del PAC indeterminada/ilegible/no confirmada; 99 el resto.
+    /// Traduce el estado del timbrado a exit code: 0 timbrado, 10 falla de
+    /// validación, 20 falla de sellado, 30 falla del PAC, 40 requiere revisión,
+    /// 42 ya timbrado, 43 en proceso, 44 falla de persistencia; 99 el resto.
     /// </summary>
     private static int MapearExit(EstadoTimbrado estado) => estado switch
     {
-        EstadoTimbrado.Timbrado => 0,
-        EstadoTimbrado.RechazadoEmision => 10,
-        EstadoTimbrado.Rejected => 20,
-        EstadoTimbrado.Error => 30,
+        EstadoTimbrado.Exitoso => 0,
+        EstadoTimbrado.FalloValidacion => 10,
+        EstadoTimbrado.FalloSellado => 20,
+        EstadoTimbrado.FalloPac => 30,
         EstadoTimbrado.RequiereRevision => 40,
-        EstadoTimbrado.RespuestaPacIndeterminada => 42,
-        EstadoTimbrado.RespuestaPacIlegible => 43,
-        EstadoTimbrado.RespuestaPacNoConfirmada => 44,
+        EstadoTimbrado.YaTimbrado => 42,
+        EstadoTimbrado.EnProceso => 43,
+        EstadoTimbrado.FalloPersistencia => 44,
         _ => 99,
     };
 
@@ -861,14 +861,14 @@ public sealed class CliRunner
                 .ConfigureAwait(false);
             switch (r.Desenlace)
             {
-                // A run in progress in another instance and a blocked run both map to 46, so a
+                // A run in progress in another instance (it holds the lock) maps to 46, so a
                 // scheduler can tell "someone else is running" apart from "did not run" (44).
-                case DesenlaceEjecucionCiclo.EnCurso:
-                case DesenlaceEjecucionCiclo.Bloqueada:
+                case DesenlaceEjecucionCiclo.CicloEnCurso:
                     Console.WriteLine($"{verbo} EN CURSO — {r.Mensaje}");
                     return 46;
-                case DesenlaceEjecucionCiclo.NoCorrio:
-                case DesenlaceEjecucionCiclo.Vencida:
+                case DesenlaceEjecucionCiclo.CicloReciente:
+                case DesenlaceEjecucionCiclo.SinEmisores:
+                case DesenlaceEjecucionCiclo.Deshabilitado:
                     Console.Error.WriteLine($"{verbo} NO CORRIO — {r.Mensaje}");
                     return 44;
                 default:

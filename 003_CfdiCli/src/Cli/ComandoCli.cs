@@ -19,5 +19,5 @@ public sealed record ComandoCli(
     TipoComprobante Tipo,
     int Folio,
     string? Usuario = null,
-    AmbientePacSolicitado Ambiente = AmbientePacSolicitado.Predeterminado,
+    AmbientePacSolicitado Ambiente = AmbientePacSolicitado.Auto,
     RelacionSolicitada? Relacion = null);

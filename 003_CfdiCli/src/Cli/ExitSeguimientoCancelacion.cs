@@ -23,9 +23,9 @@ internal static class ExitSeguimientoCancelacion
         if (exito) return 0;
         if (noEnviada) return 10;
         if (falloSistemico) return 30;
-        // Pending or in-process rows give 43 (retry later); any other state, including no row,
+        // Requested (pending) or in-process rows give 43 (retry later); any other state, including no row,
         // gives 44.
-        return estadoFinal is EstadoSeguimientoCancelacion.Pendiente or EstadoSeguimientoCancelacion.EnProceso
+        return estadoFinal is EstadoSeguimientoCancelacion.Solicitada or EstadoSeguimientoCancelacion.EnProceso
             ? 43
             : 44;
     }

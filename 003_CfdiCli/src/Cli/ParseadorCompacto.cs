@@ -9,7 +9,7 @@ namespace Cfdi.Cli.Cli;
 /// X+letra para cancelar). Sin acoplamiento a System.CommandLine para facilitar pruebas
 /// unitarias.
 ///
-/// Códigos reservados: F=Factura, P=Pago, T=Traslado, D=Devolución.
+/// Códigos reservados: F=Factura, P=Pago, T=Traslado, D=Documento.
 /// </summary>
 public static class ParseadorCompacto
 {
@@ -135,7 +135,7 @@ public static class ParseadorCompacto
             return false;
         }
 
-        comando = new ComandoCli(AccionCli.Timbrar, tipo, folio, Ambiente: AmbientePacSolicitado.Sandbox);
+        comando = new ComandoCli(AccionCli.Timbrar, tipo, folio, Ambiente: AmbientePacSolicitado.ForzarSandbox);
         return true;
     }
 
@@ -157,7 +157,7 @@ public static class ParseadorCompacto
                 tipo = TipoComprobante.Traslado;
                 return true;
             case "D":
-                tipo = TipoComprobante.Devolucion;
+                tipo = TipoComprobante.Documento;
                 return true;
             default:
                 tipo = default;
