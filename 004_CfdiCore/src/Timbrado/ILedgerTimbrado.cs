@@ -18,7 +18,8 @@ public interface ILedgerTimbrado
     Task<ResultadoReclamo> ReclamarAsync(TipoComprobante tipo, int folio, string rfcEmisor,
         CancellationToken ct = default);
     /// <summary>
-    /// Consecrates the UUID. A false return means the row was not moved.
+    /// Consecrates the UUID. A true return means the row already holds a different UUID (a
+    /// double-stamping conflict) and was not moved.
     /// </summary>
     Task<bool> MarcarTimbradoAsync(TipoComprobante tipo, int folio, string uuid, CancellationToken ct = default);
     /// <summary>

@@ -231,11 +231,10 @@ public sealed class SqlLedgerTimbrado : ILedgerTimbrado
 
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
 
-        // A NULL output counts as no conflict. So true means the procedure did not report a
-        // different UUID, not that a row was confirmed as changed.
+        // A NULL output counts as no conflict.
         bool conflicto = pConflicto.Value is bool b && b;
         // Conflicto => UUID distinto ya registrado; nunca sobrescribir.
-        return !conflicto;
+        return conflicto;
     }
 
     public async Task<bool> MarcarEnvioAsync(
