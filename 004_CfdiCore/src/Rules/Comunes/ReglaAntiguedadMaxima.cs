@@ -38,11 +38,10 @@ public sealed class ReglaAntiguedadMaxima : IReglaSat
     public string Descripcion => "El comprobante no debe tener más de 72 horas de antigüedad respecto al ahora (límite SAT pre-PAC).";
     public CategoriaRegla Categoria => CategoriaRegla.Comun;
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ExtraerFecha(ctx) is not null;
 
     /// <summary>
-    /// This rule defines no AplicaA here. If the context type has no date, ExtraerFecha returns
-    /// null and the forced Value throws.
+    /// AplicaA lets through only the types ExtraerFecha reads a date from, so the forced Value holds.
     /// </summary>
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

@@ -23,7 +23,7 @@ public sealed class ReglaCatalogoFormaPago : IReglaSat
     public string Descripcion => "La clave FormaPago debe existir en el catálogo c_FormaPago vigente.";
     public CategoriaRegla Categoria => CategoriaRegla.Comun;
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ExtraerInfo(ctx) is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {

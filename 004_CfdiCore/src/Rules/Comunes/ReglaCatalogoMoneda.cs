@@ -22,11 +22,11 @@ public sealed class ReglaCatalogoMoneda : IReglaSat
     public string Descripcion => "La clave Moneda del comprobante debe existir en el catálogo c_Moneda vigente.";
     public CategoriaRegla Categoria => CategoriaRegla.Comun;
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ExtraerInfo(ctx) is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
-        // Validar assumes ExtraerInfo produced a value. Pago has no case here, so it yields null.
+        // AplicaA lets through only the types ExtraerInfo reads (Pago has no case), so Value holds.
         var info = ExtraerInfo(ctx)!.Value;
         if (_catalogo.EsVigente(info.moneda, info.fecha))
         {

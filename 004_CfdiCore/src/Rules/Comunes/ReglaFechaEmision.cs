@@ -51,13 +51,11 @@ public sealed class ReglaFechaEmision : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ExtraerFecha(ctx) is not null;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
-        // Value throws if the type is unknown or its DTO is null; there is no AplicaA override
-        // guarding it here.
         var fecha = ExtraerFecha(ctx)!.Value;
         // The clock is read once so both checks compare against the same instant.
         var ahora = _ahora();

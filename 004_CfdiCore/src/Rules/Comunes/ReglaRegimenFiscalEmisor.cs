@@ -36,12 +36,12 @@ public sealed class ReglaRegimenFiscalEmisor : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ExtraerInfo(ctx) is not null;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
-        // Value throws for Pago or a null DTO, since AplicaA is not overridden to exclude them.
+        // AplicaA lets through only the types ExtraerInfo reads, so Value holds here.
         var (regimen, fecha) = ExtraerInfo(ctx)!.Value;
 
         // Validity is judged at the document date, not the current date, so a regime retired later

@@ -41,12 +41,12 @@ public sealed class ReglaRegimenFiscalReceptor : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ExtraerInfo(ctx) is not null;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
-        // Value throws for Pago or a null DTO, since AplicaA is not overridden to exclude them.
+        // AplicaA lets through only the types ExtraerInfo reads, so Value holds here.
         var (regimen, fecha) = ExtraerInfo(ctx)!.Value;
 
         // Validity is checked on the document date, so the result does not depend on when

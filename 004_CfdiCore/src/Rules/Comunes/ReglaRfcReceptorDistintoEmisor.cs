@@ -28,13 +28,13 @@ public sealed class ReglaRfcReceptorDistintoEmisor : IReglaSat
 
     /// <inheritdoc />
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ExtraerRfcs(ctx) is not null;
 
     /// <inheritdoc />
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
         // The null-forgiving access works only for Factura, Documento or Pago with a parsed model.
-        // ExtraerRfcs returns null for any other tipo, and Validar would throw there.
+        // ExtraerRfcs returns null for any other tipo, which AplicaA leaves out.
         var (emisor, receptor) = ExtraerRfcs(ctx)!.Value;
 
         // Ordinal, case-sensitive comparison: two RFCs that differ only in case pass as distinct.

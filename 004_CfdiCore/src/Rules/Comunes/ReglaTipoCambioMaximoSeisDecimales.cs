@@ -14,7 +14,7 @@ public sealed class ReglaTipoCambioMaximoSeisDecimales : IReglaSat
     public string Descripcion => "TipoCambio no debe exceder 6 decimales significativos.";
     public CategoriaRegla Categoria => CategoriaRegla.Comun;
     public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
-    public bool AplicaA(ContextoCfdi ctx) => true;
+    public bool AplicaA(ContextoCfdi ctx) => ctx.Factura?.TipoCambio is not null;
 
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
