@@ -23,12 +23,12 @@ public static class FormatosSat
     public static string Tasa(decimal valor) => Decimal(valor, 6);
 
     /// <summary>
-    /// El valor con exactamente <paramref name="decimales"/> decimales; con 0 se escribe con los
-    /// decimales que el propio valor trae, sin redondear.
+    /// El valor con exactamente <paramref name="decimales"/> decimales; con 0, con los que traiga
+    /// hasta el máximo de seis que admite el SAT y sin ceros a la derecha.
     /// </summary>
     public static string Decimal(decimal valor, int decimales)
         => decimales <= 0
-            ? valor.ToString(CultureInfo.InvariantCulture)
+            ? TipoCambio(valor)
             : Math.Round(valor, decimales, MidpointRounding.AwayFromZero)
                 .ToString("F" + decimales.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
 }

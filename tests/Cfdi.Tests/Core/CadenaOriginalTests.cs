@@ -32,7 +32,7 @@ public class CadenaOriginalTests
             "||4.0|P|7|2026-01-20T12:00:00|30001000000500003416|0|XXX|0|P|01|42501" + EmisorReceptor + "|CP01" +
             "|84111506|1|ACT|Pago|0|0|01" +
             "|2.0|100.00|16.00|116.00|2026-01-20T12:00:00|03|MXN|1|116.00" +
-            "|" + DatosPrueba.UuidOrigen + "|MXN|1|1|116.00|116.00|0.00|02|100.00|002|Tasa|0.160000|16.0000" +
+            "|" + DatosPrueba.UuidOrigen + "|MXN|1|1|116.00|116.00|0.00|02|100|002|Tasa|0.160000|16" +
             "|100.00|002|Tasa|0.160000|16.00||",
             new XsltCadenaOriginal().Generar(xml));
     }

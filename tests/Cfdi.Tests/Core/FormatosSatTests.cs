@@ -17,7 +17,7 @@ public class FormatosSatTests
             Assert.Equal("1", FormatosSat.TipoCambio(1m));
             Assert.Equal("17.123457", FormatosSat.TipoCambio(17.1234565m));
             Assert.Equal("2.5000", FormatosSat.Decimal(2.5m, 4));
-            Assert.Equal("1000.00", FormatosSat.Decimal(1000.00m, 0));
+            Assert.Equal("137.931034", FormatosSat.Decimal(137.9310344827m, 0));
             Assert.Equal("2024-03-01T09:05:07", FormatosSat.Fecha(new DateTime(2024, 3, 1, 9, 5, 7)));
         }
         finally
