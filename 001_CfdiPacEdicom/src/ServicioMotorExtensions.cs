@@ -34,6 +34,7 @@ public static class ServicioMotorExtensions
         services.Configure<OpcionesBaseDatos>(config.GetSection("BaseDatos"));
         services.Configure<Cfdi.Core.Timbrado.OpcionesLedger>(config.GetSection("Ledger"));
         services.Configure<OpcionesComercioExterior>(config.GetSection("Cfdi:ComercioExterior"));
+        services.Configure<OpcionesConsultaSat>(config.GetSection("Sat"));
         // Gate de producción: el valor recibido o la variable de entorno, junto con la configuración.
         bool gateProduccion = GateProduccion.Resolver(
             envPermitirProduccion ?? Environment.GetEnvironmentVariable("CFDI_PERMITIR_PRODUCCION"),

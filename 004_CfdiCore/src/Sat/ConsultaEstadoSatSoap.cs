@@ -2,6 +2,8 @@ using System.Net.Http;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace Cfdi.Core.Sat;
 
@@ -13,7 +15,7 @@ namespace Cfdi.Core.Sat;
 /// </summary>
 public sealed class ConsultaEstadoSatSoap : IConsultaEstadoSat
 {
-    /// <summary>Endpoint de la consulta de estado de CFDI.</summary>
+    /// <summary>Endpoint de la consulta de estado de CFDI (valor por defecto de <see cref="OpcionesConsultaSat.UrlConsulta"/>).</summary>
     public const string UrlServicio =
         "https://consultaqr.facturaelectronica.sat.gob.mx/ConsultaCFDIService.svc";
 
@@ -28,11 +30,21 @@ public sealed class ConsultaEstadoSatSoap : IConsultaEstadoSat
     private const string NsRespuesta = "http://schemas.datacontract.org/2004/07/Sat.Cfdi.Negocio.ConsultaCfdi.Servicio";
 
     private readonly HttpClient _http;
+    private readonly string _url;
 
     public ConsultaEstadoSatSoap(HttpClient http)
+        : this(http, Options.Create(new OpcionesConsultaSat()))
+    {
+    }
+
+    /// <summary>Toma el endpoint de <see cref="OpcionesConsultaSat.UrlConsulta"/>.</summary>
+    [ActivatorUtilitiesConstructor]
+    public ConsultaEstadoSatSoap(HttpClient http, IOptions<OpcionesConsultaSat> opciones)
     {
         ArgumentNullException.ThrowIfNull(http);
+        ArgumentNullException.ThrowIfNull(opciones);
         _http = http;
+        _url = opciones.Value.UrlConsulta;
     }
 
     public async Task<EstadoSatCfdi> ConsultarAsync(
@@ -47,7 +59,7 @@ public sealed class ConsultaEstadoSatSoap : IConsultaEstadoSat
         // RFCs or UUID.
         string envelope = ConstruirEnvelope(rfcEmisor, rfcReceptor, total, uuid);
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, UrlServicio)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _url)
         {
             Content = new StringContent(envelope, Encoding.UTF8, "text/xml"),
         };
