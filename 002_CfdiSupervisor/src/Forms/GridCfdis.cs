@@ -314,8 +314,8 @@ internal sealed class GridCfdis : UserControl
     {
         ClasificacionCancelacion.Conforme => "Conforme",
         ClasificacionCancelacion.AcuseFaltante => "Acuse faltante",
-        ClasificacionCancelacion.FantasmaSat => "⚠ Vigente en SAT",
-        ClasificacionCancelacion.Proceso => "En proceso",
+        ClasificacionCancelacion.ExposicionLegal => "⚠ Vigente en SAT",
+        ClasificacionCancelacion.EnProceso => "En proceso",
         ClasificacionCancelacion.NoEncontrado => "No encontrado",
         _ => clasificacion.ToString(),
     };
@@ -327,8 +327,8 @@ internal sealed class GridCfdis : UserControl
     {
         ClasificacionCancelacion.Conforme => Estilos.TipoPill.Ok,
         ClasificacionCancelacion.AcuseFaltante => Estilos.TipoPill.Aviso,
-        ClasificacionCancelacion.FantasmaSat => Estilos.TipoPill.Error,
-        ClasificacionCancelacion.Proceso => Estilos.TipoPill.Info,
+        ClasificacionCancelacion.ExposicionLegal => Estilos.TipoPill.Error,
+        ClasificacionCancelacion.EnProceso => Estilos.TipoPill.Info,
         _ => Estilos.TipoPill.Neutro,
     };
 

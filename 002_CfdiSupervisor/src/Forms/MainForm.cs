@@ -404,7 +404,7 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            var activo = await _sp.GetRequiredService<IDetectorServicioLocal>().EstaActivoAsync().ConfigureAwait(true);
+            var activo = await _sp.GetRequiredService<IDetectorServicioLocal>().EstaActivoAsync(CancellationToken.None).ConfigureAwait(true);
             _servicioLocalActivo = activo;
         }
         catch
@@ -711,7 +711,7 @@ public sealed partial class MainForm : Form
 
     private void ActualizarTarjetas(IReadOnlyList<CfdiResumenDto> filas)
     {
-        _cardPendientes.Valor = filas.Count(f => f.Estado == EstadoFiscalCfdi.PendienteTimbrado);
+        _cardPendientes.Valor = filas.Count(f => f.Estado == EstadoFiscalCfdi.SinTimbrar);
         _cardVigentes.Valor = filas.Count(f => f.Estado == EstadoFiscalCfdi.Vigente);
         _cardCancelados.Valor = filas.Count(f => f.Estado == EstadoFiscalCfdi.Cancelado);
     }
@@ -752,7 +752,7 @@ public sealed partial class MainForm : Form
         // service may have started after the form opened. This runs before any dialog, so the
         // operator is never asked to confirm a run that would be refused.
         var servicioActivo = await _sp.GetRequiredService<IDetectorServicioLocal>()
-            .EstaActivoAsync().ConfigureAwait(true);
+            .EstaActivoAsync(CancellationToken.None).ConfigureAwait(true);
         _servicioLocalActivo = servicioActivo;
         if (_servicioLocalActivo)
         {
@@ -771,7 +771,7 @@ public sealed partial class MainForm : Form
         // The checkbox only expresses a preference. IResolutorAmbientePac decides the real
         // environment together with the issuer's EnProduccion flag, and the confirmation dialog
         // receives the production flag as its negation.
-        var requestedAmbiente = forzarSandbox ? AmbientePacSolicitado.PreferenciaSandbox : AmbientePacSolicitado.AutoSeleccion;
+        var requestedAmbiente = forzarSandbox ? AmbientePacSolicitado.ForzarSandbox : AmbientePacSolicitado.Auto;
         var ambientePruebas = _sp.GetRequiredService<IResolutorAmbientePac>()
             .EsAmbientePruebas(empresa.EnProduccion, requestedAmbiente);
 
@@ -853,7 +853,7 @@ public sealed partial class MainForm : Form
                         FechaDesde: baseFiltros.FechaDesde,
                         FechaHasta: baseFiltros.FechaHasta,
                         Tipos: baseFiltros.Tipos,
-                        Texto: null);
+                        TextoClasificacion: null);
                     var filas = await repo.BuscarAsync(filtros, CancellationToken.None).ConfigureAwait(true);
                     errores.AddRange(filas);
                 }
@@ -920,7 +920,7 @@ public sealed partial class MainForm : Form
         try
         {
             resultados = await _sp.GetRequiredService<IServicioCambioFecha>()
-                .CambiarFechasAsync(solicitudes)
+                .CambiarFechasAsync(solicitudes, CancellationToken.None)
                 .ConfigureAwait(true);
         }
         catch (Exception ex)
@@ -1422,7 +1422,7 @@ public sealed partial class MainForm : Form
 
         // Remedies never take the "Forzar sandbox" checkbox into account. The environment always
         // comes from automatic selection plus the issuer's flag.
-        var requestedAmbiente = AmbientePacSolicitado.AutoSeleccion;
+        var requestedAmbiente = AmbientePacSolicitado.Auto;
         var ambientePruebas = _sp.GetRequiredService<IResolutorAmbientePac>()
             .EsAmbientePruebas(empresa.EnProduccion, requestedAmbiente);
         var objetivosCancelacion = objetivos

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Cfdi.Core.Cancelacion;
 using Cfdi.Core.Modelo;
 
 namespace Cfdi.Supervisor.Servicios;

@@ -246,10 +246,10 @@ public sealed class MonitorCancelacionesEnProceso : IMonitorCancelacionesEnProce
                         fila.RfcEmisor ?? string.Empty,
                         fila.RfcReceptor ?? string.Empty,
                         fila.Total ?? 0m,
-                        TieneCancelacionEnAcuse: true,
-                        TieneComplementoPago: false),
+                        CanceladoErp: true,
+                        CanceladoCfdi: false),
                     MapearClasificacion(fila.Estado),
-                    VerificacionSat: null,
+                    Sat: null,
                     Error: null))
                 .ToList();
 
@@ -279,14 +279,14 @@ public sealed class MonitorCancelacionesEnProceso : IMonitorCancelacionesEnProce
     /// <summary>Mapea el estado de seguimiento del Core al clasificador de cancelación que lee el panel.</summary>
     private static ClasificacionCancelacion MapearClasificacion(EstadoSeguimientoCancelacion estado) => estado switch
     {
-        EstadoSeguimientoCancelacion.Pendiente => ClasificacionCancelacion.PendientePac,
-        EstadoSeguimientoCancelacion.PendienteCancelacion => ClasificacionCancelacion.PendientePac,
-        EstadoSeguimientoCancelacion.PendienteCd => ClasificacionCancelacion.PendienteCd,
-        EstadoSeguimientoCancelacion.CanceladaSat => ClasificacionCancelacion.CanceladaSat,
-        EstadoSeguimientoCancelacion.Cancelada => ClasificacionCancelacion.CanceladaSat,
-        EstadoSeguimientoCancelacion.Pagado => ClasificacionCancelacion.Pagado,
-        EstadoSeguimientoCancelacion.Emitido => ClasificacionCancelacion.NoCancelable,
-        EstadoSeguimientoCancelacion.Error => ClasificacionCancelacion.NoCancelable,
+        EstadoSeguimientoCancelacion.Solicitada => ClasificacionCancelacion.EnProceso,
+        EstadoSeguimientoCancelacion.EnProceso => ClasificacionCancelacion.EnProceso,
+        EstadoSeguimientoCancelacion.Confirmable => ClasificacionCancelacion.AcuseFaltante,
+        EstadoSeguimientoCancelacion.Confirmada => ClasificacionCancelacion.Conforme,
+        EstadoSeguimientoCancelacion.Abandonada => ClasificacionCancelacion.Conforme,
+        EstadoSeguimientoCancelacion.Rechazada => ClasificacionCancelacion.ExposicionLegal,
+        EstadoSeguimientoCancelacion.NoEncontrada => ClasificacionCancelacion.NoEncontrado,
+        EstadoSeguimientoCancelacion.ExposicionLegal => ClasificacionCancelacion.ExposicionLegal,
         _ => throw new ArgumentOutOfRangeException(nameof(estado), estado, "Estado de seguimiento desconocido."),
     };
 

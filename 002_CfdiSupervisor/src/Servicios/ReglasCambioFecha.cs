@@ -16,8 +16,8 @@ public static class ReglasCambioFecha
 {
     /// <summary>
     /// True si la selección es accionable: no vacía y TODAS las filas están en estado
-    /// <see cref="EstadoFiscalCfdi.Local"/> y son de un tipo de comprobante admitido
-    /// (<see cref="TipoComprobante.Factura"/> o <see cref="TipoComprobante.Recibo"/>).
+    /// <see cref="EstadoFiscalCfdi.SinTimbrar"/> y son de un tipo de comprobante admitido
+    /// (<see cref="TipoComprobante.Factura"/> o <see cref="TipoComprobante.Pago"/>).
     /// </summary>
     /// <remarks>
     /// Si <b>una</b> fila no cumple, el comando queda inhabilitado (no se provee UI parcial sobre
@@ -31,8 +31,8 @@ public static class ReglasCambioFecha
         }
         // A single row with another state or type makes the whole result false. Emptiness was
         // already rejected, so All never succeeds vacuously here.
-        return seleccion.All(c => c.Estado == EstadoFiscalCfdi.Local
-            && c.Tipo is TipoComprobante.Factura or TipoComprobante.Recibo);
+        return seleccion.All(c => c.Estado == EstadoFiscalCfdi.SinTimbrar
+            && c.Tipo is TipoComprobante.Factura or TipoComprobante.Pago);
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ public static class ReglasTimbrado
     /// <item><description>Timbrador CORRIENDO → False: el diálogo timbraría en paralelo al
     /// bucle.</description></item>
     /// <item><description>selección NULL/VACÍA → False: el menú no debe abrir un diálogo para nada.</description></item>
-    /// <item><description>selección → True SOLO si todas son <see cref="EstadoFiscalCfdi.Local"/>.</description></item>
+    /// <item><description>selección → True SOLO si todas son <see cref="EstadoFiscalCfdi.SinTimbrar"/>.</description></item>
     /// </list>
     /// </remarks>
     /// <param name="seleccion">Selección actual del origen de datos (nullable: sin origen configurado
@@ -45,6 +45,6 @@ public static class ReglasTimbrado
 
         // Unlike the date-change rule, any comprobante type is accepted here. Only the LOCAL state
         // matters.
-        return seleccion.All(c => c.Estado == EstadoFiscalCfdi.Local);
+        return seleccion.All(c => c.Estado == EstadoFiscalCfdi.SinTimbrar);
     }
 }

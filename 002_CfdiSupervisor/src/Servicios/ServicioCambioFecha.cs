@@ -72,7 +72,7 @@ public sealed class ServicioCambioFecha : IServicioCambioFecha
                 _log.LogWarning(
                     "Cambio fecha_CFDI RECHAZADO (72h) · usuario={Usuario} tipo={Tipo} folio={Folio} rfc={Rfc} vieja={Vieja:yyyy-MM-ddTHH:mm:ss} nueva={Nueva:yyyy-MM-ddTHH:mm:ss} razón={Razon} · {Motivo}",
                     usuario, solicitud.Tipo, solicitud.Folio, solicitud.Rfc, solicitud.FechaVieja, solicitud.FechaNueva, solicitud.Razon, rechazo);
-                resultados.Add(new ResultadoCambioFecha(solicitud, Aplicada: false, Error: rechazo));
+                resultados.Add(new ResultadoCambioFecha(solicitud, Exito: false, MensajeError: rechazo));
                 continue;
             }
 
@@ -97,20 +97,20 @@ public sealed class ServicioCambioFecha : IServicioCambioFecha
                         "Cambio fecha_CFDI SIN EFECTO · usuario={Usuario} tipo={Tipo} folio={Folio} rfc={Rfc} nueva={Nueva:yyyy-MM-ddTHH:mm:ss} razón={Razon}",
                         usuario, solicitud.Tipo, solicitud.Folio, solicitud.Rfc, solicitud.FechaNueva, solicitud.Razon);
                     resultados.Add(new ResultadoCambioFecha(
-                        solicitud, Aplicada: false, Error: "No se actualizó ninguna fila: el folio no existe para ese emisor."));
+                        solicitud, Exito: false, MensajeError: "No se actualizó ninguna fila: el folio no existe para ese emisor."));
                     continue;
                 }
 
                 _log.LogInformation(
                     "Cambio fecha_CFDI APLICADO · usuario={Usuario} tipo={Tipo} folio={Folio} rfc={Rfc} vieja={Vieja:yyyy-MM-ddTHH:mm:ss} nueva={Nueva:yyyy-MM-ddTHH:mm:ss} razón={Razon}",
                     usuario, solicitud.Tipo, solicitud.Folio, solicitud.Rfc, solicitud.FechaVieja, solicitud.FechaNueva, solicitud.Razon);
-                resultados.Add(new ResultadoCambioFecha(solicitud, Aplicada: true, Error: null));
+                resultados.Add(new ResultadoCambioFecha(solicitud, Exito: true, MensajeError: null));
             }
             catch (OperationCanceledException)
             {
                 // The cancelled row is recorded and the batch stops. Later rows get no result, so
                 // the list can be shorter than the input. The same happens after the break above.
-                resultados.Add(new ResultadoCambioFecha(solicitud, Aplicada: false, Error: "Cambio de fecha cancelado"));
+                resultados.Add(new ResultadoCambioFecha(solicitud, Exito: false, MensajeError: "Cambio de fecha cancelado"));
                 break;
             }
             catch (Exception ex)
@@ -120,7 +120,7 @@ public sealed class ServicioCambioFecha : IServicioCambioFecha
                 _log.LogError(ex,
                     "Cambio fecha_CFDI FALLÓ · usuario={Usuario} tipo={Tipo} folio={Folio} rfc={Rfc} nueva={Nueva:yyyy-MM-ddTHH:mm:ss} razón={Razon}",
                     usuario, solicitud.Tipo, solicitud.Folio, solicitud.Rfc, solicitud.FechaNueva, solicitud.Razon);
-                resultados.Add(new ResultadoCambioFecha(solicitud, Aplicada: false, Error: ex.Message));
+                resultados.Add(new ResultadoCambioFecha(solicitud, Exito: false, MensajeError: ex.Message));
             }
         }
 

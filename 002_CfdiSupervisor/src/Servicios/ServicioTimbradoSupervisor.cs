@@ -13,7 +13,7 @@ namespace Cfdi.Supervisor.Servicios;
 /// <para>Cada timbrado abre su propio scope, y el lote tolera un CFDI problemático sin tocar
 /// el siguiente.</para>
 /// <para>Una <see cref="OperationCanceledException"/> se reporta como cancelado y aborta el bucle.
-/// Otra <see cref="Exception"/> queda como fallido (<see cref="ResultadoTimbradoLote.Mensaje"/>)
+/// Otra <see cref="Exception"/> queda como fallido (<see cref="ResultadoTimbradoLote.MensajeError"/>)
 /// sin tragarse silenciosamente.</para>
 /// </remarks>
 public sealed class ServicioTimbradoSupervisor : IServicioTimbradoSupervisor
@@ -39,7 +39,7 @@ public sealed class ServicioTimbradoSupervisor : IServicioTimbradoSupervisor
         ArgumentNullException.ThrowIfNull(progreso);
 
         // Ambiente solicitado para todo el lote: sandbox forzado o el configurado.
-        var ambiente = forzarSandbox ? AmbientePacSolicitado.Sandbox : AmbientePacSolicitado.Configurado;
+        var ambiente = forzarSandbox ? AmbientePacSolicitado.ForzarSandbox : AmbientePacSolicitado.Auto;
         var resultados = new List<ResultadoTimbradoLote>(objetivos.Count);
         for (var i = 0; i < objetivos.Count; i++)
         {
@@ -77,25 +77,25 @@ public sealed class ServicioTimbradoSupervisor : IServicioTimbradoSupervisor
                     .TimbrarAsync(objetivo.Tipo, objetivo.Folio, ambiente, relacion: null, ct)
                     .ConfigureAwait(false);
 
-                // Only the Timbrado state counts as success. Any other state returns the
+                // Only the Exitoso state counts as success. Any other state returns the
                 // provider's MensajeError.
-                var ok = resultado.Estado == EstadoTimbrado.Timbrado;
+                var ok = resultado.Estado == EstadoTimbrado.Exitoso;
                 resultados.Add(new ResultadoTimbradoLote(
                     objetivo,
-                    Ok: ok,
+                    Exito: ok,
                     Uuid: resultado.Uuid,
-                    Mensaje: ok ? null : resultado.MensajeError));
+                    MensajeError: ok ? null : resultado.MensajeError));
             }
             catch (OperationCanceledException)
             {
-                resultados.Add(new ResultadoTimbradoLote(objetivo, Ok: false, Uuid: null, Mensaje: "Timbrado cancelado"));
+                resultados.Add(new ResultadoTimbradoLote(objetivo, Exito: false, Uuid: null, MensajeError: "Timbrado cancelado"));
                 break;
             }
             catch (Exception ex)
             {
                 // The failure is recorded for this CFDI only, and the loop goes on to the next
                 // one.
-                resultados.Add(new ResultadoTimbradoLote(objetivo, Ok: false, Uuid: null, Mensaje: ex.Message));
+                resultados.Add(new ResultadoTimbradoLote(objetivo, Exito: false, Uuid: null, MensajeError: ex.Message));
             }
         }
 
