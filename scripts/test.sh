@@ -5,6 +5,7 @@ set -uo pipefail
 cd "$(dirname "$0")/.."
 mkdir -p .tmp
 registro=.tmp/test.log
+bash scripts/db.sh start >"$registro" 2>&1 || { cat "$registro"; echo "0 passed, 1 failed"; exit 1; }
 
 if ! dotnet build Cfdi.slnx -nologo -clp:ErrorsOnly >"$registro" 2>&1; then
   cat "$registro"

@@ -3,6 +3,7 @@
 // copies output values back into the Output/InputOutput parameters.
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -56,16 +57,18 @@ public sealed class SqlCommand : DbCommand
         {
             return await Ejecutar(() => cmd.ExecuteNonQueryAsync(cancellationToken)).ConfigureAwait(false);
         }
-        using var reader = await Ejecutar(() => cmd.ExecuteReaderAsync(cancellationToken)).ConfigureAwait(false);
-        await CopiarSalidasAsync(reader, cancellationToken).ConfigureAwait(false);
-        return reader.RecordsAffected;
+        return await Ejecutar(async () =>
+        {
+            using var reader = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+            await CopiarSalidasAsync(reader, cancellationToken).ConfigureAwait(false);
+            return reader.RecordsAffected;
+        }).ConfigureAwait(false);
     }
 
     public override async Task<object?> ExecuteScalarAsync(CancellationToken cancellationToken)
     {
         using var cmd = Construir();
-        var valor = await Ejecutar(() => cmd.ExecuteScalarAsync(cancellationToken)).ConfigureAwait(false);
-        return valor;
+        return await Ejecutar(() => cmd.ExecuteScalarAsync(cancellationToken)).ConfigureAwait(false);
     }
 
     public new async Task<SqlDataReader> ExecuteReaderAsync(CancellationToken cancellationToken)
@@ -93,16 +96,19 @@ public sealed class SqlCommand : DbCommand
         foreach (var p in _parametros.Lista)
         {
             if (p.Direction == ParameterDirection.Output) continue;
-            cmd.Parameters.Add(new NpgsqlParameter(p.ParameterName.TrimStart('@'), Tipo(p.SqlDbType)) { Value = Valor(p) });
+            var tipo = Tipo(p.SqlDbType);
+            cmd.Parameters.Add(new NpgsqlParameter(p.ParameterName.TrimStart('@'), tipo) { Value = Valor(p, tipo) });
         }
         return cmd;
     }
 
     /// <summary>
-    /// Copies the first row's columns, by name, into the Output and InputOutput parameters.
+    /// Copies the first row's columns, by name, into the Output and InputOutput parameters; an
+    /// Output parameter the call did not answer reads DBNull, as with SQL Server.
     /// </summary>
     private async Task CopiarSalidasAsync(NpgsqlDataReader reader, CancellationToken ct)
     {
+        foreach (var p in _parametros.Lista.Where(p => p.Direction == ParameterDirection.Output)) p.Value = DBNull.Value;
         if (!await reader.ReadAsync(ct).ConfigureAwait(false)) return;
         for (var i = 0; i < reader.FieldCount; i++)
         {
@@ -113,7 +119,7 @@ public sealed class SqlCommand : DbCommand
         }
     }
 
-    private static async Task<T> Ejecutar<T>(Func<Task<T>> accion)
+    private async Task<T> Ejecutar<T>(Func<Task<T>> accion)
     {
         try
         {
@@ -121,27 +127,40 @@ public sealed class SqlCommand : DbCommand
         }
         catch (PostgresException ex)
         {
-            throw new SqlException(ex.Message, TraductorTSql.NumeroError(ex.SqlState), ex);
+            var numero = TraductorTSql.NumeroError(ex.SqlState, CommandType == CommandType.StoredProcedure);
+            throw new SqlException(ex.MessageText, numero, ex);
         }
     }
 
-    private static object Valor(SqlParameter p)
+    /// <summary>
+    /// The value as SqlClient sends it: null as DBNull, text cut to Size, a DateTime's ticks
+    /// whatever its Kind.
+    /// </summary>
+    private static object Valor(SqlParameter p, NpgsqlDbType tipo)
     {
         var valor = p.Value;
-        if (valor is null) return DBNull.Value;
+        if (valor is null or DBNull) return DBNull.Value;
+        if (valor is DateTime d) return DateTime.SpecifyKind(d, DateTimeKind.Unspecified);
+        valor = tipo switch
+        {
+            NpgsqlDbType.Integer => Convert.ToInt32(valor, CultureInfo.InvariantCulture),
+            NpgsqlDbType.Boolean => Convert.ToBoolean(valor, CultureInfo.InvariantCulture),
+            NpgsqlDbType.Numeric => Convert.ToDecimal(valor, CultureInfo.InvariantCulture),
+            NpgsqlDbType.Text => Convert.ToString(valor, CultureInfo.InvariantCulture)!,
+            _ => valor,
+        };
         if (valor is string s && p.Size > 0 && s.Length > p.Size) return s.Substring(0, p.Size);
-        if (valor is DateTime d && d.Kind != DateTimeKind.Unspecified) return DateTime.SpecifyKind(d, DateTimeKind.Unspecified);
         return valor;
     }
 
     private static NpgsqlDbType Tipo(SqlDbType tipo) => tipo switch
     {
-        SqlDbType.Int => NpgsqlDbType.Integer,
+        SqlDbType.Int or SqlDbType.SmallInt or SqlDbType.TinyInt => NpgsqlDbType.Integer,
         SqlDbType.BigInt => NpgsqlDbType.Bigint,
         SqlDbType.Bit => NpgsqlDbType.Boolean,
-        SqlDbType.Decimal => NpgsqlDbType.Numeric,
-        SqlDbType.DateTime or SqlDbType.DateTime2 => NpgsqlDbType.Timestamp,
-        SqlDbType.VarBinary => NpgsqlDbType.Bytea,
+        SqlDbType.Decimal or SqlDbType.Money => NpgsqlDbType.Numeric,
+        SqlDbType.DateTime or SqlDbType.DateTime2 or SqlDbType.SmallDateTime or SqlDbType.Date => NpgsqlDbType.Timestamp,
+        SqlDbType.VarBinary or SqlDbType.Binary or SqlDbType.Image => NpgsqlDbType.Bytea,
         _ => NpgsqlDbType.Text,
     };
 
