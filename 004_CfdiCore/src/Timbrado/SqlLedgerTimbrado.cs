@@ -409,15 +409,15 @@ public sealed class SqlLedgerTimbrado : ILedgerTimbrado
         {
             var t = MapeoTipoLedger.DesdeCaracter(reader.GetString(0));
             var folio = reader.GetInt32(1);
-            var estado = reader.IsDBNull(2) ? null : reader.GetString(2);
+            var rfcEmisor = reader.IsDBNull(2) ? null : reader.GetString(2);
             // Columns after the third are read only if the procedure returns them. An older
             // procedure with fewer columns yields nulls instead of an index error.
-            var motivo = reader.FieldCount > 3 && !reader.IsDBNull(3) ? reader.GetString(3) : null;
+            var duenioEst = reader.FieldCount > 3 && !reader.IsDBNull(3) ? reader.GetString(3) : null;
             // The stored value is taken to be UTC and is tagged as such without any conversion.
-            DateTime? primeraVez = reader.FieldCount > 4 && !reader.IsDBNull(4) ? DateTime.SpecifyKind(reader.GetDateTime(4), DateTimeKind.Utc) : null;
-            int? intentos = reader.FieldCount > 5 && !reader.IsDBNull(5) ? reader.GetInt32(5) : null;
-            var duenioEst = reader.FieldCount > 6 && !reader.IsDBNull(6) ? reader.GetString(6) : null;
-            yield return new EntradaLedgerVencida(t, folio, estado, motivo, primeraVez, intentos, duenioEst);
+            DateTime? envioIniciado = reader.FieldCount > 4 && !reader.IsDBNull(4) ? DateTime.SpecifyKind(reader.GetDateTime(4), DateTimeKind.Utc) : null;
+            int? intento = reader.FieldCount > 5 && !reader.IsDBNull(5) ? reader.GetInt32(5) : null;
+            var estado = reader.FieldCount > 6 && !reader.IsDBNull(6) ? reader.GetString(6) : null;
+            yield return new EntradaLedgerVencida(t, folio, rfcEmisor!, duenioEst, envioIniciado, intento, estado);
         }
     }
 
@@ -523,12 +523,12 @@ public sealed class SqlLedgerTimbrado : ILedgerTimbrado
             return null;
         var t = MapeoTipoLedger.DesdeCaracter(reader.GetString(0));
         var f = reader.GetInt32(1);
-        var estado = reader.IsDBNull(2) ? null : reader.GetString(2);
-        var motivo = reader.FieldCount > 3 && !reader.IsDBNull(3) ? reader.GetString(3) : null;
-        DateTime? primeraVez = reader.FieldCount > 4 && !reader.IsDBNull(4) ? DateTime.SpecifyKind(reader.GetDateTime(4), DateTimeKind.Utc) : null;
-        int? intentos = reader.FieldCount > 5 && !reader.IsDBNull(5) ? reader.GetInt32(5) : null;
-        var duenioEst = reader.FieldCount > 6 && !reader.IsDBNull(6) ? reader.GetString(6) : null;
-        return new EntradaLedgerVencida(t, f, estado, motivo, primeraVez, intentos, duenioEst);
+        var rfcEmisor = reader.IsDBNull(2) ? null : reader.GetString(2);
+        var duenioEst = reader.FieldCount > 3 && !reader.IsDBNull(3) ? reader.GetString(3) : null;
+        DateTime? envioIniciado = reader.FieldCount > 4 && !reader.IsDBNull(4) ? DateTime.SpecifyKind(reader.GetDateTime(4), DateTimeKind.Utc) : null;
+        int? intento = reader.FieldCount > 5 && !reader.IsDBNull(5) ? reader.GetInt32(5) : null;
+        var estado = reader.FieldCount > 6 && !reader.IsDBNull(6) ? reader.GetString(6) : null;
+        return new EntradaLedgerVencida(t, f, rfcEmisor!, duenioEst, envioIniciado, intento, estado);
     }
 
     public async IAsyncEnumerable<EntradaLedgerTimbrada> ListarTimbradosAsync(

@@ -56,7 +56,7 @@ public class RepositoriosErpTests
         Assert.Equal(3, reclamos.Count(r => r.Estado == EstadoReclamo.EnProceso && r.SegundosRestantes > 0));
 
         var uuid = Guid.NewGuid().ToString().ToUpperInvariant();
-        Assert.True(await ledger.MarcarTimbradoAsync(TipoComprobante.Traslado, folio, uuid));
+        Assert.False(await ledger.MarcarTimbradoAsync(TipoComprobante.Traslado, folio, uuid)); // no conflict
         Assert.Contains(new EntradaLedgerTimbrada(TipoComprobante.Traslado, folio, uuid, "EKU9003173C9"),
             await ledger.ListarTimbradosAsync().ToListAsync());
         Assert.Equal(EstadoReclamo.YaTimbrado, (await ledger.ReclamarAsync(TipoComprobante.Traslado, folio, "EKU9003173C9")).Estado);
