@@ -8,12 +8,21 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dir=.tmp/csd
 [ -s "$dir/csd.cer" ] && [ -s "$dir/csd.key" ] && exit 0
-mkdir -p "$dir"
-serie=$(printf '%s' 30001000000500003416 | od -An -tx1 | tr -d ' \n')
-openssl req -x509 -newkey rsa:2048 -nodes -keyout "$dir/llave.pem" -days 1460 -sha256 \
-  -set_serial "0x$serie" -outform DER -out "$dir/csd.cer" \
-  -subj "/CN=ESCUELA KEMPER URGATE/name=ESCUELA KEMPER URGATE/O=ESCUELA KEMPER URGATE/x500UniqueIdentifier=EKU9003173C9/serialNumber=/OU=Prueba" \
+mkdir -p "$dir/ca"
+# Self-signed through `openssl ca`, whose -startdate lets the certificate be valid from a year
+# back: the seed dates its documents hours before it is loaded.
+printf '%s' 30001000000500003416 | od -An -tx1 | tr -d ' \n' >"$dir/ca/serial"
+: >"$dir/ca/index.txt"
+printf '[ca]\ndefault_ca=csd\n[csd]\nx509_extensions=ext\ndatabase=%s\nnew_certs_dir=%s\nserial=%s\ndefault_md=sha256\npolicy=libre\n[libre]\ncommonName=supplied\n[ext]\nkeyUsage=critical,digitalSignature,nonRepudiation\n' \
+  "$dir/ca/index.txt" "$dir/ca" "$dir/ca/serial" >"$dir/ca/ca.cnf"
+openssl req -new -newkey rsa:2048 -nodes -keyout "$dir/llave.pem" -out "$dir/ca/csd.csr" \
+  -subj "/CN=ESCUELA KEMPER URGATE/name=ESCUELA KEMPER URGATE/O=ESCUELA KEMPER URGATE/x500UniqueIdentifier=EKU9003173C9/OU=Prueba" \
   2>/dev/null
+openssl ca -batch -selfsign -notext -config "$dir/ca/ca.cnf" -keyfile "$dir/llave.pem" -in "$dir/ca/csd.csr" \
+  -startdate "$(date -u -d '-1 year' +%Y%m%d%H%M%SZ)" -enddate "$(date -u -d '+4 years' +%Y%m%d%H%M%SZ)" \
+  -preserveDN -out "$dir/ca/csd.pem" 2>/dev/null
+openssl x509 -in "$dir/ca/csd.pem" -outform DER -out "$dir/csd.cer"
+rm -rf "$dir/ca"
 openssl pkcs8 -topk8 -in "$dir/llave.pem" -outform DER -out "$dir/csd.key" \
   -v2 des3 -v2prf hmacWithSHA1 -passout pass:12345678a
 rm -f "$dir/llave.pem"
