@@ -191,6 +191,19 @@ public sealed class CanceladorEdicom : ICancelador
             motivo = decision.Motivo;
             folioSustituto = decision.Sustituto;
         }
+        else if (motivo == "01" && folioSustituto is null)
+        {
+            // Same refusal as for a motivo 01 captured in the ERP: without the substitute the PAC
+            // is not called (it would reject the request) and nothing is left pending.
+            var errSustituto = $"Motivo 01 (con sustitución) para {tipo} {folio} sin UUID sustituto. No se llamó al PAC.";
+            await RegistrarErrorAsync(tipo, folio, errSustituto, CancellationToken.None, descripcion: DescripcionNoEnviada);
+            return new ResultadoCancelacion(
+                Aceptada: false,
+                CodigoEstatus: string.Empty,
+                AcuseXml: null,
+                NoSeLlamoAlPac: true,
+                Mensaje: errSustituto);
+        }
 
         // Si hay resolutor, la config se resuelve por ClaveComercial; si no, por RFC.
         var cfg = await ResolverConfiguracionAsync(rfc, tipo, folio, ct);
