@@ -1,0 +1,120 @@
+using Microsoft.AspNetCore.Builder;
+
+namespace Cfdi.Tests.Cli;
+
+/// <summary>
+/// <c>cfdi cancelar</c> and the <c>cfdi cancelacion</c> verbs. The issuer is put in production for
+/// these runs: the code keeps acuses and tracks cancellations only there (both PAC endpoints are the
+/// stand-in).
+/// </summary>
+public class CancelacionTests : IAsyncLifetime
+{
+    public Task InitializeAsync() => CliEnPrueba.LeerAsync("UPDATE nombres_comerciales SET en_produccion = true");
+
+    public Task DisposeAsync() => CliEnPrueba.LeerAsync("UPDATE nombres_comerciales SET en_produccion = false");
+
+    private static async Task<int> TimbradaAsync()
+    {
+        var folio = await CliEnPrueba.ClonarFacturaAsync(1001);
+        Assert.Equal(0, (await CliEnPrueba.CorrerAsync($"F,{folio}")).Codigo);
+        return folio;
+    }
+
+    private static async Task<string?> EstadoSeguimientoAsync(int folio)
+        => (string?)await CliEnPrueba.LeerAsync($"SELECT estado FROM cfdi_cancelacion_seguimiento WHERE tipo = 'F' AND folio = {folio}");
+
+    [Fact]
+    public async Task Cancelar_guarda_el_acuse_y_el_ciclo_la_confirma_con_el_SAT()
+    {
+        var folio = await TimbradaAsync();
+
+        Assert.Equal(10, (await CliEnPrueba.CorrerAsync("cancelar", "factura", folio.ToString(), "--usuario", "7", "--motivo", "01")).Codigo);
+        Assert.Null(await EstadoSeguimientoAsync(folio));
+
+        var (codigo, salida, _) = await CliEnPrueba.CorrerAsync($"XF,{folio},7");
+        Assert.Equal(0, codigo);
+        Assert.Contains("CANCELACION OK", salida);
+        Assert.Equal(true, await CliEnPrueba.LeerAsync($"SELECT cancelada FROM facturas_cfdi WHERE factura = {folio}"));
+        Assert.Equal("SOLICITADA", await EstadoSeguimientoAsync(folio));
+
+        (codigo, salida, _) = await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
+        Assert.Equal(0, codigo);
+        Assert.Contains("CICLO OK — revisados", salida);
+        Assert.Equal("CONFIRMADA", await EstadoSeguimientoAsync(folio));
+    }
+
+    [Fact]
+    public async Task Una_cancelacion_no_aceptada_deja_su_volcado_sin_secretos()
+    {
+        var folio = await TimbradaAsync();
+        // A PAC that never stamped this UUID answers that it doesn't know it.
+        await CliEnPrueba.Listo;
+        var directorio = Directory.CreateTempSubdirectory("cfdi-pac-otro").FullName;
+        await using var otro = ServidorPac.Programa.CrearServidorPac(["--ServidorPac:Url=http://127.0.0.1:0", $"--ServidorPac:DirectorioDatos={directorio}"]);
+        await otro.StartAsync();
+        var anterior = Environment.GetEnvironmentVariable("CFDI_Pac__Edicom__EndpointProduccion");
+        Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointProduccion", otro.Urls.First() + "/EdiwinWS/services/CFDi");
+        try
+        {
+            Assert.Equal(30, (await CliEnPrueba.CorrerAsync($"XF,{folio},7")).Codigo);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointProduccion", anterior);
+        }
+
+        var uuid = (string)(await CliEnPrueba.LeerAsync($"SELECT fiscal FROM facturas_cfdi WHERE factura = {folio}"))!;
+        var volcado = File.ReadAllText(Assert.Single(Directory.EnumerateFiles(
+            Environment.GetEnvironmentVariable("CFDI_Pac__Edicom__DirectorioVolcadoCancelacion")!, $"cancel-{uuid}-*.txt")));
+        Assert.Contains("[redactado]", volcado);
+        Assert.DoesNotContain("PacPrueba2026", volcado);
+    }
+
+    [Fact]
+    public async Task Un_segundo_ciclo_dentro_del_intervalo_no_corre_y_traslado_no_se_sigue()
+    {
+        var folio = await TimbradaAsync();
+        await CliEnPrueba.LeerAsync($"UPDATE facturas_clientes SET estado_actual = 'Cancelada' WHERE factura = {folio}");
+
+        var (codigo, salida, _) = await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
+        Assert.Equal(0, codigo);
+        Assert.Contains("adoptados 1", salida);
+        Assert.Equal(44, (await CliEnPrueba.CorrerAsync("cancelacion", "ciclo")).Codigo);
+
+        Assert.Equal(44, (await CliEnPrueba.CorrerAsync("cancelacion", "confirmar", "traslado", "4001", "--usuario", "7")).Codigo);
+    }
+
+    [Fact]
+    public async Task Confirmar_una_Confirmable_trae_el_acuse_y_la_cierra()
+    {
+        var folio = await TimbradaAsync();
+        // Cancelled at the PAC while the issuer was still in sandbox: the SAT has it, the ERP doesn't.
+        await CliEnPrueba.LeerAsync("UPDATE nombres_comerciales SET en_produccion = false");
+        Assert.Equal(0, (await CliEnPrueba.CorrerAsync($"XF,{folio},7")).Codigo);
+        await CliEnPrueba.LeerAsync($"""
+            UPDATE nombres_comerciales SET en_produccion = true;
+            UPDATE facturas_clientes SET estado_actual = 'Cancelada' WHERE factura = {folio};
+            """);
+        await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
+        Assert.Equal("CONFIRMABLE", await EstadoSeguimientoAsync(folio));
+
+        var (codigo, _, error) = await CliEnPrueba.CorrerAsync("cancelacion", "confirmar", "factura", folio.ToString(), "--usuario", "7");
+
+        Assert.True(codigo == 0, error);
+        Assert.Equal("CONFIRMADA", await EstadoSeguimientoAsync(folio));
+        Assert.Equal(true, await CliEnPrueba.LeerAsync($"SELECT acuse_persistido FROM cfdi_cancelacion_seguimiento WHERE tipo = 'F' AND folio = {folio}"));
+        Assert.Equal(true, await CliEnPrueba.LeerAsync($"SELECT cancelada FROM facturas_cfdi WHERE factura = {folio}"));
+    }
+
+    [Fact]
+    public async Task Abandonar_exige_nota_y_con_ella_abandona()
+    {
+        var folio = await TimbradaAsync();
+        await CliEnPrueba.LeerAsync($"UPDATE facturas_clientes SET estado_actual = 'Cancelada' WHERE factura = {folio}");
+        await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
+
+        Assert.Equal(2, (await CliEnPrueba.CorrerAsync("cancelacion", "abandonar", "factura", folio.ToString(), "--usuario", "7", "--nota", " ")).Codigo);
+        Assert.Equal(0, (await CliEnPrueba.CorrerAsync("cancelacion", "abandonar", "factura", folio.ToString(), "--usuario", "7", "--nota", "el cliente no la acepta")).Codigo);
+        Assert.Equal("ABANDONADA", await EstadoSeguimientoAsync(folio));
+    }
+}
