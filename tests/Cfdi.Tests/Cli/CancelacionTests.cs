@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Builder;
-
 namespace Cfdi.Tests.Cli;
 
 /// <summary>
@@ -48,19 +46,9 @@ public class CancelacionTests : IAsyncLifetime
     {
         var folio = await TimbradaAsync();
         // A PAC that never stamped this UUID answers that it doesn't know it.
-        await CliEnPrueba.Listo;
-        var directorio = Directory.CreateTempSubdirectory("cfdi-pac-otro").FullName;
-        await using var otro = ServidorPac.Programa.CrearServidorPac(["--ServidorPac:Url=http://127.0.0.1:0", $"--ServidorPac:DirectorioDatos={directorio}"]);
-        await otro.StartAsync();
-        var anterior = Environment.GetEnvironmentVariable("CFDI_Pac__Edicom__EndpointProduccion");
-        Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointProduccion", otro.Urls.First() + "/EdiwinWS/services/CFDi");
-        try
+        await using (await CliEnPrueba.OtroPacAsync("EndpointProduccion"))
         {
             Assert.Equal(30, (await CliEnPrueba.CorrerAsync($"XF,{folio},7")).Codigo);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointProduccion", anterior);
         }
 
         var uuid = (string)(await CliEnPrueba.LeerAsync($"SELECT fiscal FROM facturas_cfdi WHERE factura = {folio}"))!;

@@ -60,6 +60,35 @@ internal static class CliEnPrueba
         }
     }
 
+    /// <summary>
+    /// Points an endpoint setting (<c>EndpointPruebas</c> or <c>EndpointProduccion</c>) at a second
+    /// PAC stand-in with its own empty state and the options given, until disposed.
+    /// </summary>
+    internal static async Task<IAsyncDisposable> OtroPacAsync(string endpoint, params string[] opciones)
+    {
+        await Listo;
+        var app = ServidorPac.Programa.CrearServidorPac(
+        [
+            "--ServidorPac:Url=http://127.0.0.1:0",
+            $"--ServidorPac:DirectorioDatos={Directory.CreateTempSubdirectory("cfdi-pac-otro").FullName}",
+            .. opciones,
+        ]);
+        await app.StartAsync();
+        var variable = "CFDI_Pac__Edicom__" + endpoint;
+        var anterior = Environment.GetEnvironmentVariable(variable);
+        Environment.SetEnvironmentVariable(variable, app.Urls.First() + "/EdiwinWS/services/CFDi");
+        return new Restaurar(async () =>
+        {
+            Environment.SetEnvironmentVariable(variable, anterior);
+            await app.DisposeAsync();
+        });
+    }
+
+    private sealed class Restaurar(Func<ValueTask> accion) : IAsyncDisposable
+    {
+        public ValueTask DisposeAsync() => accion();
+    }
+
     /// <summary>One value read from the seeded database.</summary>
     internal static async Task<object?> LeerAsync(string sql)
     {

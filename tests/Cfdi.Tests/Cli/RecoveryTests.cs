@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Builder;
-
 namespace Cfdi.Tests.Cli;
 
 /// <summary><c>cfdi recovery</c> and <c>cfdi diagnostico getuuid</c> on states made by real runs.</summary>
@@ -27,20 +25,9 @@ public class RecoveryTests
     private static async Task<int> RechazadaAsync()
     {
         var folio = await CliEnPrueba.ClonarFacturaAsync(1001);
-        await CliEnPrueba.Listo;
-        var directorio = Directory.CreateTempSubdirectory("cfdi-pac-otro").FullName;
-        await using var otro = ServidorPac.Programa.CrearServidorPac(
-            ["--ServidorPac:Url=http://127.0.0.1:0", "--ServidorPac:Contrasena=otra", $"--ServidorPac:DirectorioDatos={directorio}"]);
-        await otro.StartAsync();
-        var anterior = Environment.GetEnvironmentVariable("CFDI_Pac__Edicom__EndpointPruebas");
-        Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointPruebas", otro.Urls.First() + "/EdiwinWS/services/CFDi");
-        try
+        await using (await CliEnPrueba.OtroPacAsync("EndpointPruebas", "--ServidorPac:Contrasena=otra"))
         {
             Assert.Equal(30, (await CliEnPrueba.CorrerAsync($"F,{folio}")).Codigo);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointPruebas", anterior);
         }
         return folio;
     }

@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Builder;
-
 namespace Cfdi.Tests.Cli;
 
 /// <summary><c>cfdi timbrar</c> over the seed, against the PAC stand-in.</summary>
@@ -66,24 +64,13 @@ public class TimbrarTests
     public async Task El_PAC_que_rechaza_sale_con_30_y_deja_el_folio_liberado()
     {
         var folio = await CliEnPrueba.ClonarFacturaAsync(1001);
-        await CliEnPrueba.Listo;
-        var directorio = Directory.CreateTempSubdirectory("cfdi-pac-otro").FullName;
-        await using var otro = ServidorPac.Programa.CrearServidorPac(
-            ["--ServidorPac:Url=http://127.0.0.1:0", "--ServidorPac:Contrasena=otra", $"--ServidorPac:DirectorioDatos={directorio}"]);
-        await otro.StartAsync();
-        var anterior = Environment.GetEnvironmentVariable("CFDI_Pac__Edicom__EndpointPruebas");
-        Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointPruebas", otro.Urls.First() + "/EdiwinWS/services/CFDi");
-        try
+        await using (await CliEnPrueba.OtroPacAsync("EndpointPruebas", "--ServidorPac:Contrasena=otra"))
         {
             var (codigo, _, error) = await CliEnPrueba.CorrerAsync("timbrar", "factura", folio.ToString());
 
             Assert.Equal(30, codigo);
             Assert.Contains("CodigoErrorPac=300", error);
             Assert.Equal("FALLIDO", await EstadoLedgerAsync("F", folio));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CFDI_Pac__Edicom__EndpointPruebas", anterior);
         }
     }
 
