@@ -60,6 +60,10 @@ public static class Program
         services.AddScoped<IRepositorioCandidatosCancelacion, SqlRepositorioCandidatosCancelacion>();
         services.AddScoped<IServicioSeguimientoCancelacion, ServicioSeguimientoCancelacion>();
         services.AddScoped<IRepositorioFechaCfdi, SqlRepositorioFechaCfdi>();
+        // The cancellations screen's abandon and retro sweep, as the CLI registers them.
+        services.AddScoped<ICandadoCicloCancelacion, SqlCandadoCicloCancelacion>();
+        services.AddScoped<IEjecutorCicloSeguimiento, EjecutorCicloSeguimiento>();
+        services.AddScoped<IServicioAbandonoCancelacion, ServicioAbandonoCancelacion>();
 
         services.AddSingleton<IMonitorCancelacionesEnProceso, MonitorCancelacionesEnProceso>();
         services.AddSingleton<IActualizadorSupervisor, ActualizadorSupervisorVelopack>();

@@ -38,17 +38,21 @@ public sealed partial class MainForm
     }
 
     /// <summary>
-    /// «Cancelaciones»: la pantalla de seguimiento de cancelaciones aún no forma parte de este
-    /// build, así que el botón lo dice en vez de no hacer nada.
+    /// «Cancelaciones»: abre la pantalla de seguimiento del emisor elegido y, al cerrarla, recarga el
+    /// grid (un abandono o un barrido retro cambian lo que se ve).
     /// </summary>
-    private Task OnCancelacionesClickAsync()
+    private async Task OnCancelacionesClickAsync()
     {
-        MessageBox.Show(
-            this,
-            "La pantalla de cancelaciones todavía no está disponible en esta versión del Monitor.",
-            "Cancelaciones",
-            MessageBoxButtons.OK,
-            MessageBoxIcon.Information);
-        return Task.CompletedTask;
+        if (_filtros.EmpresaSeleccionada is not { } empresa)
+        {
+            return;
+        }
+
+        using (var form = new CancelacionesForm(_sp, empresa.Rfc))
+        {
+            form.ShowDialog(this);
+        }
+
+        await RecargarAsync().ConfigureAwait(true);
     }
 }

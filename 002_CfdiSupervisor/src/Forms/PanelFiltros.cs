@@ -273,11 +273,13 @@ internal sealed class PanelFiltros : UserControl
     /// <summary>Etiqueta arriba del control, alineada a la izquierda, dentro de una celda del flujo del panel.</summary>
     private static Control Etiquetado(string etiqueta, Control control)
     {
-        var celda = new TableLayoutPanel
+        // A flow, not a one-column table: Mono's table answers the whole row's width as its
+        // preferred size, so the first cell filled the filter row and hid the rest.
+        var celda = new FlowLayoutPanel
         {
             AutoSize = true,
-            ColumnCount = 1,
-            RowCount = 2,
+            FlowDirection = FlowDirection.TopDown,
+            WrapContents = false,
             Margin = new Padding(0, 0, 12, 0),
             BackColor = Estilos.Superficie
         };
@@ -289,9 +291,9 @@ internal sealed class PanelFiltros : UserControl
             Font = Estilos.Base(),
             AutoSize = true,
             Margin = new Padding(0, 0, 0, 4)
-        }, 0, 0);
+        });
 
-        celda.Controls.Add(control, 0, 1);
+        celda.Controls.Add(control);
         return celda;
     }
 

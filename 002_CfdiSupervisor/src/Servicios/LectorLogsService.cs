@@ -14,7 +14,8 @@ namespace Cfdi.Supervisor.Servicios;
 /// </summary>
 /// <remarks>
 /// Usa el <see cref="HttpClient"/> recibido y le pega la API key en el encabezado
-/// <c>X-Api-Key</c>, sacada de <c>CFDI_SERVICE_APIKEY</c> (variable de entorno del usuario).
+/// <c>X-Api-Key</c>, sacada de <c>CFDI_SERVICE_APIKEY</c> (variable de entorno del usuario o, donde
+/// no hay entorno de usuario, como Mono, la del proceso).
 /// </remarks>
 public sealed class LectorLogsService : ILectorLogsRemoto
 {
@@ -22,7 +23,8 @@ public sealed class LectorLogsService : ILectorLogsRemoto
     private readonly Func<string?> _lectorApiKey;
 
     public LectorLogsService(HttpClient http)
-        : this(http, () => Environment.GetEnvironmentVariable("CFDI_SERVICE_APIKEY", EnvironmentVariableTarget.User))
+        : this(http, () => Environment.GetEnvironmentVariable("CFDI_SERVICE_APIKEY", EnvironmentVariableTarget.User)
+            ?? Environment.GetEnvironmentVariable("CFDI_SERVICE_APIKEY"))
     {
     }
 
