@@ -44,6 +44,9 @@ namespace Cfdi.Supervisor.Forms
                 ForeColor = Estilos.TextoFuerte,
                 Font = Estilos.Negrita(),
                 AutoSize = true,
+                // Wraps a long summary inside the dialog; unwrapped it widened the layout and pushed
+                // Cerrar, the dialog's only way out, off the window.
+                MaximumSize = new System.Drawing.Size(520, 0),
                 Margin = new Padding(0, 0, 0, 8),
             };
 
