@@ -13,7 +13,8 @@ if ! dotnet build Cfdi.slnx -nologo -clp:ErrorsOnly >"$registro" 2>&1; then
   exit 1
 fi
 
-xvfb-run -a dotnet test Cfdi.slnx --no-build -nologo 2>&1 | tee -a "$registro"
+# One test project at a time: they share the database.
+xvfb-run -a dotnet test Cfdi.slnx --no-build -nologo -m:1 2>&1 | tee -a "$registro"
 rc=${PIPESTATUS[0]}
 
 read -r pasaron fallaron < <(grep -E '^(Passed|Failed)!' "$registro" \
