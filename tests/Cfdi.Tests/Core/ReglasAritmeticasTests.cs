@@ -19,24 +19,24 @@ public class ReglasAritmeticasTests
     {
         var fecha = new DateTime(2026, 12, 10, 8, 0, 0);
         var regla = new ReglaAntiguedadMaxima(() => fecha.AddSeconds(segundos));
-        Assert.Equal(pasa, regla.Validar(ContextoCfdi.ParaFactura(Muestras.Factura(fecha))).Pasa);
+        Assert.Equal(pasa, regla.Validar(ContextoCfdi.ParaFactura(DatosPrueba.Factura() with { Fecha = fecha })).Pasa);
     }
 
     [Theory]
-    [InlineData(1160.01, true)]
-    [InlineData(1160.02, false)]
+    [InlineData(116.01, true)]
+    [InlineData(116.02, false)]
     public void Factura_total_cuadra_con_tolerancia_de_un_centavo(decimal total, bool pasa)
-        => Assert.Equal(pasa, new ReglaTotalCuadra().Validar(ContextoCfdi.ParaFactura(Muestras.Factura() with { Total = total })).Pasa);
+        => Assert.Equal(pasa, new ReglaTotalCuadra().Validar(ContextoCfdi.ParaFactura(DatosPrueba.Factura() with { Total = total })).Pasa);
 
     [Theory]
-    [InlineData(1160.01, true)]
-    [InlineData(1160.02, false)]
+    [InlineData(116.01, true)]
+    [InlineData(116.02, false)]
     public void Documento_nota_de_credito_no_excede_su_origen(decimal totalNc, bool pasa)
     {
         const string uuid = "0F6A1D3C-5B2E-4C7A-9E11-3D2B7A6C9F01";
         var nc = new DocumentoDto(301, "NC", "301", DateTime.Now, "E", "03", "PUE", "MXN", null, totalNc / 1.16m, totalNc,
-            "42501", "01", Muestras.Emisor, Muestras.Receptor, [], null, [new UuidRelacionadoDto(uuid, "01")], "01");
-        var ctx = ContextoCfdi.ParaDocumento(nc, [Muestras.Factura() with { UuidTimbrado = uuid }], []);
+            "42501", "01", DatosPrueba.Emisor, DatosPrueba.Receptor, [], null, [new UuidRelacionadoDto(uuid, "01")], "01");
+        var ctx = ContextoCfdi.ParaDocumento(nc, [DatosPrueba.Factura() with { UuidTimbrado = uuid }], []);
 
         var regla = new ReglaTotalNCNoExcedeOrigen();
         Assert.True(regla.AplicaA(ctx));
@@ -75,11 +75,11 @@ public class ReglasAritmeticasTests
         var cce = new ComercioExteriorDto("A1", 0, "", "", "FOB", "", 17m, totalUsd,
             new EmisorCceDto(null, new DomicilioCceDto("CALLE", null, null, null, null, null, "013", "HID", "MEX", "42501")),
             new ReceptorCceDto(null, null), [Mercancia(0.005m), Mercancia(0.005m)]);
-        var ctx = ContextoCfdi.ParaFactura(Muestras.Factura() with { ComercioExterior = cce });
+        var ctx = ContextoCfdi.ParaFactura(DatosPrueba.Factura() with { ComercioExterior = cce });
         Assert.Equal(pasa, new ReglaTotalUsdSumaValorDolares().Validar(ctx).Pasa);
     }
 
     private static TrasladoDto Traslado(ConceptoDto? concepto, CartaPorteDto? cartaPorte)
-        => new(401, "T", "401", DateTime.Now, "XXX", 0m, 0m, "42501", "01", Muestras.Emisor, Muestras.Receptor,
+        => new(401, "T", "401", DateTime.Now, "XXX", 0m, 0m, "42501", "01", DatosPrueba.Emisor, DatosPrueba.Receptor,
             concepto is null ? [] : [concepto], CartaPorte: cartaPorte);
 }

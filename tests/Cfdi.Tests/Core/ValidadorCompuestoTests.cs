@@ -22,7 +22,7 @@ public class ValidadorCompuestoTests
     [Fact]
     public void Factura_que_rompe_una_regla_fatal_y_una_advertencia_queda_con_fatales()
     {
-        var factura = Muestras.Factura() with { Total = 1200m, CondicionesDePago = "CONTADO" };
+        var factura = DatosPrueba.Factura() with { Total = 120m, CondicionesDePago = "CONTADO" };
 
         var r = Validador(Reglas).Validar(ContextoCfdi.ParaFactura(factura));
 
@@ -37,7 +37,7 @@ public class ValidadorCompuestoTests
     [Fact]
     public void Factura_con_solo_una_advertencia_no_tiene_errores()
     {
-        var r = Validador(Reglas).Validar(ContextoCfdi.ParaFactura(Muestras.Factura() with { CondicionesDePago = "CONTADO" }));
+        var r = Validador(Reglas).Validar(ContextoCfdi.ParaFactura(DatosPrueba.Factura() with { CondicionesDePago = "CONTADO" }));
 
         Assert.Equal(NivelSeveridad.Advertencia, Assert.Single(r.Fallas).Severidad);
         Assert.False(r.TieneErrores);
@@ -47,11 +47,11 @@ public class ValidadorCompuestoTests
     [Fact]
     public void Pago_que_cuadra_pasa_y_una_regla_que_lanza_queda_como_fatal_sin_detener_las_demas()
     {
-        var ok = Validador(Reglas).Validar(ContextoCfdi.ParaPago(Muestras.Pago()));
+        var ok = Validador(Reglas).Validar(ContextoCfdi.ParaPago(DatosPrueba.Pago()));
         Assert.Equal("CFDI40-P-DR-009", Assert.Single(ok.Resultados).CodigoRegla);
         Assert.Empty(ok.Fallas);
 
-        var pago = Muestras.Pago();
+        var pago = DatosPrueba.Pago();
         var dr = pago.Pagos[0].DocumentosRelacionados[0] with { ImpSaldoInsoluto = 10m };
         var roto = pago with { Pagos = [pago.Pagos[0] with { DocumentosRelacionados = [dr] }] };
         var r = Validador([.. Reglas, new ReglaQueLanza()]).Validar(ContextoCfdi.ParaPago(roto));
