@@ -21,7 +21,10 @@ public static class Programa
         await Task.WhenAll(servidores).ConfigureAwait(false);
     }
 
-    /// <summary>El PAC (<c>/EdiwinWS/services/CFDi</c>) y la consulta SAT (<c>/ConsultaCFDIService.svc</c>).</summary>
+    /// <summary>
+    /// El PAC (<c>/EdiwinWS/services/CFDi</c>), la consulta SAT (<c>/ConsultaCFDIService.svc</c>) y la
+    /// respuesta del receptor a una cancelación (<c>/receptor/{uuid}?respuesta=acepta|rechaza</c>).
+    /// </summary>
     public static WebApplication CrearServidorPac(string[] args)
     {
         WebApplicationBuilder builder = Preparar(args, o => o.Url);
@@ -35,6 +38,7 @@ public static class Programa
         WebApplication app = builder.Build();
         app.MapPost("/EdiwinWS/services/CFDi", (HttpRequest r, ServicioEdicom s) => s.AtenderAsync(r));
         app.MapPost("/ConsultaCFDIService.svc", (HttpRequest r, ServicioConsultaSat s) => s.AtenderAsync(r));
+        app.MapPost("/receptor/{uuid}", (string uuid, string? respuesta, ServicioConsultaSat s) => s.Responder(uuid, respuesta));
         return app;
     }
 

@@ -1,6 +1,7 @@
 // Part of the SAT stand-in: SAT's ConsultaCFDIService (operation Consulta). Answers Vigente, Cancelado
 // or "No Encontrado" from what the PAC stand-in stamped and cancelled, matching the printed
-// expression's issuer, receiver, total and UUID as SAT does.
+// expression's issuer, receiver, total and UUID as SAT does. Also the receiver's answer to a
+// cancellation that waits on it (SAT's buzón, which can't be had): POST /receptor/{uuid}.
 using System.Globalization;
 using System.Xml.Linq;
 
@@ -45,6 +46,25 @@ public sealed class ServicioConsultaSat(AlmacenEstado almacen, Bitacora bitacora
                 new XElement(NsDatos + "Estado", cfdi?.Estado ?? "No Encontrado"),
                 Dato("EstatusCancelacion", cfdi?.EstatusCancelacion),
                 new XElement(NsDatos + "ValidacionEFOS", "200"))));
+    }
+
+    /// <summary>El receptor acepta (Cancelado) o rechaza (Vigente, «Solicitud rechazada») una solicitud en proceso.</summary>
+    public IResult Responder(string uuid, string? respuesta)
+    {
+        CfdiTimbrado? cfdi = almacen.PorUuid(uuid);
+        if (cfdi is null)
+            return Results.Text($"{uuid} no existe.", statusCode: StatusCodes.Status404NotFound);
+        if (respuesta is not ("acepta" or "rechaza"))
+            return Results.Text("Se espera respuesta=acepta o respuesta=rechaza.", statusCode: StatusCodes.Status400BadRequest);
+        if (cfdi.EstatusCancelacion != CfdiTimbrado.EnProceso)
+            return Results.Text($"{uuid} no tiene una solicitud de cancelación en proceso.", statusCode: StatusCodes.Status409Conflict);
+
+        cfdi = respuesta == "acepta"
+            ? cfdi with { FechaCancelacion = DateTime.Now, EstatusSolicitud = "Cancelado con aceptación" }
+            : cfdi with { EstatusSolicitud = "Solicitud rechazada" };
+        almacen.Guardar(cfdi);
+        bitacora.Escribir($"Receptor {uuid} {respuesta}");
+        return Results.Text($"{cfdi.Estado} · {cfdi.EstatusCancelacion}");
     }
 
     /// <summary>Un dato del resultado; sin valor va con <c>i:nil="true"</c>.</summary>

@@ -2,7 +2,7 @@
 // against the certificate in the XML over the cadena original (Cfdi.Core's XSLT) and add a
 // TimbreFiscalDigital 1.1 signed with the stand-in's own key; getUUID/getUUIDTest recognise a
 // pre-timbre already stamped; getCfdiFromUUID hands a stamped XML back; cancelCFDiAsync records the
-// cancellation and answers SAT's acuse. Rejections go out as SOAP faults "(NNN - texto)".
+// cancellation (done at once, or in process where the receiver must accept it) and answers SAT's acuse. Rejections go out as SOAP faults "(NNN - texto)".
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -105,13 +105,18 @@ public sealed class ServicioEdicom(
             doc.Save(escritor);
         byte[] timbrado = salida.ToArray();
 
+        string rfcReceptor = (raiz.SelectSingleNode("cfdi:Receptor/@Rfc", ns)?.Value) ?? "";
+        decimal total = Numero(raiz.GetAttribute("Total")) ?? 0m;
         almacen.Guardar(new CfdiTimbrado(
-            uuid, sello, rfcEmisor,
-            (raiz.SelectSingleNode("cfdi:Receptor/@Rfc", ns)?.Value) ?? "",
-            decimal.TryParse(raiz.GetAttribute("Total"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal total) ? total : 0m,
-            Encoding.UTF8.GetString(timbrado), pruebas, fecha));
+            uuid, sello, rfcEmisor, rfcReceptor, total,
+            Encoding.UTF8.GetString(timbrado), pruebas, fecha,
+            ConAceptacion: CfdiTimbrado.RequiereAceptacion(raiz.GetAttribute("TipoDeComprobante"),
+                total * (Numero(raiz.GetAttribute("TipoCambio")) ?? 1m), rfcReceptor)));
         return Comprimir(uuid, timbrado);
     }
+
+    private static decimal? Numero(string texto)
+        => decimal.TryParse(texto, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal valor) ? valor : null;
 
     /// <summary>El sello debe verificar con el certificado del XML sobre la cadena original, y el certificado ser del emisor.</summary>
     private void VerificarSello(XmlDocument doc, XmlElement raiz, string sello, string rfcEmisor)
@@ -165,18 +170,28 @@ public sealed class ServicioEdicom(
             throw new FaultPac("310", "CSD inválido");
         }
 
-        // SAT's EstatusUUID: 201 cancelled now, 202 already cancelled, 203 not the issuer's, 205 unknown.
+        // SAT's EstatusUUID: 201 request received (cancelled now, or in process until the receiver
+        // answers), 202 already cancelled, 203 not the issuer's, 205 unknown.
         CfdiTimbrado? cfdi = almacen.PorUuid(uuid);
         string estatus;
         if (cfdi is null)
             estatus = "205";
         else if (cfdi.RfcEmisor != rfcEmisor)
             estatus = "203";
-        else if (cfdi.FechaCancelacion is not null)
+        else if (cfdi.Estado == "Cancelado")
             estatus = "202";
         else
         {
-            cfdi = cfdi with { Motivo = Soap.Campo(operacion, "motivo"), FechaCancelacion = DateTime.Now };
+            // A request repeated while the receiver still has to answer keeps its original term.
+            DateTime ahora = DateTime.Now;
+            cfdi = cfdi.ConAceptacion
+                ? cfdi with
+                {
+                    Motivo = Soap.Campo(operacion, "motivo"),
+                    FechaSolicitud = cfdi.EstatusSolicitud == CfdiTimbrado.EnProceso ? cfdi.FechaSolicitud : ahora,
+                    EstatusSolicitud = CfdiTimbrado.EnProceso,
+                }
+                : cfdi with { Motivo = Soap.Campo(operacion, "motivo"), FechaCancelacion = ahora, EstatusSolicitud = "Cancelado sin aceptación" };
             almacen.Guardar(cfdi);
             estatus = "201";
         }

@@ -7,7 +7,7 @@ namespace Cfdi.Supervisor.Tests;
 
 /// <summary>
 /// One action per screen, clicked in the main window and answered in the dialogs it opens, against
-/// the seeded database and the PAC/SAT stand-in. Each test works its own copy of factura 1001.
+/// the seeded database and the PAC/SAT stand-in. Each test works its own copy of a seeded factura.
 /// </summary>
 public sealed class AccionesTests : IClassFixture<VentanaEnPrueba>
 {
@@ -72,7 +72,8 @@ public sealed class AccionesTests : IClassFixture<VentanaEnPrueba>
     [Fact]
     public void Cancelar_en_SAT_cancela_lo_que_el_ERP_ya_dio_por_cancelado()
     {
-        var folio = ClonarTimbrada();
+        // A copy of the export 1003, which SAT cancels without the receiver's acceptance.
+        var folio = ClonarTimbrada(1003);
         Ejecutar("UPDATE facturas_clientes SET estado_actual = 'Cancelada' WHERE factura = @folio", folio);
         string? resultado = null;
 

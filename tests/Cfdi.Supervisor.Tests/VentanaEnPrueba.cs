@@ -153,23 +153,23 @@ public sealed class VentanaEnPrueba : IDisposable
     }
 
     /// <summary>
-    /// A copy of seeded factura 1001 (header and lines) under a new folio, not stamped, so a test
-    /// works a folio no other test uses.
+    /// A copy of a seeded factura (1001 unless another is given; header and lines) under a new folio,
+    /// not stamped, so a test works a folio no other test uses.
     /// </summary>
-    internal static int ClonarFactura()
+    internal static int ClonarFactura(int origen = 1001)
     {
         var folio = new Random().Next(100_000, 999_999);
-        Ejecutar("""
-            INSERT INTO facturas_clientes SELECT (jsonb_populate_record(f, jsonb_build_object('factura', @folio, 'fiscal', 'A' || @folio, 'tiene_cfd', false, 'fecha_cfdi', null, 'factura_xml', null))).* FROM facturas_clientes f WHERE factura = 1001;
-            INSERT INTO detalles_facturas_clientes SELECT (jsonb_populate_record(d, jsonb_build_object('factura', @folio))).* FROM detalles_facturas_clientes d WHERE factura = 1001;
+        Ejecutar($"""
+            INSERT INTO facturas_clientes SELECT (jsonb_populate_record(f, jsonb_build_object('factura', @folio, 'fiscal', 'A' || @folio, 'tiene_cfd', false, 'fecha_cfdi', null, 'factura_xml', null))).* FROM facturas_clientes f WHERE factura = {origen};
+            INSERT INTO detalles_facturas_clientes SELECT (jsonb_populate_record(d, jsonb_build_object('factura', @folio))).* FROM detalles_facturas_clientes d WHERE factura = {origen};
             """, folio);
         return folio;
     }
 
-    /// <summary>A clone of 1001 stamped through the core's facade, as the CLI stamps it.</summary>
-    internal static int ClonarTimbrada()
+    /// <summary>A clone stamped through the core's facade, as the CLI stamps it.</summary>
+    internal static int ClonarTimbrada(int origen = 1001)
     {
-        var folio = ClonarFactura();
+        var folio = ClonarFactura(origen);
         using var servicios = Program.ConstruirServicios(Program.LeerConfiguracion());
         using var scope = servicios.CreateScope();
         var r = scope.ServiceProvider.GetRequiredService<IFachadaTimbrado>().TimbrarAsync(TipoComprobante.Factura, folio).GetAwaiter().GetResult();

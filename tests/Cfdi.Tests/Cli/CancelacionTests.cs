@@ -11,9 +11,13 @@ public class CancelacionTests : IAsyncLifetime
 
     public Task DisposeAsync() => CliEnPrueba.LeerAsync("UPDATE nombres_comerciales SET en_produccion = false");
 
-    private static async Task<int> TimbradaAsync()
+    /// <summary>
+    /// A stamped copy of a seeded factura: 1001 (an ingreso of 29,870.00 to XIA190128J61) waits on the
+    /// receiver's acceptance, 1003 (an export to XEXX010101000) is cancelled at once.
+    /// </summary>
+    private static async Task<int> TimbradaAsync(int origen)
     {
-        var folio = await CliEnPrueba.ClonarFacturaAsync(1001);
+        var folio = await CliEnPrueba.ClonarFacturaAsync(origen);
         Assert.Equal(0, (await CliEnPrueba.CorrerAsync($"F,{folio}")).Codigo);
         return folio;
     }
@@ -24,7 +28,7 @@ public class CancelacionTests : IAsyncLifetime
     [Fact]
     public async Task Cancelar_guarda_el_acuse_y_el_ciclo_la_confirma_con_el_SAT()
     {
-        var folio = await TimbradaAsync();
+        var folio = await TimbradaAsync(1003);
 
         Assert.Equal(10, (await CliEnPrueba.CorrerAsync("cancelar", "factura", folio.ToString(), "--usuario", "7", "--motivo", "01")).Codigo);
         Assert.Null(await EstadoSeguimientoAsync(folio));
@@ -44,7 +48,7 @@ public class CancelacionTests : IAsyncLifetime
     [Fact]
     public async Task Una_cancelacion_no_aceptada_deja_su_volcado_sin_secretos()
     {
-        var folio = await TimbradaAsync();
+        var folio = await TimbradaAsync(1001);
         // A PAC that never stamped this UUID answers that it doesn't know it.
         await using (await CliEnPrueba.OtroPacAsync("EndpointProduccion"))
         {
@@ -61,7 +65,7 @@ public class CancelacionTests : IAsyncLifetime
     [Fact]
     public async Task Un_segundo_ciclo_dentro_del_intervalo_no_corre_y_traslado_no_se_sigue()
     {
-        var folio = await TimbradaAsync();
+        var folio = await TimbradaAsync(1001);
         await CliEnPrueba.LeerAsync($"UPDATE facturas_clientes SET estado_actual = 'Cancelada' WHERE factura = {folio}");
 
         var (codigo, salida, _) = await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
@@ -73,20 +77,20 @@ public class CancelacionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Confirmar_una_Confirmable_trae_el_acuse_y_la_cierra()
+    public async Task Con_aceptacion_espera_en_proceso_y_aceptada_confirmar_trae_el_acuse()
     {
-        var folio = await TimbradaAsync();
-        // Cancelled at the PAC while the issuer was still in sandbox: the SAT has it, the ERP doesn't.
-        await CliEnPrueba.LeerAsync("UPDATE nombres_comerciales SET en_produccion = false");
-        Assert.Equal(0, (await CliEnPrueba.CorrerAsync($"XF,{folio},7")).Codigo);
-        await CliEnPrueba.LeerAsync($"""
-            UPDATE nombres_comerciales SET en_produccion = true;
-            UPDATE facturas_clientes SET estado_actual = 'Cancelada' WHERE factura = {folio};
-            """);
+        var folio = await TimbradaAsync(1001);
+        var (codigo, _, error) = await CliEnPrueba.CorrerAsync($"XF,{folio},7");
+        Assert.Equal(43, codigo);
+        Assert.Contains("CANCELACION EN PROCESO", error);
+        await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
+        Assert.Equal("EN_PROCESO", await EstadoSeguimientoAsync(folio));
+
+        await CliEnPrueba.ResponderReceptorAsync(folio, "acepta");
         await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
         Assert.Equal("CONFIRMABLE", await EstadoSeguimientoAsync(folio));
 
-        var (codigo, _, error) = await CliEnPrueba.CorrerAsync("cancelacion", "confirmar", "factura", folio.ToString(), "--usuario", "7");
+        (codigo, _, error) = await CliEnPrueba.CorrerAsync("cancelacion", "confirmar", "factura", folio.ToString(), "--usuario", "7");
 
         Assert.True(codigo == 0, error);
         Assert.Equal("CONFIRMADA", await EstadoSeguimientoAsync(folio));
@@ -95,9 +99,25 @@ public class CancelacionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Rechazada_por_el_receptor_resolicitar_la_vuelve_a_pedir()
+    {
+        var folio = await TimbradaAsync(1001);
+        Assert.Equal(43, (await CliEnPrueba.CorrerAsync($"XF,{folio},7")).Codigo);
+        await CliEnPrueba.ResponderReceptorAsync(folio, "rechaza");
+        await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
+        Assert.Equal("RECHAZADA", await EstadoSeguimientoAsync(folio));
+
+        var (codigo, _, error) = await CliEnPrueba.CorrerAsync("cancelacion", "resolicitar", "factura", folio.ToString(), "--usuario", "7", "--motivo", "02");
+
+        Assert.True(codigo == 0, error);
+        await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
+        Assert.Equal("EN_PROCESO", await EstadoSeguimientoAsync(folio));
+    }
+
+    [Fact]
     public async Task Abandonar_exige_nota_y_con_ella_abandona()
     {
-        var folio = await TimbradaAsync();
+        var folio = await TimbradaAsync(1001);
         await CliEnPrueba.LeerAsync($"UPDATE facturas_clientes SET estado_actual = 'Cancelada' WHERE factura = {folio}");
         await CliEnPrueba.CorrerAsync("cancelacion", "ciclo", "--forzar");
 

@@ -89,6 +89,14 @@ internal static class CliEnPrueba
         public ValueTask DisposeAsync() => accion();
     }
 
+    /// <summary>The receiver's answer (acepta or rechaza) to a factura's pending cancellation, given at the stand-in.</summary>
+    internal static async Task ResponderReceptorAsync(int folio, string respuesta)
+    {
+        var uuid = await LeerAsync($"SELECT fiscal FROM facturas_cfdi WHERE factura = {folio}");
+        using var http = new HttpClient();
+        (await http.PostAsync($"{(await Servidor.Value).Urls.First()}/receptor/{uuid}?respuesta={respuesta}", null)).EnsureSuccessStatusCode();
+    }
+
     /// <summary>One value read from the seeded database.</summary>
     internal static async Task<object?> LeerAsync(string sql)
     {
