@@ -2,7 +2,8 @@
 // against the certificate in the XML over the cadena original (Cfdi.Core's XSLT) and add a
 // TimbreFiscalDigital 1.1 signed with the stand-in's own key; getUUID/getUUIDTest recognise a
 // pre-timbre already stamped; getCfdiFromUUID hands a stamped XML back; cancelCFDiAsync records the
-// cancellation (done at once, or in process where the receiver must accept it) and answers SAT's acuse. Rejections go out as SOAP faults "(NNN - texto)".
+// cancellation (done at once, or in process where the receiver must accept it) and answers SAT's
+// acuse. Rejections go out as SOAP faults "(NNN - texto)".
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -184,14 +185,14 @@ public sealed class ServicioEdicom(
         {
             // A request repeated while the receiver still has to answer keeps its original term.
             DateTime ahora = DateTime.Now;
+            cfdi = cfdi with { Motivo = Soap.Campo(operacion, "motivo") };
             cfdi = cfdi.ConAceptacion
                 ? cfdi with
                 {
-                    Motivo = Soap.Campo(operacion, "motivo"),
                     FechaSolicitud = cfdi.EstatusSolicitud == CfdiTimbrado.EnProceso ? cfdi.FechaSolicitud : ahora,
                     EstatusSolicitud = CfdiTimbrado.EnProceso,
                 }
-                : cfdi with { Motivo = Soap.Campo(operacion, "motivo"), FechaCancelacion = ahora, EstatusSolicitud = "Cancelado sin aceptación" };
+                : cfdi with { FechaCancelacion = ahora, EstatusSolicitud = "Cancelado sin aceptación" };
             almacen.Guardar(cfdi);
             estatus = "201";
         }
