@@ -118,11 +118,7 @@ public static class Estilos
     /// <summary>Deja <paramref name="etiqueta"/> como aviso: texto ámbar sobre fondo ámbar claro.</summary>
     public static void EstadoAviso(Label etiqueta, string texto)
     {
-        ArgumentNullException.ThrowIfNull(etiqueta);
-        var (fg, bg) = ColoresEstado(TipoPill.Aviso);
-        etiqueta.Text = texto;
-        etiqueta.ForeColor = fg;
-        etiqueta.BackColor = bg;
+        ActualizarPill(etiqueta, texto, TipoPill.Aviso);
         etiqueta.Padding = new Padding(8, 6, 8, 6);
     }
 
