@@ -124,9 +124,11 @@ internal sealed class PanelDocumento : UserControl
     /// </param>
     public void Cargar(ComprobanteVista? vista, string? urlQr = null)
     {
+        Liberar(_lienzo.Controls);
         _lienzo.Controls.Clear();
         _conceptos.Rows.Clear();
         _docsPago.Rows.Clear();
+        Liberar(_totales.Controls);
         _totales.Controls.Clear();
         _totales.RowCount = 0;
         // A blank URL is stored as null, so the QR generator and AbrirVerificacion both treat it
@@ -188,6 +190,22 @@ internal sealed class PanelDocumento : UserControl
         _conceptos.Visible = !esPago;
 
         ConstruirTotales(vista.Totales);
+    }
+
+    private void Liberar(Control.ControlCollection controles)
+    {
+        foreach (var c in controles.Cast<Control>().ToList())
+        {
+            Liberar(c.Controls);
+            if (c is PictureBox pb)
+            {
+                _tip.SetToolTip(pb, null);
+                var img = pb.Image;
+                pb.Image = null;
+                img?.Dispose();
+            }
+            c.Dispose();
+        }
     }
 
     private void MostrarAviso(string texto)
