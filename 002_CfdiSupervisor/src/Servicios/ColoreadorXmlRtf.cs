@@ -184,7 +184,7 @@ internal static class ColoreadorXmlRtf
                 {
                     // An unclosed quote takes the value to the end of the tag, and a closing quote
                     // is still drawn for symmetry.
-                    cierre = miembros.Length - 1;
+                    cierre = miembros.Length;
                 }
                 Escribir(sb, Signo, comilla.ToString());
                 Escribir(sb, Valor, miembros[(pos + 1)..cierre]);
