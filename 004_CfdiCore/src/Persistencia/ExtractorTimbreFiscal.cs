@@ -58,11 +58,11 @@ public static class ExtractorTimbreFiscal
         DateTime fechaParsed = DateTime.ParseExact(
             fechaTimbrado, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
 
-        // The total is padded to 10 integer digits and 6 decimals, so 1234.5 becomes
-        // "0000001234.500000". An empty or unparseable Total becomes all zeros instead of failing.
+        // The total is written with up to 6 decimals and no non-significant zeros, so 1234.5 becomes
+        // "1234.5". An empty or unparseable Total becomes "0" instead of failing.
         string totalStr = decimal.TryParse(total, NumberStyles.Number, CultureInfo.InvariantCulture, out var iTotal)
-                          ? iTotal.ToString("0000000000.000000", CultureInfo.InvariantCulture)
-                          : "0000000000.000000";
+                          ? iTotal.ToString("0.######", CultureInfo.InvariantCulture)
+                          : "0";
         // The QR "fe" value is the last 8 characters of the issuer's seal. A seal shorter than 8
         // characters is used whole.
         string fe       = selloEmisor.Length >= 8 ? selloEmisor[^8..] : selloEmisor;

@@ -16,6 +16,8 @@ public class TimbrarTests
         Assert.Equal(0, codigo);
         var uuid = salida.Split("UUID=")[1].Trim();
         Assert.Equal(uuid, await CliEnPrueba.LeerAsync($"SELECT fiscal FROM facturas_cfdi WHERE factura = {folio}"));
+        // The QR's total carries no non-significant zeros: 29,870.00 is "29870".
+        Assert.Contains("&tt=29870&", (string?)await CliEnPrueba.LeerAsync($"SELECT qr FROM facturas_cfdi WHERE factura = {folio}"));
         Assert.Single(Directory.EnumerateFiles(CliEnPrueba.Almacen, uuid + ".xml", SearchOption.AllDirectories));
         Assert.Equal("TIMBRADO", await EstadoLedgerAsync("F", folio));
         Assert.Equal(42, (await CliEnPrueba.CorrerAsync($"F,{folio}")).Codigo);
