@@ -92,9 +92,9 @@ public sealed class SqlRepositorioDatosErp : IRepositorioDatosErp
             tipo_movimiento    = CASE WHEN agg.tipos > 1 THEN '* Varios tipos de movimiento *'
                                       ELSE LTRIM(RTRIM(ISNULL(agg.tipo_unico, ''))) END,
             facturas           = agg.facturas,
-            importe            = CASE WHEN LTRIM(RTRIM(dc.moneda)) = 'MXP' THEN agg.importe ELSE agg.importe_me END,
-            impuesto           = CASE WHEN LTRIM(RTRIM(dc.moneda)) = 'MXP' THEN agg.impuesto ELSE agg.impuesto_me END,
-            retencion          = CASE WHEN LTRIM(RTRIM(dc.moneda)) = 'MXP' THEN agg.retencion ELSE agg.retencion_me END,
+            importe            = CASE WHEN ISNULL(LTRIM(RTRIM(dc.moneda)), '') IN ('MXP', '') THEN agg.importe ELSE agg.importe_me END,
+            impuesto           = CASE WHEN ISNULL(LTRIM(RTRIM(dc.moneda)), '') IN ('MXP', '') THEN agg.impuesto ELSE agg.impuesto_me END,
+            retencion          = CASE WHEN ISNULL(LTRIM(RTRIM(dc.moneda)), '') IN ('MXP', '') THEN agg.retencion ELSE agg.retencion_me END,
             formas_pago        = STUFF((
                                    SELECT ', ' + LTRIM(RTRIM(v.forma_pago))
                                         + ISNULL(' ' + NULLIF(LTRIM(RTRIM(b.nombre_banco)), ''), '')
