@@ -138,7 +138,7 @@ WHERE       dc.documento = @nDocumento;";
     -- 42,139: el caso DR=USD tomaba el TC de cada FACTURA y el Monto del REP
     -- salia distinto del deposito; 27 de 28 REP MXP/USCY desde el cutover.)
     -- Si el pago no trae tipo_cambio, la equivalencia real es la razon que el
-    -- ERP aplico al registrar el abono: USD del movimiento / MXN del movimiento.
+    -- ERP aplico al registrar el abono: MonedaDR del movimiento / MonedaP del movimiento.
     -- DECIMAL(19,10) = máx fractionDigits del XSD; el mismo valor lo consume
     -- MapeoPago para el Monto (ImpPagado / EquivalenciaDR), evitando drift.
     equivalenciaDR     = CASE
@@ -152,7 +152,12 @@ WHERE       dc.documento = @nDocumento;";
                                                       / (m.importe    + m.impuesto    + m.impuesto_IEPS    - m.retencion) END
                                          ELSE CAST(1 AS DECIMAL(19,10)) / dc.tipo_cambio END
                            WHEN LTRIM(RTRIM(f.moneda)) = 'MXP'  AND LTRIM(RTRIM(dc.moneda)) = 'USCY'
-                               THEN CAST(dc.tipo_cambio AS DECIMAL(19,10))
+                               THEN CASE WHEN dc.tipo_cambio = 0
+                                         THEN CASE WHEN (m.importe_me + m.impuesto_me + m.impuesto_IEPS_ME - m.retencion_me) = 0
+                                                   THEN NULL
+                                                   ELSE CAST(m.importe    + m.impuesto    + m.impuesto_IEPS    - m.retencion AS DECIMAL(19,10))
+                                                      / (m.importe_me + m.impuesto_me + m.impuesto_IEPS_ME - m.retencion_me) END
+                                         ELSE CAST(dc.tipo_cambio AS DECIMAL(19,10)) END
                            ELSE NULL
                            END,
     num_parcialidad    = (SELECT COUNT(*)
