@@ -16,6 +16,9 @@ public static class TextoXmlErp
 
     private static readonly Encoding Cp1252 = ObtenerCp1252();
 
+    private static readonly Encoding Cp1252Estricto =
+        Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
+
     /// <summary>
     /// Decodifica los bytes como UTF-8 estricto y, si no son UTF-8 válido, como Windows-1252.
     /// </summary>
@@ -65,7 +68,7 @@ public static class TextoXmlErp
         {
             // An encoder error means the text has characters Windows-1252 cannot hold; a decoder
             // error means the bytes are not UTF-8. Either way the input is returned unchanged.
-            return Utf8Estricto.GetString(Cp1252.GetBytes(texto));
+            return Utf8Estricto.GetString(Cp1252Estricto.GetBytes(texto));
         }
         catch (Exception ex) when (ex is DecoderFallbackException || ex is EncoderFallbackException)
         {
