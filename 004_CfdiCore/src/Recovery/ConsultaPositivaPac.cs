@@ -40,7 +40,7 @@ public sealed record ConsultaPositivaPac(IPac Pac, ILogger<ConsultaPositivaPac> 
         "se sigue al PAC", tipo, folio, Timeout);
       return null;
     }
-    catch (Exception ex)
+    catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
     {
       Log.LogWarning(ex, "Folio {Tipo} {Folio}: falló la consulta positiva al PAC; se sigue al PAC",
         tipo, folio);
