@@ -82,7 +82,7 @@ public sealed class RegistroPendientesJson : IRegistroPendientesRecovery {
         using (FileStream fs = File.OpenRead(ruta)) {
           pendiente = await JsonSerializer.DeserializeAsync<PendienteRecuperacionDto>(fs, JsonOpts, ct).ConfigureAwait(false);
         }
-      } catch (Exception ex) {
+      } catch (Exception ex) when (ex is not OperationCanceledException) {
         _log.LogError(ex, "JSON pendiente malformado: {Ruta}; moviendo a cuarentena", ruta);
         // The bad file is moved out so later listings do not hit it again. Listing then continues
         // with the next file.
