@@ -22,8 +22,8 @@ public sealed class ReglaCartaPorteFechasOrigenAntesDestino : IReglaSat
 
         // All() is true on an empty sequence, so a waybill with no Destino or no Origen passes;
         // every Destino must be strictly later than every Origen, and equal times fail.
-        bool algunDestinoPosteriorTodo = dest.All(d => orig.All(o => d.FechaHoraSalidaLlegada > o.FechaHoraSalidaLlegada));
-        if (algunDestinoPosteriorTodo)
+        bool todosDestinosPosteriores = dest.All(d => orig.All(o => d.FechaHoraSalidaLlegada > o.FechaHoraSalidaLlegada));
+        if (todosDestinosPosteriores)
             return ResultadoRegla.Ok(Codigo);
 
         // ¿Algún destino no es posterior a algún origen?

@@ -40,38 +40,38 @@ public sealed class ReglaFraccionVigenteUmt : IReglaSat
 
         foreach (var m in cce.Mercancias)
         {
-            var f2 = m.FraccionArancelaria;
+            var fraccion = m.FraccionArancelaria;
             // Missing fracciones are left to CFDI40-CCE-160 and CFDI40-CCE-159; this rule only
             // validates declared ones.
-            if (string.IsNullOrWhiteSpace(f2)) continue;
+            if (string.IsNullOrWhiteSpace(fraccion)) continue;
 
             // Checks run in order existence, validity, UMT, so Umt is only called for a fracción
             // known to exist and be in force.
-            if (!_catFr.Existe(f2))
+            if (!_catFr.Existe(fraccion))
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
-                    $"La FraccionArancelaria '{f2}' de la mercancía '{m.NoIdentificacion}' no existe en c_FraccionArancelaria.",
-                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["fraccionArancelaria"] = f2 });
+                    $"La FraccionArancelaria '{fraccion}' de la mercancía '{m.NoIdentificacion}' no existe en c_FraccionArancelaria.",
+                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["fraccionArancelaria"] = fraccion });
 
             // A fracción that exists but has expired, or is not yet in force at the invoice date,
             // fails here.
-            if (!_catFr.EsVigente(f2, fecha))
+            if (!_catFr.EsVigente(fraccion, fecha))
                 return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
-                    $"La FraccionArancelaria '{f2}' de la mercancía '{m.NoIdentificacion}' no es vigente al {fecha:yyyy-MM-dd}.",
-                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["fraccionArancelaria"] = f2 });
+                    $"La FraccionArancelaria '{fraccion}' de la mercancía '{m.NoIdentificacion}' no es vigente al {fecha:yyyy-MM-dd}.",
+                    datos: new Dictionary<string, object?> { ["noIdentificacion"] = m.NoIdentificacion, ["fraccionArancelaria"] = fraccion });
 
             // Without a declared UnidadAduana the UMT comparison is skipped, so a fracción with no
             // unit still passes.
             if (!string.IsNullOrWhiteSpace(m.UnidadAduana))
             {
-                var umt = _catFr.Umt(f2);
+                var umt = _catFr.Umt(fraccion);
                 // Ordinal, case-sensitive comparison of the catalog UMT with the declared unit.
                 if (umt != m.UnidadAduana)
                     return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
-                        $"La UMT de la FraccionArancelaria '{f2}' ('{umt}') no coincide con la UnidadAduana '{m.UnidadAduana}' de la mercancía '{m.NoIdentificacion}'.",
+                        $"La UMT de la FraccionArancelaria '{fraccion}' ('{umt}') no coincide con la UnidadAduana '{m.UnidadAduana}' de la mercancía '{m.NoIdentificacion}'.",
                         datos: new Dictionary<string, object?>
                         {
                             ["noIdentificacion"] = m.NoIdentificacion,
-                            ["fraccionArancelaria"] = f2,
+                            ["fraccionArancelaria"] = fraccion,
                             ["unidadAduana"] = m.UnidadAduana
                         });
             }

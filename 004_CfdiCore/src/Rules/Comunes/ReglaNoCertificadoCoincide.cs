@@ -54,9 +54,9 @@ public sealed class ReglaNoCertificadoCoincide : IReglaSat
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
         // The null-forgiving operators rely on AplicaA having confirmed the root element exists.
-        var attrs = ctx.Xml!.DocumentElement!;
-        var noCertDeclarado = attrs.GetAttribute("NoCertificado");
-        var certBase64 = attrs.GetAttribute("Certificado");
+        var root = ctx.Xml!.DocumentElement!;
+        var noCertDeclarado = root.GetAttribute("NoCertificado");
+        var certBase64 = root.GetAttribute("Certificado");
 
         byte[] certBytes;
         try

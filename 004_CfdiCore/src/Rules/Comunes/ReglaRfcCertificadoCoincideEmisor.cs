@@ -53,9 +53,9 @@ public sealed class ReglaRfcCertificadoCoincideEmisor : IReglaSat
         // Validar assumes AplicaA ran first. Both null-forgiving operators depend on the Xml and
         // its root element existing.
         var comprobante = ctx.Xml!.DocumentElement!;
-        var pem = comprobante.GetAttribute("Certificado");
+        var certificadoB64 = comprobante.GetAttribute("Certificado");
         // The certificate is disposed when Validar returns, on every branch.
-        using var cert = InspectorCertificado.Cargar(pem);
+        using var cert = InspectorCertificado.Cargar(certificadoB64);
         var rfcCert = InspectorCertificado.RfcDelSubject(cert);
         var rfcEmisor = ExtraerRfcEmisor(ctx) ?? string.Empty;
         // The Subject goes into Datos capped at MaxLargoSubjectEnDatos characters, so a long

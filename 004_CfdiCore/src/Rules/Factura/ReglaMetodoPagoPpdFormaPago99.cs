@@ -40,11 +40,11 @@ public sealed class ReglaMetodoPagoPpdFormaPago99 : IReglaSat
 
         // A null or empty FormaPago is shown as "(ausente)" in the message but as an empty string
         // in the data.
-        var metodoEncontrado = string.IsNullOrEmpty(factura.FormaPago) ? "(ausente)" : factura.FormaPago;
+        var formaPagoEncontrada = string.IsNullOrEmpty(factura.FormaPago) ? "(ausente)" : factura.FormaPago;
         return ResultadoRegla.Falla(
             Codigo,
             SeveridadPorDefecto,
-            $"MetodoPago='PPD' requiere FormaPago='99'; se recibió '{metodoEncontrado}'.",
+            $"MetodoPago='PPD' requiere FormaPago='99'; se recibió '{formaPagoEncontrada}'.",
             "/cfdi:Comprobante/@FormaPago",
             new Dictionary<string, object?>
             {

@@ -114,7 +114,7 @@ internal static class ConversionMonedaPago
         if (decimales < 0) decimales = 0;
 
         // The common scales use constants; larger ones are built by repeated multiplication.
-        var factorB = decimales switch
+        var factor = decimales switch
         {
             0 => 1m,
             1 => 10m,
@@ -127,7 +127,7 @@ internal static class ConversionMonedaPago
         };
 
         // Math.Truncate moves toward zero, so -1.239 becomes -1.23 at 2 decimals.
-        return Math.Truncate(valor * factorB) / factorB;
+        return Math.Truncate(valor * factor) / factor;
     }
 
     private static decimal DecimalPow10(int n)

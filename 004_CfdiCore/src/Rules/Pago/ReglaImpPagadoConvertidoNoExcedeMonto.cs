@@ -55,24 +55,24 @@ public sealed class ReglaImpPagadoConvertidoNoExcedeMonto : IReglaSat
             var pagoInd = pago.Pagos[i];
             // Only cross-currency DRs enter the sum. Same-currency ImpPagado amounts are not
             // included in this limit.
-            var trasRelevantes = pagoInd.DocumentosRelacionados
+            var drsRelevantes = pagoInd.DocumentosRelacionados
                 .Where(dr => !string.Equals(dr.MonedaDR, pagoInd.MonedaP, StringComparison.Ordinal))
                 .ToList();
-            if (trasRelevantes.Count == 0) continue;
+            if (drsRelevantes.Count == 0) continue;
 
             var decimalesP = _catalogo.Decimales(pagoInd.MonedaP);
             // A MonedaP unknown to the catalog has no decimal count to truncate to, so that pago
             // is skipped, not failed.
             if (decimalesP is null) continue;
 
-            var cumple = ConversionMonedaPago.SumaImpPagadoConvertidoTruncado(
-                trasRelevantes.Select(dr => (dr.ImpPagado, dr.EquivalenciaDR)),
+            var sumaCalculada = ConversionMonedaPago.SumaImpPagadoConvertidoTruncado(
+                drsRelevantes.Select(dr => (dr.ImpPagado, dr.EquivalenciaDR)),
                 decimalesP.Value,
                 out var acumulado);
 
             // When the helper reports it could not compute the sum, the pago is left unflagged.
             // Only a computed total strictly above Monto fails, so equality passes.
-            if (cumple && acumulado > pagoInd.Monto)
+            if (sumaCalculada && acumulado > pagoInd.Monto)
             {
                 fallas.Add(
                     $"Pago #{i + 1}: Σ(ImpPagado/EquivalenciaDR) truncado ({acumulado:F2}) " +

@@ -40,13 +40,13 @@ public sealed class ReglaImpPagadoNoExcedeMonto : IReglaSat
             var pagoInd = pago.Pagos[i];
             // A pago mixing currencies is checked here only on its same-currency DRs, so their sum
             // is compared with the full Monto.
-            var trasRelevantes = pagoInd.DocumentosRelacionados
+            var drsRelevantes = pagoInd.DocumentosRelacionados
                 .Where(dr => string.Equals(dr.MonedaDR, pagoInd.MonedaP, StringComparison.Ordinal))
                 .ToList();
 
-            if (trasRelevantes.Count == 0) continue;
+            if (drsRelevantes.Count == 0) continue;
 
-            var suma = trasRelevantes.Sum(dr => dr.ImpPagado);
+            var suma = drsRelevantes.Sum(dr => dr.ImpPagado);
             // Strictly greater, with no tolerance. For example, Monto 500.00 allows a sum of
             // exactly 500.00 but fails at 500.01.
             if (suma > pagoInd.Monto)

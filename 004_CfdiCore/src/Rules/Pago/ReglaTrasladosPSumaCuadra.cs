@@ -29,10 +29,10 @@ public sealed class ReglaTrasladosPSumaCuadra : IReglaSat
     /// </summary>
     public ResultadoRegla Validar(ContextoCfdi ctx)
     {
-        var pagos = ctx.Pago!;
-        for (int i = 0; i < pagos.Pagos.Count; i++)
+        var pago = ctx.Pago!;
+        for (int i = 0; i < pago.Pagos.Count; i++)
         {
-            var p = pagos.Pagos[i];
+            var p = pago.Pagos[i];
             // A payment without ImpuestosP has nothing to check. The others are still examined.
             if (p.ImpuestosP is null) continue;
             for (int j = 0; j < p.ImpuestosP.TrasladosP.Count; j++)
