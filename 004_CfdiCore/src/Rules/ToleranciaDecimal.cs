@@ -15,7 +15,7 @@ public static class ToleranciaDecimal
     /// <summary>
     /// Tolerancia estándar SAT: un centavo (<c>0.01m</c>).
     /// </summary>
-    public static readonly decimal TolerenciaEstandar = 0.01m;
+    public static readonly decimal ToleranciaEstandar = 0.01m;
 
     /// <summary>
     /// Compara dos decimales dentro de una tolerancia explícita.
@@ -28,8 +28,8 @@ public static class ToleranciaDecimal
         => Math.Abs(a - b) <= tolerancia;
 
     /// <summary>
-    /// Compara dos decimales usando la <see cref="TolerenciaEstandar"/> SAT.
+    /// Compara dos decimales usando la <see cref="ToleranciaEstandar"/> SAT.
     /// </summary>
     public static bool AproximadamenteIgual(decimal a, decimal b)
-        => AproximadamenteIgual(a, b, TolerenciaEstandar);
+        => AproximadamenteIgual(a, b, ToleranciaEstandar);
 }

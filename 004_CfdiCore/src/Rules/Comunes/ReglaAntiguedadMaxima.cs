@@ -63,7 +63,7 @@ public sealed class ReglaAntiguedadMaxima : IReglaSat
                 datos: new Dictionary<string, object?>
                 {
                     ["horasAntiguedad"] = Math.Round(horas, 2),
-                    ["limiteSatHoras"] = 72d,
+                    ["limiteSatHoras"] = LimiteSat.TotalHours,
                     ["fecha"] = fechaDoc.ToString("yyyy-MM-ddTHH:mm:ss"),
                     ["ahora"] = ahora.ToString("yyyy-MM-ddTHH:mm:ss"),
                 });

@@ -47,7 +47,7 @@ public sealed class ReglaConceptoDescuentoNoExcedeImporte : IReglaSat
             // A discount may exceed the Importe by up to 0.01. With Importe 100.00, a Descuento of
             // 100.01 passes (difference -0.01) and 100.02 fails (difference -0.02).
             var diferencia = c.Importe - c.Descuento;
-            if (diferencia < -0.01m)
+            if (diferencia < -ToleranciaDecimal.ToleranciaEstandar)
             {
                 // The message uses a zero-based index, and each failure has a matching entry in
                 // detalles at the same position.

@@ -87,7 +87,7 @@ public sealed class ReglaTotalNCExcedeOrigenMultimoneda : IReglaSat
         var factorOrigen = ConversionMonedaMxn.FactorMxn(origen.Moneda, origen.TipoCambio)!.Value;
         // The tolerance scales with the larger rate. For example, with factors 1 (MXN) and 17.5
         // (USD), the tolerance is 0.175 MXN, which is one cent of the foreign currency.
-        var tolerancia = 0.01m * Math.Max(factorNc, factorOrigen);
+        var tolerancia = ToleranciaDecimal.ToleranciaEstandar * Math.Max(factorNc, factorOrigen);
 
         // Only an excess counts. A credit note smaller than the origin always passes.
         if (totalNcMxn - totalOrigenMxn > tolerancia)

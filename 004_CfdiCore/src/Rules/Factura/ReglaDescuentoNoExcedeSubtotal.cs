@@ -23,7 +23,7 @@ public sealed class ReglaDescuentoNoExcedeSubtotal : IReglaSat
 
         // A Descuento up to 0.01 above SubTotal still passes. For example, with SubTotal 100.00
         // and Descuento 100.01 the difference is -0.01, which is OK.
-        if (diferencia >= -0.01m)
+        if (diferencia >= -ToleranciaDecimal.ToleranciaEstandar)
         {
             // Negativo controlado por tolerancia ±0.01 ó positivo (lo normal).
             return ResultadoRegla.Ok(Codigo);

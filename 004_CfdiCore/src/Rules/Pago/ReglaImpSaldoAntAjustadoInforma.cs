@@ -47,7 +47,7 @@ public sealed class ReglaImpSaldoAntAjustadoInforma : IReglaSat
                 // 100.01 does not.
                 var delta = dr.ImpSaldoAnt - saldoErp;
 
-                if (delta > 0.01m)
+                if (delta > ToleranciaDecimal.ToleranciaEstandar)
                 {
                     // This reports through Falla but at Advertencia severity. Only the first
                     // adjusted DR is reported, because the loop returns immediately.
