@@ -1,28 +1,52 @@
+using Cfdi.Core.Abstractions;
 using Cfdi.Core.Modelo;
+using Cfdi.Core.Resultados;
 
 namespace Cfdi.Core.Rules.Pago;
 
-public sealed partial class ReglaImpuestoDrTasaCuotaConImporte
+/// <summary>
+/// CFDI40-P-DR-019: si TipoFactor es Tasa o Cuota, TasaOCuotaDR e ImporteDR son obligatorios.
+/// </summary>
+public sealed partial class ReglaImpuestoDrTasaCuotaConImporte : IReglaSat
 {
     /// <summary>
-    /// Adds one failure per Tasa or Cuota tax of the list that lacks TasaOCuotaDR or ImporteDR;
-    /// the positions in the message are 1-based.
+    /// Ordinal comparison, so "tasa" or "TASA" do not count as Tasa or Cuota and those taxes are
+    /// skipped.
     /// </summary>
-    private static void ValidarLista(IReadOnlyList<ImpuestoDto> lista, string nombre, int iPago, int iDr, List<string> fallas)
+    private static readonly HashSet<string> FactoresConImporte =
+        new(StringComparer.Ordinal) { "Tasa", "Cuota" };
+
+    public string Codigo => "CFDI40-P-DR-019";
+    public string Descripcion => "ImpuestoDR con TipoFactor=Tasa/Cuota requiere TasaOCuotaDR e ImporteDR.";
+    public CategoriaRegla Categoria => CategoriaRegla.Pago;
+    public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
+
+    public bool AplicaA(ContextoCfdi ctx) =>
+        ctx.Tipo == TipoComprobante.Pago &&
+        ctx.Pago is not null &&
+        ctx.Pago.Pagos.Any(p => p.DocumentosRelacionados.Any(dr =>
+            dr.TrasladosDR.Concat(dr.RetencionesDR).Any(t => FactoresConImporte.Contains(t.TipoFactor))));
+
+    public ResultadoRegla Validar(ContextoCfdi ctx)
     {
-        foreach (var imp in lista)
+        PagoDto pago = ctx.Pago!;
+        var fallas = new List<string>();
+
+        for (var i = 0; i < pago.Pagos.Count; i++)
         {
-            if (!FactoresConImporte.Contains(imp.TipoFactor)) continue;
-            if (imp.TasaOCuota is null)
+            PagoIndividualDto p = pago.Pagos[i];
+            for (var j = 0; j < p.DocumentosRelacionados.Count; j++)
             {
-                fallas.Add($"Pago #{iPago}, DocumentoRelacionado #{iDr}, {nombre} (Impuesto={imp.Clave}, TipoFactor={imp.TipoFactor}): falta TasaOCuotaDR.");
-            }
-            // ImporteDR is a plain decimal, so an absent amount reads as 0; a zero rate legitimately
-            // gives a zero amount.
-            if (imp.TasaOCuota is > 0m && imp.Importe == 0m)
-            {
-                fallas.Add($"Pago #{iPago}, DocumentoRelacionado #{iDr}, {nombre} (Impuesto={imp.Clave}, TipoFactor={imp.TipoFactor}): falta ImporteDR.");
+                DocumentoRelacionadoDto dr = p.DocumentosRelacionados[j];
+
+                ValidarLista(dr.TrasladosDR, "TrasladoDR", i + 1, j + 1, fallas);
+                ValidarLista(dr.RetencionesDR, "RetenciónDR", i + 1, j + 1, fallas);
             }
         }
+
+        if (fallas.Count == 0) return ResultadoRegla.Ok(Codigo);
+        return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto,
+            string.Join(" | ", fallas),
+            datos: new Dictionary<string, object?> { ["fallas"] = fallas });
     }
 }

@@ -1,31 +1,27 @@
 using Cfdi.Core.Abstractions;
+using Cfdi.Core.Modelo;
 using Cfdi.Core.Resultados;
 
 namespace Cfdi.Core.Rules.Pago;
 
-public sealed partial class ReglaImpuestosPExentoSinImporte
+/// <summary>
+/// CFDI40-P-IMP-010: Si TrasladosP.TipoFactor = Exento no debe traer TasaOCuota ni ImporteP.
+/// </summary>
+public sealed partial class ReglaImpuestosPExentoSinImporte : IReglaSat
 {
-    public ResultadoRegla Validar(ContextoCfdi ctx)
-    {
-        var pago = ctx.Pago!;
-        var fallas = new List<string>();
+    public string Codigo => "CFDI40-P-IMP-010";
+    public string Descripcion => "TrasladoP con TipoFactor=Exento no debe tener TasaOCuota ni ImporteP.";
+    public CategoriaRegla Categoria => CategoriaRegla.Pago;
+    public NivelSeveridad SeveridadPorDefecto => NivelSeveridad.Fatal;
 
-        for (var i = 0; i < pago.Pagos.Count; i++)
-        {
-            var trasladosP = pago.Pagos[i].ImpuestosP?.TrasladosP;
-            if (trasladosP is null) continue;
-            foreach (var t in trasladosP)
-            {
-                if (!string.Equals(t.TipoFactor, "Exento", StringComparison.Ordinal)) continue;
-                // ImporteP is a plain decimal, so only a non-zero amount counts as present.
-                if (t.TasaOCuota is not null || t.Importe != 0m)
-                {
-                    fallas.Add($"Pago #{i + 1}, TrasladoP (Impuesto={t.Clave}) Exento trae TasaOCuota={t.TasaOCuota} ImporteP={t.Importe}.");
-                }
-            }
-        }
-
-        if (fallas.Count == 0) return ResultadoRegla.Ok(Codigo);
-        return ResultadoRegla.Falla(Codigo, SeveridadPorDefecto, string.Join(" | ", fallas));
-    }
+    /// <summary>
+    /// Exact, case-sensitive match on "Exento"; the null-conditional guards payments that have no
+    /// ImpuestosP.
+    /// </summary>
+    public bool AplicaA(ContextoCfdi ctx) =>
+        ctx.Tipo == TipoComprobante.Pago &&
+        ctx.Pago is not null &&
+        ctx.Pago.Pagos.Any(p => p.ImpuestosP?.TrasladosP is { Count: > 0 } &&
+                                p.ImpuestosP.TrasladosP.Any(t =>
+                                    string.Equals(t.TipoFactor, "Exento", StringComparison.Ordinal)));
 }
