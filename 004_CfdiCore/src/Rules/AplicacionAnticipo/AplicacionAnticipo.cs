@@ -16,8 +16,8 @@ namespace Cfdi.Core.Rules.AplicacionAnticipo;
 internal static class AplicacionAnticipo
 {
     /// <summary>
-    /// Indica si el <paramref name="concepto"/> es un concepto que aplica un anticipo. Criterio
-    /// de Fase 1: la descripción contiene la leyenda de remanente.
+    /// Indica si el <paramref name="concepto"/> es un concepto que aplica un anticipo: la
+    /// descripción contiene la leyenda de remanente.
     /// </summary>
     public static bool ConceptoAplica(ConceptoDto concepto) =>
         !string.IsNullOrEmpty(concepto.Descripcion) &&

@@ -31,7 +31,7 @@ public sealed class ReglaDecimalesSegunMoneda : IReglaSat
         // skipped rather than failed, so the same invoice is not reported twice.
         var maxDec = _catMoneda.Decimales(factura.Moneda);
         if (maxDec is null)
-            return ResultadoRegla.Ok(Codigo); // Moneda desconocida: R03 se encarga
+            return ResultadoRegla.Ok(Codigo); // Moneda desconocida: la reporta CFDI40-COM-CAT-003
 
         var fallas = new List<string>();
         Verifica(factura.SubTotal, "SubTotal", maxDec.Value, fallas);

@@ -37,7 +37,7 @@ public sealed class ReglaDescuentoComprobanteDecimalesMoneda : IReglaSat
         var maxDec = _catalogoMoneda.Decimales(factura.Moneda);
         // An unknown currency returns Ok, so this rule never fails on the catalogue alone.
         if (maxDec is null)
-            return ResultadoRegla.Ok(Codigo); // R03 captura moneda desconocida
+            return ResultadoRegla.Ok(Codigo); // CFDI40-COM-CAT-003 captura moneda desconocida
 
         // Significant scale makes 10.50 pass for a currency with 2 decimals even if the value
         // carries extra trailing zeros.

@@ -30,7 +30,7 @@ public sealed class ReglaDesgloseImpuestosDecimalesMoneda : IReglaSat
         // An unknown currency skips the check, leaving it to another rule.
         var maxDec = _catMoneda.Decimales(factura.Moneda);
         if (maxDec is null)
-            return ResultadoRegla.Ok(Codigo); // R03 se encarga
+            return ResultadoRegla.Ok(Codigo); // Moneda desconocida: la reporta CFDI40-COM-CAT-003
 
         var imp = factura.Impuestos;
         var fallas = new List<string>();

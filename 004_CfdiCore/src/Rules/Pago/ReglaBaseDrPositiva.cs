@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-DR-014 — BR-P-DR-09. BaseDR de cada TrasladoDR/RetenciónDR debe ser &gt; 0.
+/// CFDI40-P-DR-014 — BaseDR de cada TrasladoDR/RetenciónDR debe ser &gt; 0.
 /// </summary>
 public sealed class ReglaBaseDrPositiva : IReglaSat
 {

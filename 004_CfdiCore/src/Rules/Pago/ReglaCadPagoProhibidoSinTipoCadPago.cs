@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-010 — BR-P-BAN-20. CadenaPago no debe existir si TipoCadenaPago está ausente.
+/// CFDI40-P-BAN-010 — CadenaPago no debe existir si TipoCadenaPago está ausente.
 /// </summary>
 public sealed class ReglaCadPagoProhibidoSinTipoCadPago : IReglaSat
 {

@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-009 — BR-P-BAN-19. CadenaPago requerida cuando TipoCadenaPago existe.
+/// CFDI40-P-BAN-009 — CadenaPago requerida cuando TipoCadenaPago existe.
 /// </summary>
 public sealed class ReglaCadPagoRequeridoConTipoCadPago : IReglaSat
 {

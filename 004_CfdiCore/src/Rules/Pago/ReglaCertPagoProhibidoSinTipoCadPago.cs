@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-008 — BR-P-BAN-18. CertificadoPago no debe existir si TipoCadenaPago está ausente.
+/// CFDI40-P-BAN-008 — CertificadoPago no debe existir si TipoCadenaPago está ausente.
 /// </summary>
 public sealed class ReglaCertPagoProhibidoSinTipoCadPago : IReglaSat
 {

@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-007 — BR-P-BAN-17. CertificadoPago requerido cuando TipoCadenaPago existe.
+/// CFDI40-P-BAN-007 — CertificadoPago requerido cuando TipoCadenaPago existe.
 /// </summary>
 public sealed class ReglaCertPagoRequeridoConTipoCadPago : IReglaSat
 {

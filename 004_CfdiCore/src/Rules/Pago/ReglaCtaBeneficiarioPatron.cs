@@ -8,7 +8,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-014 — BR-P-BAN-0155. CtaBeneficiario debe cumplir el patrón del FormaDePagoP.
+/// CFDI40-P-BAN-014 — CtaBeneficiario debe cumplir el patrón del FormaDePagoP.
 /// </summary>
 public sealed class ReglaCtaBeneficiarioPatron : IReglaSat
 {

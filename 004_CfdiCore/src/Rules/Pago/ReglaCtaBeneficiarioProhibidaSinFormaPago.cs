@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-005 — BR-P-BAN-013. CtaBeneficiario solo se permite para formas de pago
+/// CFDI40-P-BAN-005 — CtaBeneficiario solo se permite para formas de pago
 /// bancarizadas {02,03,04,05,28,29}.
 /// </summary>
 public sealed class ReglaCtaBeneficiarioProhibidaSinFormaPago : IReglaSat

@@ -8,7 +8,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-013 — BR-P-BAN-0154. CtaOrdenante debe cumplir el patrón del FormaDePagoP.
+/// CFDI40-P-BAN-013 — CtaOrdenante debe cumplir el patrón del FormaDePagoP.
 /// </summary>
 public sealed class ReglaCtaOrdenantePatron : IReglaSat
 {

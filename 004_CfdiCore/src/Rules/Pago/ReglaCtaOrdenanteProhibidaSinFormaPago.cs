@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-BAN-003 — BR-P-BAN-012. CtaOrdenante solo se permite para formas de pago bancarizadas
+/// CFDI40-P-BAN-003 — CtaOrdenante solo se permite para formas de pago bancarizadas
 /// {02,03,04,05,06,28,29}; prohibida en efectivo (01), formas no bancarizadas (07..27, 99) y desconocidas.
 /// </summary>
 public sealed class ReglaCtaOrdenanteProhibidaSinFormaPago : IReglaSat

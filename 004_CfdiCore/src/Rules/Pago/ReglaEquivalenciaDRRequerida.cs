@@ -5,7 +5,7 @@ using Cfdi.Core.Resultados;
 namespace Cfdi.Core.Rules.Pago;
 
 /// <summary>
-/// CFDI40-P-DR-005 — BR-P-DR-CC-04/05 + 368/402. Coherencia de EquivalenciaDR con MonedaDR vs MonedaP.
+/// CFDI40-P-DR-005 — Coherencia de EquivalenciaDR con MonedaDR vs MonedaP.
 /// </summary>
 public sealed class ReglaEquivalenciaDRRequerida : IReglaSat
 {
