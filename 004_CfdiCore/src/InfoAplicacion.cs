@@ -56,9 +56,9 @@ public static class InfoAplicacion
 		var info = ens?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 		var v	= string.IsNullOrWhiteSpace(info) ? "0.0.0" : info;
 		// Build metadata after '+' is dropped, so "1.4.2+abc123" becomes "1.4.2 (dev)".
-		var menos = v.IndexOf('+');
-		if (menos >= 0) {
-			v = v.Substring(0, menos);
+		var posMas = v.IndexOf('+');
+		if (posMas >= 0) {
+			v = v.Substring(0, posMas);
 		}
 		// The suffix is added before truncating, so a long informational version can lose part or
 		// all of " (dev)".

@@ -143,9 +143,9 @@ public sealed class ConstructorXmlFactura : XmlBuilderBase, IConstructorXmlFactu
 
             // A null list writes no specific descriptions; each entry becomes its own sibling
             // element under the goods item.
-            if (m.DescripcionesEspecificas is { } dears)
+            if (m.DescripcionesEspecificas is { } descripciones)
             {
-                foreach (var d in dears)
+                foreach (var d in descripciones)
                 {
                     var de = Cce(doc, "DescripcionesEspecificas");
                     SetRequerido(de, "Marca", d.Marca);

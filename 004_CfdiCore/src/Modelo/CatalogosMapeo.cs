@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Cfdi.Core.Modelo;
 
-#region MÓDULO 4 — DTO de escritura (registro de CFDI emitido)
+#region DTO de escritura (registro de CFDI emitido)
 
 /// <summary>
 /// Both insurance fields are nullable and independent.

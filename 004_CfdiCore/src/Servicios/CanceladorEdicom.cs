@@ -537,9 +537,9 @@ public sealed class CanceladorEdicom : ICancelador
                     mensaje,
                     CancellationToken.None).ConfigureAwait(false);
             }
-            catch (Exception exEx)
+            catch (Exception ex)
             {
-                _log.LogError(exEx, "No se pudo deshacer en la bitácora la solicitud rechazada de {Tipo} folio {Folio}", tipo, folio);
+                _log.LogError(ex, "No se pudo deshacer en la bitácora la solicitud rechazada de {Tipo} folio {Folio}", tipo, folio);
             }
         }
 

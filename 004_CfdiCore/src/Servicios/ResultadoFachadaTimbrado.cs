@@ -5,7 +5,7 @@ namespace Cfdi.Core.Servicios;
 /// <summary>
 /// Resultado de hacer efectivo el timbrado inicial por la fachada común. Solo si Estado=Exito el
 /// llamador puede registrar en DocumentoEmitido; las validaciones XSD viajan en
-/// ErroresValidacion (AD-28).
+/// ErroresValidacion.
 /// </summary>
 public sealed record ResultadoFachadaTimbrado(
     EstadoTimbrado Estado,

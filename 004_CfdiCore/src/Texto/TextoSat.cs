@@ -29,7 +29,7 @@ public static class TextoSat
                 continue;
             }
 
-            var textual = caracter switch
+            var normalizado = caracter switch
             {
                 '`' or '´' or 'ʼ' or '‘' or '’' or '′' => '\'',
                 '“' or '”' or '″' => '"',
@@ -42,7 +42,7 @@ public static class TextoSat
                 espacioPendiente = false;
             }
 
-            salida.Append(textual);
+            salida.Append(normalizado);
         }
         return salida.ToString();
     }
