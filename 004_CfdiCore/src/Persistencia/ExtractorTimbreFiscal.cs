@@ -45,7 +45,7 @@ public static class ExtractorTimbreFiscal
         string fechaTimbrado  = Requerido(tfd, "FechaTimbrado");
         string noCertSat      = Requerido(tfd, "NoCertificadoSAT");
         string selloSat       = Requerido(tfd, "SelloSAT");
-        string selloCdfi      = Requerido(tfd, "SelloCFD");
+        string selloCfd       = Requerido(tfd, "SelloCFD");
         string selloEmisor    = Requerido(comprobante, "Sello");
 
         // RFCs del QR (re + rr).
@@ -81,7 +81,7 @@ public static class ExtractorTimbreFiscal
             FechaTimbrado: fechaParsed,
             NoCertificadoSat: noCertSat,
             SelloSat: selloSat,
-            SelloCfd: selloCdfi,
+            SelloCfd: selloCfd,
             SelloEmisor: selloEmisor,
             QrUrl: qr);
     }

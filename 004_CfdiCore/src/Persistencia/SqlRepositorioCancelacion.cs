@@ -188,7 +188,7 @@ public sealed class SqlRepositorioCancelacion : IRepositorioCancelacion
         int folio,
         CancellationToken ct = default)
     {
-        var (tabla, columnaFolio, columnaTimbrado) = TablaYColumnas(tipo);
+        var (tabla, columnaFolio, columnaCancelado) = TablaYColumnas(tipo);
 
         await using var conexion = await _conexion.AbrirAsync(ct).ConfigureAwait(false);
 
@@ -196,7 +196,7 @@ public sealed class SqlRepositorioCancelacion : IRepositorioCancelacion
         cmd.CommandType = CommandType.Text;
         // The table and column names are interpolated only from the fixed values in
         // TablaYColumnas. The folio goes in as a parameter.
-        cmd.CommandText = $"SELECT {columnaTimbrado} FROM {tabla} WHERE {columnaFolio} = @folio;";
+        cmd.CommandText = $"SELECT {columnaCancelado} FROM {tabla} WHERE {columnaFolio} = @folio;";
         cmd.CommandTimeout = _opciones.TimeoutSegundos;
         cmd.Parameters.Add(new SqlParameter("@folio", SqlDbType.Int) { Value = folio });
 
@@ -210,7 +210,7 @@ public sealed class SqlRepositorioCancelacion : IRepositorioCancelacion
     /// Nombre de tabla, columna de folio y columna booleana de "ya cancelado"
     /// usados por <see cref="YaTienePersistenciaAsync"/>.
     /// </summary>
-    private static (string Tabla, string Folio, string Timbrado) TablaYColumnas(TipoComprobante tipo) => tipo switch
+    private static (string Tabla, string Folio, string Cancelado) TablaYColumnas(TipoComprobante tipo) => tipo switch
     {
         TipoComprobante.Factura => ("Facturas_CFDI", "factura", "cancelada"),
         TipoComprobante.Pago => ("Documentos_CFDI", "documento", "cancelado"),

@@ -195,13 +195,13 @@ public sealed class SqlRepositorioErroresTimbrado : IRepositorioErroresTimbrado
         // The raw value goes to MapeoTipoProceso untrimmed. Only the copy stored in the DTO is
         // trimmed.
         string tipoProceso = LeerTexto(fila, "tipo_proceso");
-        var (reconocida, limpia) = MapeoTipoProceso.Interpretar(tipoProceso);
+        var (tipo, esAnulacion) = MapeoTipoProceso.Interpretar(tipoProceso);
 
         return new ErrorTimbradoResumenDto(
             Error: System.Convert.ToInt32(fila["error"]),
             Folio: System.Convert.ToInt32(fila["folio"]),
-            Tipo: reconocida,
-            EsCancelacion: limpia,
+            Tipo: tipo,
+            EsCancelacion: esAnulacion,
             TipoProcesoTexto: tipoProceso.Trim(),
             NombreComercial: LeerTextoNulo(fila, "nombre_comercial"),
             Serie: LeerTextoNulo(fila, "serie"),

@@ -259,7 +259,7 @@ public sealed class SqlRepositorioSupervisionCfdi : IRepositorioSupervisionCfdi
         // The second element is the alias of the mirror table whose fiscal column holds the UUID.
         // The third is the alias of the source document whose estado_actual is checked when hiding
         // cancelled rows. Swapping them would test the wrong table.
-        var (sqlTipo, alias, aliasEspejo, condicionesElegibilidad) = tipo switch
+        var (sqlTipo, aliasEspejo, aliasDoc, condicionesElegibilidad) = tipo switch
         {
             TipoComprobante.Factura => (
                 SqlFacturaBase, "fc", "f", new[] { SucursalFacturaElectronicamente }
@@ -277,10 +277,10 @@ public sealed class SqlRepositorioSupervisionCfdi : IRepositorioSupervisionCfdi
             _ => throw new ArgumentOutOfRangeException(nameof(tipo), tipo, "Tipo de comprobante no soportado.")
         };
 
-        var elegibilidad = Elegibilidad(alias, condicionesElegibilidad);
+        var elegibilidad = Elegibilidad(aliasEspejo, condicionesElegibilidad);
         // The mirror is LEFT JOINed, so rows with no mirror record at all also count as pending.
-        var filtroPendientes = soloPendientes ? $"\nAND {alias}.fiscal IS NULL" : string.Empty;
-        var filtroCanceladas = mostrarCanceladas ? string.Empty : ExcluirCanceladas(alias, aliasEspejo);
+        var filtroPendientes = soloPendientes ? $"\nAND {aliasEspejo}.fiscal IS NULL" : string.Empty;
+        var filtroCanceladas = mostrarCanceladas ? string.Empty : ExcluirCanceladas(aliasEspejo, aliasDoc);
         var filtroExtraClausula = string.IsNullOrWhiteSpace(filtroExtra) ? string.Empty : $"\nAND {filtroExtra}";
         // Every fragment starts with a newline and AND, so the only order that matters is that
         // OrderBy comes last. The base WHERE is never empty, so each appended AND attaches to it.

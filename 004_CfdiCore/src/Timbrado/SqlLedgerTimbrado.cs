@@ -1,5 +1,4 @@
 using System.Data;
-using System.Data.Common;
 using System.Linq;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
@@ -192,16 +191,16 @@ public sealed class SqlLedgerTimbrado : ILedgerTimbrado
 
         // @vencido_out exists only when conVentana is true, so SingleOrDefault keeps this safe. A
         // NULL or missing value reads as false, never as overdue.
-        var param_vencido = conVentana
-            ? ((DbParameter?)cmd.Parameters.Cast<SqlParameter>()
-                .SingleOrDefault(p => p.ParameterName == "@vencido_out"))?.Value
+        var pVencido = conVentana
+            ? cmd.Parameters.Cast<SqlParameter>()
+                .SingleOrDefault(p => p.ParameterName == "@vencido_out")?.Value
             : null;
-        bool vencidoEnProceso = param_vencido is bool vb && vb;
+        bool vencidoEnProceso = pVencido is bool vb && vb;
         // @segundos_restantes is added together with @vencido_out, so Single cannot fail when
         // conVentana is true. A DBNull output becomes null, just as when the window is not sent.
         int? segundosRestantes = conVentana
-            ? ((DbParameter)cmd.Parameters.Cast<SqlParameter>()
-                .Single(p => p.ParameterName == "@segundos_restantes")).Value is int srv
+            ? cmd.Parameters.Cast<SqlParameter>()
+                .Single(p => p.ParameterName == "@segundos_restantes").Value is int srv
                 ? srv
                 : (int?)null
             : null;
