@@ -218,7 +218,7 @@ UPDATE dbo.CFDI_Cancelacion_Seguimiento
     /// <summary>
     /// Suma uno a <c>intentos_confirmacion_fallidos</c> sin tocar el estado:
     /// el paso 3 del proceso de confirmación expira los 5 minutos del paso 2 y
-    /// reintenta (proceso.md §3.2.4, P3), y este contador es lo que evalúa el
+    /// reintenta, y este contador es lo que evalúa el
     /// umbral configurable de abandono. Un intento exitoso lo reinicia en
     /// <see cref="SqlCerrarConfirmada"/> y en <see cref="SqlActualizarConsulta"/>.
     /// </summary>
@@ -346,7 +346,7 @@ UPDATE dbo.CFDI_Cancelacion_Seguimiento
             { Value = (object?)fila.SolicitadaUtc ?? DBNull.Value });
         cmd.Parameters.Add(new SqlParameter("@plazo_limite_utc", SqlDbType.DateTime2)
             { Value = (object?)fila.PlazoLimiteUtc ?? DBNull.Value });
-        // N2 (review final 2): evidencia SAT — el barrido retro la consultó
+        // Evidencia SAT — el barrido retro la consultó
         // ANTES de dar de alta y la fila nacía pintando "nunca se consultó".
         cmd.Parameters.Add(new SqlParameter("@sat_estado", SqlDbType.VarChar, 20)
             { Value = (object?)fila.SatEstado ?? DBNull.Value });

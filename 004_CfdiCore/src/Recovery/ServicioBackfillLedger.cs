@@ -8,8 +8,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Cfdi.Core.Recovery
 {
-    /// <summary>Recupera comprobantes que el ledger marca como timbrados pero que no tienen fila fiscal
-    /// (corrección 23): baja el XML tal cual lo timbró el PAC con <c>ObtenerCfdiPorUuidAsync</c> y lo persiste
+    /// <summary>Recupera comprobantes que el ledger marca como timbrados pero que no tienen fila fiscal:
+    /// baja el XML tal cual lo timbró el PAC con <c>ObtenerCfdiPorUuidAsync</c> y lo persiste
     /// SIN volver a timbrar (no consume folio SAT ni crédito).</summary>
     public sealed class ServicioBackfillLedger : IServicioBackfillLedger
     {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Cfdi.Core.Recovery
 {
-    /// <summary>Sondeo <c>getUUID</c> de solo lectura (corrección 24): lee el XML pre-timbre del almacén y le
+    /// <summary>Sondeo <c>getUUID</c> de solo lectura: lee el XML pre-timbre del almacén y le
     /// pregunta al PAC por el UUID dentro de un try/catch propio, para distinguir (1) falta el archivo, (2) el
     /// PAC respondió pero no reconoce, y (3) la consulta en sí falló. Nunca llama a timbrar: no consume
     /// crédito ni folio SAT.</summary>

@@ -7,8 +7,8 @@ namespace Cfdi.Core.Recovery;
 
 /// <summary>
 /// Recupera timbrados perdidos en BD: lee la cola <see cref="IRegistroPendientesRecovery"/>,
-/// comprueba qué entradas no llegaron a BD (validando reintento por folio, T3.4) y vuelve a
-/// persistirlas. Contrato: T3.4.
+/// comprueba qué entradas no llegaron a BD (validando reintento por folio) y vuelve a
+/// persistirlas.
 /// </summary>
 public sealed class ServicioRecoveryScan : IServicioRecoveryScan
 {

@@ -7,7 +7,7 @@ using Cfdi.Core.Modelo;
 namespace Cfdi.Core.Timbrado;
 
 // Implementación nula del ledger crash-safe: se usa cuando la aplicación corre sin BD del ERP o en pruebas.
-// No impide doble emisión pero tampoco pierde información: el timbrado continúa como en Fase 2.
+// No impide doble emisión pero tampoco pierde información: el timbrado continúa como sin ledger.
 public sealed class LedgerTimbradoNulo : ILedgerTimbrado
 {
     /// <summary>

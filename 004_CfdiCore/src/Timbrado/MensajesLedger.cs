@@ -54,7 +54,7 @@ public static class MensajesLedger
              + "sistema lo retoma solo.";
     }
 
-    // Timbrado reconocido (el PAC devolvió el UUID) pero el ERP no aceptó guardarlo (BLOQUEO-B).
+    // Timbrado reconocido (el PAC devolvió el UUID) pero el ERP no aceptó guardarlo.
     // Mandar re-timbrar crea un CFDI DUPLICADO ante el SAT: el camino seguro es reintentar el MISMO
     // folio, que recupera el XML sin volver a timbrar. El operador debe poder actuar desde el CLI.
     public static string TimbradoSinGuardar(TipoComprobante tipo, int folio, string uuid, string detalle)
