@@ -400,11 +400,11 @@ public static class Program
 
         // Si producción no está habilitada se avisa SIEMPRE por stderr.
 
-        services.AddCfdiMotorEdicom(config, out var transporteHabilitado, envPermitirProduccion);
+        services.AddCfdiMotorEdicom(config, out var produccionPermitida, envPermitirProduccion);
 
-        // transporteHabilitado comes from the registration call above, so this check must come
+        // produccionPermitida comes from the registration call above, so this check must come
         // after that call.
-        if (!transporteHabilitado)
+        if (!produccionPermitida)
 
         {
 

@@ -90,13 +90,13 @@ public sealed class DisparadorUpdateOportunista
     {
         try
         {
-            var poderDatos = Path.Combine(
+            var rutaTimestamp = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Cfdi",
                 "last-update-check");
 
             var disparador = new DisparadorUpdateOportunista(
-                rutaTimestamp: poderDatos,
+                rutaTimestamp: rutaTimestamp,
                 umbral: TimeSpan.FromHours(12),
                 ahora: () => DateTimeOffset.UtcNow,
                 spawn: SpawnDesacoplado);

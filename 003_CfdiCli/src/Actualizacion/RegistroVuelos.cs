@@ -133,7 +133,7 @@ public sealed class RegistroVuelos
             // Sin acceso de escritura: se prueba en sólo lectura.
             try
             {
-                using FileStream soloLazos = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.None);
+                using FileStream sondaLectura = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.None);
             }
             catch (FileNotFoundException)
             {

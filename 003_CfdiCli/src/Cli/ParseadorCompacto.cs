@@ -39,9 +39,7 @@ public static class ParseadorCompacto
             return false;
         }
 
-        var raw = args[0];
-
-        return raw.Contains(',', StringComparison.Ordinal);
+        return args[0].Contains(',', StringComparison.Ordinal);
     }
 
     /// <summary>
