@@ -42,7 +42,7 @@ public sealed class SqlParameterCollection : DbParameterCollection
     public override int IndexOf(object value) => _lista.IndexOf((SqlParameter)value);
 
     public override int IndexOf(string parameterName)
-        => _lista.FindIndex(p => string.Equals(Sin(p.ParameterName), Sin(parameterName), StringComparison.OrdinalIgnoreCase));
+        => _lista.FindIndex(p => string.Equals(SinArroba(p.ParameterName), SinArroba(parameterName), StringComparison.OrdinalIgnoreCase));
 
     public override void Insert(int index, object value) => _lista.Insert(index, (SqlParameter)value);
     public override void Remove(object value) => _lista.Remove((SqlParameter)value);
@@ -63,5 +63,5 @@ public sealed class SqlParameterCollection : DbParameterCollection
 
     internal IReadOnlyList<SqlParameter> Lista => _lista;
 
-    private static string Sin(string nombre) => nombre.TrimStart('@');
+    private static string SinArroba(string nombre) => nombre.TrimStart('@');
 }
