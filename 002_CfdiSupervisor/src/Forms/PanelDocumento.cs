@@ -232,7 +232,7 @@ internal sealed class PanelDocumento : UserControl
             // The column count depends on whether a QR image was produced: two card columns
             // without it, and a third AutoSize column with it.
             var qrImg = GeneradorQr.Generar(_urlVerificacion, 3);
-            var tajyetas = new TableLayoutPanel
+            var tarjetas = new TableLayoutPanel
             {
                 ColumnCount = qrImg is null ? 2 : 3,
                 RowCount = 1,
@@ -243,19 +243,19 @@ internal sealed class PanelDocumento : UserControl
             };
             // The two cards split the width evenly. The QR column, added below, only takes the
             // width of its image.
-            tajyetas.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            tajyetas.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            tajyetas.Controls.Add(Tarjeta("Emisor", emisor?.Campos), 0, 0);
-            tajyetas.Controls.Add(Tarjeta("Receptor", receptor?.Campos), 1, 0);
+            tarjetas.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            tarjetas.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+            tarjetas.Controls.Add(Tarjeta("Emisor", emisor?.Campos), 0, 0);
+            tarjetas.Controls.Add(Tarjeta("Receptor", receptor?.Campos), 1, 0);
             if (qrImg is not null)
             {
-                tajyetas.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-                tajyetas.Controls.Add(CuadroQr(qrImg), 2, 0);
+                tarjetas.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+                tarjetas.Controls.Add(CuadroQr(qrImg), 2, 0);
                 // Setting this flag here hides the "Código QR" field in the later sections, so the
                 // verification link is not shown twice.
                 _qrDibujado = true;
             }
-            contenido.Controls.Add(tajyetas);
+            contenido.Controls.Add(tarjetas);
         }
 
         // Issuer and receptor are matched by exact title and drawn as cards above, so they are

@@ -175,16 +175,16 @@ internal static class LectorXmlComprobante
     /// </summary>
     private static string ResumirImpuestosDr(XElement dr)
     {
-        var iva = dr.Element(NsPago20 + "ImpuestosDR");
-        if (iva is null) return string.Empty;
+        var impuestosDr = dr.Element(NsPago20 + "ImpuestosDR");
+        if (impuestosDr is null) return string.Empty;
 
         var partes = new List<string>();
         // The payment complement names its tax attributes with a "DR" suffix (ImpuestoDR,
         // TipoFactorDR, ...), hence the "DR" passed here.
-        foreach (var t in iva.Element(NsPago20 + "TrasladosDR")?.Elements(NsPago20 + "TrasladoDR")
+        foreach (var t in impuestosDr.Element(NsPago20 + "TrasladosDR")?.Elements(NsPago20 + "TrasladoDR")
                           ?? Enumerable.Empty<XElement>())
             partes.Add(DescribirImpuesto(t, string.Empty, "DR"));
-        foreach (var r in iva.Element(NsPago20 + "RetencionesDR")?.Elements(NsPago20 + "RetencionDR")
+        foreach (var r in impuestosDr.Element(NsPago20 + "RetencionesDR")?.Elements(NsPago20 + "RetencionDR")
                           ?? Enumerable.Empty<XElement>())
             partes.Add(DescribirImpuesto(r, "Ret ", "DR"));
         // Empty descriptions are dropped before joining so no dangling separators appear.
@@ -257,7 +257,7 @@ internal static class LectorXmlComprobante
         _ => clave,
     };
 
-    private static IReadOnlyList<(string Concepto, string Cantidad)> LeerTotales(
+    private static IReadOnlyList<(string Etiqueta, string Valor)> LeerTotales(
         XElement raiz, XElement? impuestos, XElement? pagos)
     {
         var moneda = At(raiz, "Moneda");
