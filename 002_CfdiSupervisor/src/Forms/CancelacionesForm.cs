@@ -183,7 +183,7 @@ internal sealed class CancelacionesForm : Form
         // a failed SAT query leaves its error on the row.
         var ahora = DateTime.UtcNow;
         var esperas = Filas.Where(p => p.SolicitadaUtc.HasValue).Select(p => ahora - p.SolicitadaUtc!.Value).ToList();
-        var porVencer = Filas.Count(p => p.PlazoLimiteUtc is { } plazo && plazo > ahora && plazo - ahora <= TimeSpan.FromHours(24));
+        var porVencer = Filas.Count(p => p.PlazoLimiteUtc is { } plazo && plazo > ahora && plazo - ahora <= MainForm.UmbralPorVencerAviso);
         Estilos.EstadoAviso(_lblAviso, TextoAviso(
             Filas.Count, esperas.Count > 0 ? esperas.Max() : null, porVencer, Filas.Count(p => p.UltimoError is not null)));
     }

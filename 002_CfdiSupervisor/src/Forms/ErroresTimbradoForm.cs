@@ -195,7 +195,7 @@ internal sealed class ErroresTimbradoForm : Form
         // matching is a case-insensitive substring on either field, e.g. "sello" matches "Error de
         // SELLO".
         var filtrados = string.IsNullOrEmpty(t)
-            ? (IReadOnlyList<ErrorTimbradoResumenDto>)_todos
+            ? _todos
             : _todos.Where(e => Contiene(e.Clasificacion, t) || Contiene(e.Mensaje, t)).ToList();
 
         _grid.Rows.Clear();

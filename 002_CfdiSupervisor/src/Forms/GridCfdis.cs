@@ -191,7 +191,7 @@ internal sealed class GridCfdis : UserControl
 
     // La columna 0 (Emisor) se reserva para el agregado: oculta en las vistas de una sola empresa para no
     // mostrar un campo vacio, y visible en los paneles consolidados.
-    private void MostrarColumnaEmisor(bool visible) => _grid.Columns[0].Visible = visible;
+    private void MostrarColumnaEmisor(bool visible) => _grid.Columns[IndiceColumnaEmisor].Visible = visible;
 
     private DataGridViewRow ConstruirFila(CfdiResumenDto d, string emisor)
     {

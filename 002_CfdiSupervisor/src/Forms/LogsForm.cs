@@ -229,11 +229,10 @@ internal sealed class LogsForm : Form
     {
         await RefrescarLocalAsync(CancellationToken.None).ConfigureAwait(true);
 
-        var activo = await _detector.EstaActivoAsync(CancellationToken.None).ConfigureAwait(true);
         // Whether the HTTP service is active is checked only once, at load. If it was inactive
         // then, the timer never polls the remote tab afterwards and the placeholder stays. Refresh
         // can still be forced with the remote tab's button.
-        _remotoActivo = activo;
+        _remotoActivo = await _detector.EstaActivoAsync(CancellationToken.None).ConfigureAwait(true);
         if (_remotoActivo)
         {
             await RefrescarRemotoAsync(CancellationToken.None).ConfigureAwait(true);

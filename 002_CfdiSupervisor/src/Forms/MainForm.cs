@@ -58,7 +58,7 @@ public sealed partial class MainForm : Form
     private static readonly TimeSpan EspaciadoConsultaSat = TimeSpan.FromMilliseconds(300);
 
     // Cancelaciones cuyo plazo vence dentro de las próximas 24 h cuentan como «por vencer».
-    private static readonly TimeSpan UmbralPorVencerAviso = TimeSpan.FromHours(24);
+    internal static readonly TimeSpan UmbralPorVencerAviso = TimeSpan.FromHours(24);
 
     private readonly System.Windows.Forms.Timer _timerRefrescoGrid;
     private const int IntervaloRefrescoGridMs = 30_000;
@@ -390,7 +390,7 @@ public sealed partial class MainForm : Form
     /// Agrega el sufijo de aviso al mensaje del grid cuando la última carga se recortó.
     /// </summary>
     private string AvisoRecorte() => _grid.UltimaCargaRecortada
-        ? $" Se muestran los {1500:N0} más recientes — acote fechas o tipos para verlos todos."
+        ? $" Se muestran los {GridCfdis.LimiteFilas:N0} más recientes — acote fechas o tipos para verlos todos."
         : string.Empty;
 
     internal Task DispararRefrescoAutomaticoGridParaTest() => RefrescoAutomaticoGrid();
@@ -404,8 +404,7 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            var activo = await _sp.GetRequiredService<IDetectorServicioLocal>().EstaActivoAsync(CancellationToken.None).ConfigureAwait(true);
-            _servicioLocalActivo = activo;
+            _servicioLocalActivo = await _sp.GetRequiredService<IDetectorServicioLocal>().EstaActivoAsync(CancellationToken.None).ConfigureAwait(true);
         }
         catch
         {
@@ -751,9 +750,8 @@ public sealed partial class MainForm : Form
         // The service state is queried again instead of trusting _servicioLocalActivo, because the
         // service may have started after the form opened. This runs before any dialog, so the
         // operator is never asked to confirm a run that would be refused.
-        var servicioActivo = await _sp.GetRequiredService<IDetectorServicioLocal>()
+        _servicioLocalActivo = await _sp.GetRequiredService<IDetectorServicioLocal>()
             .EstaActivoAsync(CancellationToken.None).ConfigureAwait(true);
-        _servicioLocalActivo = servicioActivo;
         if (_servicioLocalActivo)
         {
             _lblEstado.Text = "Cfdi.Service está activo en este equipo — timbrado bloqueado para evitar colisión.";
@@ -979,7 +977,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        var exposicionLegal = 0;
+        var acuseFaltante = 0;
         var enProceso = 0;
         foreach (var r in e.Resultados)
         {
@@ -987,7 +985,7 @@ public sealed partial class MainForm : Form
 
             if (r.Clasificacion == ClasificacionCancelacion.AcuseFaltante)
             {
-                exposicionLegal++;
+                acuseFaltante++;
             }
             else if (r.Clasificacion == ClasificacionCancelacion.EnProceso)
             {
@@ -998,9 +996,9 @@ public sealed partial class MainForm : Form
         _lblMonitor.Text = TextoAvisoMonitor(e.Seguimiento, enProceso, e.Momento);
         _cardEnProceso.Valor = enProceso;
 
-        if (exposicionLegal > 0)
+        if (acuseFaltante > 0)
         {
-            _lblEstado.Text = $"{exposicionLegal:N0} cancelación(es) asentaron en el SAT sin acuse en BD — " +
+            _lblEstado.Text = $"{acuseFaltante:N0} cancelación(es) asentaron en el SAT sin acuse en BD — " +
                               "use «Backfill acuse» (click derecho sobre la fila).";
         }
     }
@@ -1422,9 +1420,8 @@ public sealed partial class MainForm : Form
 
         // Remedies never take the "Forzar sandbox" checkbox into account. The environment always
         // comes from automatic selection plus the issuer's flag.
-        var requestedAmbiente = AmbientePacSolicitado.Auto;
         var ambientePruebas = _sp.GetRequiredService<IResolutorAmbientePac>()
-            .EsAmbientePruebas(empresa.EnProduccion, requestedAmbiente);
+            .EsAmbientePruebas(empresa.EnProduccion, AmbientePacSolicitado.Auto);
         var objetivosCancelacion = objetivos
             .Select(f => new ObjetivoCancelacion(f.Tipo, f.Folio, f.Serie, f.Receptor, f.Uuid ?? string.Empty))
             .ToList();
@@ -1604,15 +1601,15 @@ public sealed partial class MainForm : Form
 
     private Control EnvolverGrid()
     {
-        var mazo = new Panel
+        var marco = new Panel
         {
             Dock = DockStyle.Fill,
             BackColor = Estilos.Superficie,
             Padding = new Padding(16, 0, 16, 0),
         };
-        mazo.Controls.Add(_grid);
-        mazo.Controls.Add(ConstruirAccionesDeFila());
-        return mazo;
+        marco.Controls.Add(_grid);
+        marco.Controls.Add(ConstruirAccionesDeFila());
+        return marco;
     }
 
     /// <summary>
@@ -1639,14 +1636,14 @@ public sealed partial class MainForm : Form
 
     private Control EnvolverFiltros()
     {
-        var mazo = new Panel
+        var marco = new Panel
         {
             Dock = DockStyle.Fill,
             BackColor = Estilos.Superficie,
             Padding = new Padding(16, 8, 16, 8),
         };
-        mazo.Controls.Add(_filtros);
-        return mazo;
+        marco.Controls.Add(_filtros);
+        return marco;
     }
 
     private Control ConstruirBarraAcciones()

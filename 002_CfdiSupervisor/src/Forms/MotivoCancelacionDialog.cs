@@ -3,7 +3,7 @@ using Cfdi.Core.Modelo;
 
 namespace Cfdi.Supervisor.Forms;
 
-/// <summary>Usuario y motivo c_MotivoCancelacion (§3.9).</summary>
+/// <summary>Usuario y motivo c_MotivoCancelacion.</summary>
 internal sealed class MotivoCancelacionDialog : Form
 {
     private static readonly string[] Motivos =

@@ -111,8 +111,7 @@ internal static class ColoreadorXmlRtf
         }
         var cierre = xml.IndexOf(cierra, i + abre.Length, StringComparison.Ordinal);
         // Un bloque sin cerrar (XML truncado) llega hasta el final del documento.
-        var siguiente = cierre < 0 ? xml.Length : cierre + cierra.Length;
-        fin = siguiente;
+        fin = cierre < 0 ? xml.Length : cierre + cierra.Length;
         return true;
     }
 
