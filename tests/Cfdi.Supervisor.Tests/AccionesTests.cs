@@ -105,8 +105,11 @@ public sealed class AccionesTests : IClassFixture<VentanaEnPrueba>
 
         Correr(folio, async form =>
         {
+            var antes = ((CfdiResumenDto)Fila(form, folio)!.Tag).Fecha;
             Pulsar(form, "Cambiar fecha CFDI");
-            await Esperar(() => Ejecutar("SELECT fecha_cfdi FROM facturas_clientes WHERE factura = @folio", folio) is DateTime);
+            // The row shows the new date once the window reloads after its closing message box;
+            // closing the window while that box's loop runs would leave Run waiting.
+            await Esperar(() => Fila(form, folio)?.Tag is CfdiResumenDto d && d.Fecha != antes);
         }, f => f is CambiarFechaDialog d && Clic(d.BtnAceptar));
 
         var fecha = (DateTime)Ejecutar("SELECT fecha_cfdi FROM facturas_clientes WHERE factura = @folio", folio)!;
